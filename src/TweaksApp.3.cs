@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Property;
+using S = ScheduleTweaks.AutoOrders;
+
+namespace ScheduleTweaks;
+
+public abstract partial class TweaksApp : PhoneApp
+{
+    // -------------------------------------------------------------------- Transfers
+
+    void BuildTransfers()
+    {
+        var props = Stock.OwnedProperties();
+        if (props.Count < 2) { Empty("You need at least two properties to move things between them."); return; }
+        // The property list can shrink between redraws, so a stored index past the end falls back
+        // to the first property.
+        if (_tFrom >= props.Count) _tFrom = 0;
+        // Never leave From and To on the same property.
+        if (_tTo >= props.Count || _tTo == _tFrom) _tTo = _tFrom == 0 ? 1 : 0;
+        // If To has no usable dock, jump to the first other property that has one. If none has, To
+        // stays put and the card below explains why.
+        if (!SafeDocks(props[_tTo])) { int first = props.FindIndex(p => p != props[_tFrom] && SafeDocks(p)); if (first >= 0) _tTo = first; }
+
+        var from = props[_tFrom]; var to = props[_tTo];
+        DailyTransfers();
+
+        void PropertyRow(string label, int current, int skip, Action<int> set, Func<Property, bool> greyOut = null)
+        {
+            Ui.LabelRow(_content, label);
+            var grid = Ui.AutoGrid(_content, 220f);
+            for (int k = 0; k < props.Count; k++)
+            {
+                // Copy the loop counter: the lambdas would otherwise all share k and see its final
+                // value.
+                int i = k;
+                // The To row passes From's index here so a property can't be both ends; -1 lists
+                // every property.
+                if (i == skip) continue;
+                bool off = greyOut != null && greyOut(props[i]);
+                var btn = Ui.Button(grid,
+                    props[i].PropertyName + (off ? "  (no dock)" : ""), () => { set(i); Show(_screen); },
+                    220f, 40f, new Color?(current == i ? Ui.Accent : Ui.Neutral), 16);
+                // Dockless properties still appear, so the player sees why they can't be chosen.
+                if (off) btn.interactable = false;
+            }
+        }
+        PropertyRow("From", _tFrom, -1, i => _tFrom = i);
+        PropertyRow("To (needs a loading dock; greyed out = none)", _tTo, _tFrom, i => _tTo = i, p => !SafeDocks(p));
+        int docks = S.Docks(to.PropertyCode);
+        // A new destination may have fewer docks than the last one.
+        if (_tDock >= docks) _tDock = 0;
+
+        // Take a separate copy with only positive counts, so the Send and Repeat actions keep the
+        // picks as they are at this redraw.
+        var pick = _tPick.Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
+        int items = pick.Values.Sum();
+        int slots = Transfers.SlotsNeeded(from, pick);
+        int vanSlots = Transfers.VanSlots();
+
+        // The van, summarised: how full, what's left.
+        var vb = Ui.Card(_content);
+        var vr = Ui.Row(vb, 8f, 0);
+        Ui.Label(vr, "Van", 18, null, TextAnchor.MiddleLeft, true, 0f, -1f);
+        // The bar and the count turn to the danger colour once the picks need more slots than the
+        // van has.
+        Ui.ProgressBar(vr, (float)slots / vanSlots, slots > vanSlots ? Ui.Danger : Ui.Info, 260f, 16f);
+        Ui.Label(vr, $"{slots}/{vanSlots} slots  ·  {items} items", 15,
+            new Color?(slots > vanSlots ? Ui.Danger : Ui.TextMain), TextAnchor.MiddleLeft, false, 0f, -1f);
+        Ui.Spacer(vr, 1f);
+
+        if (to.LoadingDockCount <= 0) Ui.Label(vb, to.PropertyName + " has no loading dock, so a van can't deliver there.", 15, new Color?(Ui.Danger), TextAnchor.MiddleLeft, true, 1f, -1f);
+        else
+        {
+            if (docks > 1)
+            {
+                var dr = Ui.Row(vb, 10f, 0);
+                Ui.Label(dr, "Loading dock", 15, null, TextAnchor.MiddleLeft, false, 0f, -1f);
+                // Adding docks - 1 before the modulo keeps the result non-negative: with 3 docks,
+                // dock index 0 steps back to (0 + 2) % 3 = 2.
+                Ui.Button(dr, "−", () => _tDock = (_tDock + docks - 1) % docks, 44, 34, null, 16);
+                Ui.Label(dr, $"dock {_tDock + 1} of {docks}", 15, new Color?(Ui.TextMain), TextAnchor.MiddleCenter, true, 0, 110f);
+                Ui.Button(dr, "+", () => _tDock = (_tDock + 1) % docks, 44, 34, null, 16);
+                Ui.Spacer(dr, 1f);
+            }
+            var tr = Ui.Row(vb, 8f, 0);
+            if (items > 0)
+            {
+                int mins = Transfers.Minutes(items);
+                float price = Transfers.Price(slots);
+                Ui.Badge(tr, "Arrives in " + Minutes(mins), Ui.Info, 14);
+                Ui.Badge(tr, MoneyManager.FormatAmount(price, false, false) + " from the bank", Ui.Neutral, 14);
+                Ui.Spacer(tr, 1f);
+                Ui.Button(tr, "Send van", () => S.OpenReceipt("Van", from, to, pick, mins), 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
+                Ui.Button(tr, "Repeat daily",
+                    () => { S.A.Daily.Add(new S.Rule { Mode = "Daily", From = from.PropertyCode, To = to.PropertyCode, Items = pick, LeaveMin = from.CustomerCap - Transfers.MinLeave }); S.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Show(_screen); }, 150, 40f, new Color?(Ui.Info), 16);
+            }
+            else
+            {
+                Ui.Label(tr, "Pick what to load below. Price and time grow with how full the van is.", 14, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+            }
+        }
+
+        var stock = Stock.Count(from);
+        var at = Ui.Card(_content);
+        var ar = Ui.Row(at, 10f, 0);
+        Ui.Label(ar, "At " + from.PropertyName, 18, null, TextAnchor.MiddleLeft, true, 1f, -1f);
+        if (_tPick.Count > 0) Ui.Button(ar, "Clear", () => { _tPick.Clear(); Show(_screen); }, 90, 32, null, 16);
+        // With nothing in stock there is nothing to pick, so the search box and rows are skipped.
+        if (stock.Count == 0) { Ui.Label(at, "Nothing on the shelves here.", 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f); return; }
+        var tq = SearchBox(at, "transfer", stock.Count, 12);
+
+        foreach (var line in stock.Where(l => tq == null || Ui.Matches(l.Name, l.Key, tq)))
+        {
+            int have = line.Quantity;
+            // A stored pick is shown capped at the current stock, which may have dropped since it
+            // was chosen.
+            int sel = _tPick.TryGetValue(line.Key, out var old) ? Math.Min(old, have) : 0;
+            var r = Ui.Row(at, 6f, 8);
+            Ui.Label(r, line.Name, 16, new Color?(sel > 0 ? Ui.Accent : Ui.TextMain), TextAnchor.MiddleLeft, sel > 0, 1f, -1f);
+            Ui.Label(r, $"{have} here", 14, new Color?(Ui.TextDim), TextAnchor.MiddleRight, false, 0f, 90f);
+            // Going below one removes the entry instead of storing zero.
+            Ui.Button(r, "−", () => { if (sel > 1) _tPick[line.Key] = sel - 1; else _tPick.Remove(line.Key); Show(_screen); }, 40, 32, null, 16);
+            // Zero or less clears the pick; larger numbers are capped at what is here.
+            Ui.NumberField(r, sel, n => { if (n > 0) _tPick[line.Key] = Math.Min(n, have); else _tPick.Remove(line.Key); Show(_screen); }, 70, 32, 6);
+            Ui.Button(r, "+", () => { _tPick[line.Key] = Math.Min(sel + 1, have); Show(_screen); }, 40, 32, null, 16);
+            Ui.Button(r, "All", () => { _tPick[line.Key] = have; Show(_screen); }, 60, 32, null, 16);
+        }
+    }
+
+    void BuildDeliveries()
+    {
+        var list = new List<DeliveryInstance>();
+        if (NetworkSingleton<DeliveryManager>.InstanceExists)
+            foreach (var d in NetworkSingleton<DeliveryManager>.Instance.Deliveries)
+                if (d != null && d.Status != EDeliveryStatus.Completed) list.Add(d);
+        if (list.Count == 0) { Empty("No deliveries on the way."); return; }
+        // Soonest arrival first.
+        foreach (var d in list.OrderBy(x => x.TimeUntilArrival))
+        {
+            var card = Ui.Card(_content);
+            var row = Ui.Row(card, 8f, 0);
+            bool internalMove = Transfers.IsTransfer(d);
+            // Transfer store names are expected to start with this prefix; the rest is the source
+            // property.
+            string shop = internalMove ? d.StoreName.Substring("Transfer from ".Length) : d.StoreName;
+            Ui.Label(row, shop + "  →  " + S.PropertyName(d.DestinationCode), 19, null, TextAnchor.MiddleLeft, true, 0f, -1f);
+            // Dock indices are zero-based; players see them counted from 1.
+            Ui.Label(row, "dock " + (d.LoadingDockIndex + 1), 14, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+            if (internalMove) Ui.Badge(row, "Transfer", Ui.Neutral, 14);
+            var (status, clr) = d.Status switch
+            {
+                EDeliveryStatus.InTransit => (d.TimeUntilArrival > 0 ? "Arrives in " + Minutes(d.TimeUntilArrival) : "Arriving", Ui.Info),
+                EDeliveryStatus.Waiting => ("Waiting for a free dock", Ui.Warn),
+                EDeliveryStatus.Arrived => ("At the dock", Ui.Accent),
+                _ => (d.Status.ToString(), Ui.Neutral),
+            };
+            Ui.Badge(row, status, clr, 14);
+            var manifest = new List<string>();
+            if (d.Items != null)
+                foreach (var x in d.Items) manifest.Add(x.Int + "× " + S.ItemName(x.String));
+            Ui.Label(card, string.Join(",  ", manifest), 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+            // Only shop orders can be repeated, and only on the host with both settings on.
+            if (!internalMove && Mod.QuickActions.Value && Mod.EnableAutoOrders.Value && Net.IsHost)
+            {
+                var di = d;
+                var repeat = Ui.Row(card, 8f, 0);
+                Ui.Button(repeat, "Repeat every day", () =>
+                {
+                    // A failing copy shows a toast instead of escaping the button handler.
+                    try { Add(di.GetReceipt(), "Daily"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
+                }, 190, 32f, new Color?(Ui.Info), 14);
+                Ui.Button(repeat, "Repeat when low", () =>
+                {
+                    try { Add(di.GetReceipt(), "LowStock"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
+                }, 190, 32f, new Color?(Ui.Info), 14);
+                Ui.Spacer(repeat, 1f);
+            }
+        }
+    }
+}
