@@ -3,40 +3,10 @@
 using Il2CppScheduleOne.Product.Packaging;
 using Il2CppScheduleOne.Storage;
 
-namespace Il2CppScheduleOne.Product
-{
-    public class ProductItemInstance : StorableItemInstance
-    {
-        public PackagingDefinition AppliedPackaging;
-        public string PackagingID => AppliedPackaging?.ID;
-        public int Amount => AppliedPackaging?.Quantity ?? 1;
-        public void SetPackaging(PackagingDefinition packaging) => AppliedPackaging = packaging;
-    }
-}
 
-namespace Il2CppScheduleOne.Money
-{
-    public class MoneyManager : DevUtilities.NetworkSingleton<MoneyManager>
-    {
-        public float onlineBalance;
-        public void CreateOnlineTransaction(string name, float unitAmount, float quantity, string note) => onlineBalance += unitAmount * quantity;
-    }
-}
 
-namespace Il2CppScheduleOne.Map
-{
-    public enum EMapRegion { }
-}
 
-namespace Il2CppScheduleOne.Messaging
-{
-    public class MSGConversation : Il2CppSystem.Object { }
-}
 
-namespace Il2CppScheduleOne.NPCs.Relation
-{
-    public class NPCRelationData : Il2CppSystem.Object { }
-}
 
 namespace UnityEngine.UI
 {
@@ -67,11 +37,3 @@ namespace Il2CppTMPro
     public class TextMeshProUGUI : TMP_Text { }
 }
 
-namespace Il2CppScheduleOne.UI
-{
-    public class ItemSlotUI : UnityEngine.MonoBehaviour
-    {
-        public void AssignSlot(ItemFramework.ItemSlot s) { }
-        public void ClearSlot() { }
-    }
-}

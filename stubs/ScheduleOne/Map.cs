@@ -51,3 +51,14 @@ namespace Il2CppScheduleOne.Map
         public string BuildingName;
     }
 }
+
+namespace Il2CppScheduleOne.Map
+{
+    public enum EMapRegion
+    {
+        North,
+        South,
+        East,
+        West,
+    }
+}

@@ -99,3 +99,11 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         }
     }
 }
+
+namespace Il2CppScheduleOne.NPCs.Relation
+{
+    public class NPCRelationData : Il2CppSystem.Object
+    {
+        public float NormalizedRelationDelta;
+    }
+}

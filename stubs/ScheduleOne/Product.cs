@@ -7,6 +7,7 @@ using System;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Effects;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.Product.Packaging;
 using Il2CppSystem.Collections.Generic;
 

@@ -131,11 +131,6 @@ namespace Il2CppScheduleOne.UI
             Sent.Add(new Notification { Title = title, Subtitle = subtitle, Icon = icon, Duration = duration });
     }
 
-    public class LaunderingInterface : MonoBehaviour
-    {
-        public static int MinLaunderAmount = 10;
-    }
-
     public class GameplayMenu : Singleton<GameplayMenu>
     {
         public enum EGameplayScreen
