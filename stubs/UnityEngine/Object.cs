@@ -71,6 +71,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
@@ -131,7 +132,8 @@ namespace UnityEngine
             return go;
         }
 
-        // References inside the copied hierarchy point at the copies; events are fresh (runtime listeners are not copied).
+        // References inside the copied hierarchy point at the copies; events are fresh (runtime listeners are not
+        // copied); a RectOffset is copied by value, as Unity serializes it.
         private static void Remap(object o, Dictionary<object, object> map)
         {
             for (var type = o.GetType(); type != null && type != typeof(Il2CppSystem.Object); type = type.BaseType)
@@ -142,6 +144,7 @@ namespace UnityEngine
                     if (v == null || f.FieldType.IsValueType) continue;
                     if (map.TryGetValue(v, out var copy)) f.SetValue(o, copy);
                     else if (v is Events.UnityEventBase) f.SetValue(o, Activator.CreateInstance(v.GetType()));
+                    else if (v is RectOffset r) f.SetValue(o, new RectOffset(r.left, r.right, r.top, r.bottom));
                 }
             }
         }
@@ -344,6 +347,12 @@ namespace UnityEngine
         {
             get => ParentField == null ? localRotation : ParentField.rotation * localRotation;
             set => localRotation = ParentField == null ? value : Quaternion.Inverse(ParentField.rotation) * value;
+        }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }

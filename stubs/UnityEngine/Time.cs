@@ -9,6 +9,7 @@ namespace UnityEngine
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
         public static float realtimeSinceStartup { get; set; }
+        public static float timeSinceLevelLoad { get; set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; set; }
     }
