@@ -16,7 +16,8 @@ namespace Il2CppSystem
         private readonly System.Type _type;
         public Type(System.Type type) => _type = type;
         public string Name => _type.Name;
-        public string Namespace => _type.Namespace;
+        /// <summary>The game's own namespace: Il2CppInterop puts "Il2Cpp" in front of it.</summary>
+        public string Namespace => _type.Namespace != null && _type.Namespace.StartsWith("Il2Cpp") ? _type.Namespace.Substring(6) : _type.Namespace;
         public string FullName => _type.FullName;
     }
 
