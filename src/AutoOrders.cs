@@ -206,7 +206,7 @@ namespace ScheduleTweaks
         }
 
         /// <summary>The named store's items, deliverable ones only.</summary>
-        internal static List<(string id, string name, float price)> Catalog(string storeName)
+        internal static List<(string Id, string Name, float Price)> Catalog(string storeName)
         {
             var list = new List<(string, string, float)>();
             DeliveryApp app = PlayerSingleton<DeliveryApp>.Instance;
@@ -242,7 +242,7 @@ namespace ScheduleTweaks
         internal static string StoreFor(string itemId)
         {
             foreach (string store in Stores())
-                if (Catalog(store).Any(c => c.id == itemId)) return store;
+                if (Catalog(store).Any(c => c.Id == itemId)) return store;
             return null;
         }
 

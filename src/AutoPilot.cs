@@ -143,7 +143,7 @@ namespace ScheduleTweaks
             AutoAcceptDeals = Prefs.CreateEntry("AutoAcceptDeals", false,
                 "Accept customer deal offers automatically for the earliest open deal window.");
             AutoAcceptWindow = Prefs.CreateEntry("AutoAcceptWindow", "Earliest",
-                "Deal time picked by auto-accept: Earliest, Morning, Afternoon, Night or LateNight. Falls back to the earliest open window if that one has passed.");
+                "Deal time picked by auto-accept: Earliest, Morning, Afternoon, Evening or LateNight. Falls back to the earliest open window if that one has passed.");
             RemoteDeals = Prefs.CreateEntry("RemoteDeals", false,
                 "Complete a deal from the Empire app's Deals page once the customer waits at the deal spot, using product from your pockets.");
             RemoteDealsFromStorage = Prefs.CreateEntry("RemoteDealsFromStorage", false,
@@ -262,7 +262,7 @@ namespace ScheduleTweaks
                     // Until both singletons exist nothing else runs this frame, including the
                     // ticks below.
                     if (!Registry.InstanceExists || !TimeManager.InstanceExists) return;
-                    Stacks.Apply(force: false);
+                    Stacks.Apply(quiet: false);
                     Economy.ApplyLaunder();
                     Prices.LogVanillaCurve();
                     _initialized = true;
@@ -325,7 +325,7 @@ namespace ScheduleTweaks
             // Only the host runs hourly tasks, so clients never pay, order, transfer or launder.
             if (!Net.IsHost) return;
             // quiet: true suppresses per-worker messages for this hourly run.
-            if (AutoPayEmployees.Value) Perf.Run("auto-pay", () => Staff.PayUnpaid(Staff.All().Where(Staff.AutoPays), quiet: true));
+            if (AutoPayEmployees.Value) Perf.Run("auto-pay", () => Staff.PayUnpaid(Staff.All().Where(Staff.AutoPays), auto: true));
             Perf.Run("auto orders", () => AutoOrders.OnHour(hour));
             Perf.Run("daily transfers", () => TransferRules.OnHour(hour));
             if (AutoLaunder.Value) Perf.Run("auto-launder", Launder.AutoRun);

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.NPCs.Behaviour;

@@ -80,7 +80,7 @@ internal static class Dealers
     }
 
     // region-greedy least-loaded; undeliverable counts are reported by region
-    internal static (int Assigned, SortedDictionary<string, int> Skipped) AssignByArea(bool dryRun)
+    internal static (int Assigned, SortedDictionary<string, int> Skipped) AssignByArea(bool dryRun = false)
     {
         var skipped = new SortedDictionary<string, int>();
         int assigned = 0;
@@ -186,6 +186,15 @@ internal static class Dealers
         // returned is the one read before the call.
         if (d.Cash > 0.01f) d.SetCash(0f);
         return taken;
+    }
+
+    // collects from every recruited dealer; the total is toasted unless silent
+    internal static float CollectAll(bool silent = false)
+    {
+        float total = 0;
+        foreach (var d in Recruited()) total += Collect(d.Dealer);
+        if (!silent) Ui.Toast("Collected " + Il2CppScheduleOne.Money.MoneyManager.FormatAmount(total, false, false) + " from your dealers");
+        return total;
     }
 
     // how many of this item the dealer's unlocked slots can still take

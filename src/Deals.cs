@@ -14,7 +14,7 @@ internal class DealInfo
     public Contract Contract;
 
     /// <summary>Item lines: (itemId, itemName, quantity, qualityTier).</summary>
-    public List<(string, string, int, string)> Items = new();
+    public List<(string ProductId, string Name, int Count, string MinQuality)> Items = new();
 
     /// <summary>Who the deal is with.</summary>
     public string Customer;
@@ -42,6 +42,9 @@ internal class DealInfo
 
     /// <summary>Quest tracked on the phone map.</summary>
     public bool Tracked;
+
+    /// <summary>The contract was cancelled.</summary>
+    public bool Cancelled;
 }
 
 /// <summary>Reads active deals from the game's contract list.</summary>
@@ -63,6 +66,7 @@ internal static class Deals
             // A null dealer marks the player's own deal, which the sort puts first.
             deal.Dealer = c.Dealer != null ? c.Dealer.FullName : null;
             deal.Tracked = c.IsTracked;
+            deal.Cancelled = c.State == EQuestState.Cancelled;
             // If the customer lookup throws or finds no NPC, the contract title stands in as the
             // name.
             try

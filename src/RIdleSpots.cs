@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Il2Cpp;
 using Il2CppFishNet;
 using Il2CppFishNet.Object;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -16,12 +15,10 @@ using System.Text.Json;
 using UnityEngine;
 using UnityEngine.UI;
 using Il2CppScheduleOne.Persistence.Datas;
-using Il2CppScheduleOne.Packaging;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.Core.Items.Framework;
-using Il2CppScheduleOne.Property.Utilities.Power;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.DevUtilities;

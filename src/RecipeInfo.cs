@@ -14,6 +14,6 @@ internal class RecipeInfo
     /// <summary>
     /// Each entry pairs a mixer name with its price.
     /// </summary>
-    public List<(string mixer, float price)> Steps = new();
+    public List<(string Name, float price)> Steps = new();
     public List<string> Effects = new();
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Economy;
-using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
@@ -164,7 +163,7 @@ namespace ScheduleTweaks
         }
 
         // Complete every customer deal that can go through right now.
-        internal static (int ok, float money) CompleteAll(bool quiet)
+        internal static (int ok, float money) CompleteAll(bool quiet = false)
         {
             int ok = 0;
             float money = 0;

@@ -6,7 +6,7 @@ namespace ScheduleTweaks
     internal static class SlotFill
     {
         // (slotIndex, amount) in fill order, at most the quantity asked for.
-        internal static List<(int index, int amount)> Plan(IReadOnlyList<(int count, bool attributed)> slots, int quantity)
+        internal static List<(int slot, int qty)> Plan(IReadOnlyList<(int count, bool attributed)> slots, int quantity)
         {
             var plan = new List<(int, int)>();
             // Two passes: attributed slots first, then the rest, each pass in index order. For

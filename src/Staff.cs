@@ -8,13 +8,10 @@ using Il2CppScheduleOne.DevUtilities;
 using System.Text.Json;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Employees;
-using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Messaging;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.NPCs.Actions;
-using Il2CppScheduleOne.NPCs.CharacterClasses;
 using Il2CppScheduleOne.Persistence.Datas;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Property;
@@ -85,7 +82,7 @@ internal static class Staff
     };
 
     /// <summary>Pay everyone still owed: the manual button and auto-pay both call this.</summary>
-    internal static void PayAllUnpaid(bool auto) => PayUnpaid(All(), auto);
+    internal static void PayAllUnpaid(bool auto = false) => PayUnpaid(All(), auto);
     /// <summary>
     /// Unassigned staff get an empty code, which Skip never contains, so they always count as
     /// auto-paid.

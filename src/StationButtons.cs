@@ -10,7 +10,6 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Stations;
 using Il2CppTMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace ScheduleTweaks;

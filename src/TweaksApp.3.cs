@@ -33,7 +33,7 @@ public abstract partial class TweaksApp : PhoneApp
 
         void PropertyRow(string label, int current, int skip, Action<int> set, Func<Property, bool> greyOut = null)
         {
-            Ui.LabelRow(_content, label);
+            Ui.Label(_content, label, 14, Ui.TextDim, TextAnchor.MiddleLeft, true);
             var grid = Ui.AutoGrid(_content, 220f);
             for (int k = 0; k < props.Count; k++)
             {
@@ -45,7 +45,7 @@ public abstract partial class TweaksApp : PhoneApp
                 if (i == skip) continue;
                 bool off = greyOut != null && greyOut(props[i]);
                 var btn = Ui.Button(grid,
-                    props[i].PropertyName + (off ? "  (no dock)" : ""), () => { set(i); Show(_screen); },
+                    props[i].PropertyName + (off ? "  (no dock)" : ""), () => { set(i); Rebuild(); },
                     220f, 40f, new Color?(current == i ? Ui.Accent : Ui.Neutral), 16);
                 // Dockless properties still appear, so the player sees why they can't be chosen.
                 if (off) btn.interactable = false;
@@ -97,9 +97,9 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Badge(tr, "Arrives in " + Minutes(mins), Ui.Info, 14);
                 Ui.Badge(tr, MoneyManager.FormatAmount(price, false, false) + " from the bank", Ui.Neutral, 14);
                 Ui.Spacer(tr, 1f);
-                Ui.Button(tr, "Send van", () => S.OpenReceipt("Van", from, to, pick, mins), 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
+                Ui.Button(tr, "Send van", () => { Transfers.Send(from, to, _tDock, pick, out var msg); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
                 Ui.Button(tr, "Repeat daily",
-                    () => { S.A.Daily.Add(new S.Rule { Mode = "Daily", From = from.PropertyCode, To = to.PropertyCode, Items = pick, LeaveMin = from.CustomerCap - Transfers.MinLeave }); S.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Show(_screen); }, 150, 40f, new Color?(Ui.Info), 16);
+                    () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _tDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, new Color?(Ui.Info), 16);
             }
             else
             {
@@ -111,12 +111,12 @@ public abstract partial class TweaksApp : PhoneApp
         var at = Ui.Card(_content);
         var ar = Ui.Row(at, 10f, 0);
         Ui.Label(ar, "At " + from.PropertyName, 18, null, TextAnchor.MiddleLeft, true, 1f, -1f);
-        if (_tPick.Count > 0) Ui.Button(ar, "Clear", () => { _tPick.Clear(); Show(_screen); }, 90, 32, null, 16);
+        if (_tPick.Count > 0) Ui.Button(ar, "Clear", () => { _tPick.Clear(); Rebuild(); }, 90, 32, null, 16);
         // With nothing in stock there is nothing to pick, so the search box and rows are skipped.
         if (stock.Count == 0) { Ui.Label(at, "Nothing on the shelves here.", 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f); return; }
         var tq = SearchBox(at, "transfer", stock.Count, 12);
 
-        foreach (var line in stock.Where(l => tq == null || Ui.Matches(l.Name, l.Key, tq)))
+        foreach (var line in stock.Where(l => tq == null || Match(tq, l.Name, l.Key)))
         {
             int have = line.Quantity;
             // A stored pick is shown capped at the current stock, which may have dropped since it
@@ -126,11 +126,11 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Label(r, line.Name, 16, new Color?(sel > 0 ? Ui.Accent : Ui.TextMain), TextAnchor.MiddleLeft, sel > 0, 1f, -1f);
             Ui.Label(r, $"{have} here", 14, new Color?(Ui.TextDim), TextAnchor.MiddleRight, false, 0f, 90f);
             // Going below one removes the entry instead of storing zero.
-            Ui.Button(r, "−", () => { if (sel > 1) _tPick[line.Key] = sel - 1; else _tPick.Remove(line.Key); Show(_screen); }, 40, 32, null, 16);
+            Ui.Button(r, "−", () => { if (sel > 1) _tPick[line.Key] = sel - 1; else _tPick.Remove(line.Key); Rebuild(); }, 40, 32, null, 16);
             // Zero or less clears the pick; larger numbers are capped at what is here.
-            Ui.NumberField(r, sel, n => { if (n > 0) _tPick[line.Key] = Math.Min(n, have); else _tPick.Remove(line.Key); Show(_screen); }, 70, 32, 6);
-            Ui.Button(r, "+", () => { _tPick[line.Key] = Math.Min(sel + 1, have); Show(_screen); }, 40, 32, null, 16);
-            Ui.Button(r, "All", () => { _tPick[line.Key] = have; Show(_screen); }, 60, 32, null, 16);
+            Ui.NumberField(r, sel, n => { if (n > 0) _tPick[line.Key] = Math.Min(n, have); else _tPick.Remove(line.Key); Rebuild(); }, 70, 32, 6);
+            Ui.Button(r, "+", () => { _tPick[line.Key] = Math.Min(sel + 1, have); Rebuild(); }, 40, 32, null, 16);
+            Ui.Button(r, "All", () => { _tPick[line.Key] = have; Rebuild(); }, 60, 32, null, 16);
         }
     }
 

@@ -3,7 +3,6 @@ using System.Linq;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -11,14 +10,9 @@ using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.NPCs.Relation;
-using Il2CppScheduleOne.NPCs.Schedules;
 using Il2CppScheduleOne.Quests;
-using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.DynamicMusic;
 using Il2CppScheduleOne.Product;
-using Il2CppScheduleOne.Dialogue;
-using Il2CppScheduleOne.UI.Input;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Stations;
 
@@ -51,8 +45,8 @@ public abstract partial class TweaksApp : PhoneApp
                 {
                     // A deal item the dealer holds none of gets a row with have 0, named from the
                     // deal.
-                    var cur = needed.TryGetValue(it.Item, out var c) ? c : (it.Name, 0, 0);
-                    needed[it.Item] = (cur.Item1, cur.Item2, cur.Item3 + it.Qty);
+                    var cur = needed.TryGetValue(it.ProductId, out var c) ? c : (it.Name, 0, 0);
+                    needed[it.ProductId] = (cur.Item1, cur.Item2, cur.Item3 + it.Count);
                 }
             var rows = needed.Select(kv => (kv.Key, kv.Value.name, kv.Value.have, kv.Value.need))
                              .OrderByDescending(r => r.need).ThenByDescending(r => r.have).ToList();
@@ -139,14 +133,14 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Button(head, open ? "Hide" : "Show", () => { _dealerOpen[name] = !open; Rebuild(); }, 70f, 32f, null, 14);
             Ui.Label(head, d.Name, 20, null, TextAnchor.MiddleLeft, true, 0f, -1f);
             // Empty parts are dropped so no stray separator appears.
-            string where = string.Join("  ·  ", new[] { d.Region, d.Home }.Where(s => s.Length > 0));
+            string where = string.Join("  ·  ", new[] { d.Region, d.Home }.Where(s => !string.IsNullOrEmpty(s)));
             Ui.Label(head, where, 14, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
             Ui.Badge(head, statusText, status, 14);
             Ui.Badge(head, MoneyManager.FormatAmount(d.Cash, false, false), d.Cash > 0 ? Ui.Accent : Ui.Neutral, 14);
             if (Mod.RemoteDealers.Value && d.Cash > 0)
             {
                 var dd = d.Dealer;
-                Ui.Button(head, "Collect", () => { Dealers.CollectCash(dd); Rebuild(); }, 100f, 32f, Ui.Accent, 14);
+                Ui.Button(head, "Collect", () => { Dealers.Collect(dd); Rebuild(); }, 100f, 32f, Ui.Accent, 14);
             }
 
             var stats = Ui.Row(card, 10f, 0);

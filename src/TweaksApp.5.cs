@@ -4,7 +4,6 @@ using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.Economy;
-using Il2CppScheduleOne.Growing;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Property;
@@ -12,7 +11,7 @@ using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 using UnityEngine;
 using UnityEngine.UI;
-using TMP = TMPro.TextMeshProUGUI;
+using TMP = Il2CppTMPro.TextMeshProUGUI;
 
 namespace ScheduleTweaks;
 
@@ -26,7 +25,7 @@ public abstract partial class TweaksApp : PhoneApp
         // Example: with three properties and the third picked, selling one leaves a count of 2 and
         // the pick goes back to 0.
         if (_giveFrom >= owned.Count) _giveFrom = 0;
-        Ui.Label(card, "Give product from", 14, Ui.TextDim, flexible: true);
+        Ui.Label(card, "Give product from", 14, Ui.TextDim, flexibleWidth: 1f);
         PropertyPicker(card, owned, _giveFrom, i => _giveFrom = i);
         var from = owned[_giveFrom];
         var lines = Stock.Count(from).Where(l => l.Category == EItemCategory.Product).ToList();
@@ -86,7 +85,7 @@ public abstract partial class TweaksApp : PhoneApp
 
         var sum = Ui.Card(_content);
         Ui.Label(Ui.Row(sum), $"{MoneyManager.FormatAmount(inFlight, false, false)} being laundered  ·  {MoneyManager.FormatAmount(totalCap - inFlight, false, false)} free of {MoneyManager.FormatAmount(totalCap, false, false)}",
-            19, flexible: true);
+            19, flexibleWidth: 1f);
         Ui.Label(sum, "Each business can hold up to its capacity in laundering at once. A batch takes a full in-game day, then the money lands in your bank.",
             14, Ui.TextDim);
         // Shown only when phone laundering is on and the free room is at least the minimum batch.
@@ -116,7 +115,7 @@ public abstract partial class TweaksApp : PhoneApp
         {
             var card = Ui.Card(_content);
             var top = Ui.Row(card);
-            Ui.Label(top, l.Name, 20, flexible: true);
+            Ui.Label(top, l.Name, 20, flexibleWidth: 1f);
             // Less than one unit of free room counts as full for the colour.
             Ui.Label(top, MoneyManager.FormatAmount(l.InProgress, false, false) + " / " + MoneyManager.FormatAmount(l.Capacity, false, false), 17,
                 l.Free < 1f ? Ui.Warn : Ui.Accent, TextAnchor.MiddleRight, true, 0f, 200f);
@@ -271,7 +270,7 @@ public abstract partial class TweaksApp : PhoneApp
             shownCount++;
             var card = Ui.Card(_content);
             var top = Ui.Row(card);
-            Ui.Label(top, r.Name, 20, flexible: true);
+            Ui.Label(top, r.Name, 20, flexibleWidth: 1f);
             Ui.Label(top, MoneyManager.FormatAmount(r.Value, false, false) + " / unit", 18, Ui.Accent, TextAnchor.MiddleRight, true, 0f, 160f);
             Ui.Label(card, r.Base + "  →  " + string.Join("  →  ", r.Steps.Select((s, i) => $"{i + 1}. {s.Name}")),
                 16, Ui.TextMain);

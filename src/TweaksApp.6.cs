@@ -86,7 +86,7 @@ public abstract partial class TweaksApp : PhoneApp
             {
                 var card = Ui.Card(_content);
                 var head = Ui.Row(card);
-                Ui.Label(head, $"#{++rank}" + (mix.Known ? "  (you have this one)" : ""), 18, flex: 1);
+                Ui.Label(head, $"#{++rank}" + (mix.Known ? "  (you have this one)" : ""), 18, flexibleWidth: 1f);
                 var m = mix;
                 // The mix and base index are captured when the card is built, so the button opens
                 // this result with the base it was found for.
@@ -131,7 +131,7 @@ public abstract partial class TweaksApp : PhoneApp
             var card = Ui.Card(_content);
             var top = Ui.Row(card);
             Ui.Label(top, start.Name + (_builderChain.Count > 0 ? $" + {_builderChain.Count} mixer{(_builderChain.Count == 1 ? "" : "s")}" : "")
-                + (m.Known ? "  (you have this one)" : ""), 20, flex: 1);
+                + (m.Known ? "  (you have this one)" : ""), 20, flexibleWidth: 1f);
             Ui.Label(top, MoneyManager.FormatAmount(m.Value) + " / unit", 18, Ui.Accent, TextAnchor.MiddleRight, true, 0f, 160f);
             Ui.Label(card, _builderChain.Count == 0
                 ? "Tap mixers below to add them in order."
@@ -221,7 +221,7 @@ public abstract partial class TweaksApp : PhoneApp
                 var head = Ui.Row(card);
                 Ui.Button(head, rr.Enabled ? "ON" : "OFF", () => { rr.Enabled = !rr.Enabled; AutoOrders.Save(); Rebuild(); },
                     70, 36, rr.Enabled ? Ui.Accent : Ui.Neutral, 16);
-                Ui.Label(head, $"{rr.StoreName}  (dock {rr.DockIndex + 1})", 19, flex: 1);
+                Ui.Label(head, $"{rr.StoreName}  (dock {rr.DockIndex + 1})", 19, flexibleWidth: 1f);
                 Ui.Button(head, "Order now", () =>
                 {
                     // The result text is stored and saved whether or not the order went through.

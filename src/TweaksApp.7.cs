@@ -24,11 +24,11 @@ public abstract partial class TweaksApp : PhoneApp
             var line = Ui.Row(card, 10f, 8);
             // The unit price is shown only when it is positive; otherwise just the name appears.
             Ui.Label(line, $"{AutoOrders.ItemName(it.Id)}" + (price > 0 ? $"   {Il2CppScheduleOne.Money.MoneyManager.FormatAmount(price, false, false)} each" : ""), 16, null, TextAnchor.MiddleLeft, false);
-            Ui.Button(line, "−", () => { it.Qty = AutoOrders.StepDown(it.Qty); AutoOrders.Save(); Rebuild(); }, 44, 34, size: 16);
+            Ui.Button(line, "−", () => { it.Qty = AutoOrders.StepDown(it.Qty); AutoOrders.Save(); Rebuild(); }, 44, 34, fontSize: 16);
             // Typed values below 1 are clamped to 1, so an item only leaves the order through
             // Remove.
             Ui.NumberField(line, it.Qty, v => { it.Qty = Math.Max(1, v); AutoOrders.Save(); Rebuild(); }, width: 80, height: 34);
-            Ui.Button(line, "+", () => { it.Qty = AutoOrders.StepUp(it.Qty); AutoOrders.Save(); Rebuild(); }, 44, 34, size: 16);
+            Ui.Button(line, "+", () => { it.Qty = AutoOrders.StepUp(it.Qty); AutoOrders.Save(); Rebuild(); }, 44, 34, fontSize: 16);
             // If the watched item is removed, watching moves to the first remaining item, or to
             // null when none remain.
             Ui.Button(line, "Remove", () => { r.Items.Remove(it); if (r.WatchItemId == it.Id) r.WatchItemId = r.Items.Count > 0 ? r.Items[0].Id : null; AutoOrders.Save(); Rebuild(); }, 100, 34, Ui.Danger, 16);
@@ -72,7 +72,7 @@ public abstract partial class TweaksApp : PhoneApp
                     // The first item added becomes the watched item when none is set.
                     if (string.IsNullOrEmpty(r.WatchItemId)) r.WatchItemId = cc.Id;
                     AutoOrders.Save(); Rebuild();
-                }, 230, 34, size: 14);
+                }, 230, 34, fontSize: 14);
             }
             Ui.Spacer(pick, 1f);
         }
@@ -80,9 +80,9 @@ public abstract partial class TweaksApp : PhoneApp
 
     private void Stepper(Transform row, string text, Action down, Action up)
     {
-        Ui.Button(row, "−", () => { down(); AutoOrders.Save(); Rebuild(); }, 44, 36, size: 16);
+        Ui.Button(row, "−", () => { down(); AutoOrders.Save(); Rebuild(); }, 44, 36, fontSize: 16);
         Ui.Label(row, text, 17, Ui.TextMain, TextAnchor.MiddleCenter, true, 0f, 120f);
-        Ui.Button(row, "+", () => { up(); AutoOrders.Save(); Rebuild(); }, 44, 36, size: 16);
+        Ui.Button(row, "+", () => { up(); AutoOrders.Save(); Rebuild(); }, 44, 36, fontSize: 16);
     }
 
     private void BuildNewOrder()
@@ -90,7 +90,7 @@ public abstract partial class TweaksApp : PhoneApp
         var past = AutoOrders.PastOrders();
 
         var back = Ui.Row(_content, 10f);
-        Ui.Button(back, "← Back to auto orders", () => SwitchTab(Tab.Orders), 240, 38, size: 16);
+        Ui.Button(back, "← Back to auto orders", () => SwitchTab(Tab.Orders), 240, 38, fontSize: 16);
         Ui.Spacer(back, 1f);
 
         // Compose new: store -> property

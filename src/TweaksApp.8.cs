@@ -88,7 +88,7 @@ public abstract partial class TweaksApp : PhoneApp
                 foreach (var (window, name) in new[]
                 {
                     ("Earliest", "Earliest"), ("Morning", "Morning"), ("Afternoon", "Afternoon"),
-                    ("Night", "Night"), ("LateNight", "Late night"),
+                    ("Evening", "Night"), ("LateNight", "Late night"),
                 })
                 {
                     // Each button writes, saves and rebuilds, so the highlighted window always

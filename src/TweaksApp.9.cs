@@ -9,20 +9,15 @@ using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.NPCs.CharacterClasses;
-using Il2CppScheduleOne.Packaging;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
-using Il2CppScheduleOne.VoiceOver;
 using Il2CppInterop.Runtime;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
-using Il2CppSystem.Reflection;
 
 namespace ScheduleTweaks
 {
@@ -38,7 +33,7 @@ namespace ScheduleTweaks
         // A settings row with a −/value/+ stepper on the right. Each step saves the
         // preferences and redraws the page.
         private void SettingRow(Transform card, string title, string help, string value,
-                                Action down, Action up, bool sub = false)
+                                Action down, Action up, bool sub = false, bool save = true)
         {
             // Sub-settings get 24 of padding so they sit indented under their parent setting.
             Transform r = Ui.Row(card, 10f, sub ? 24 : 0);
@@ -54,12 +49,12 @@ namespace ScheduleTweaks
             text.AddComponent<LayoutElement>().flexibleWidth = 1f;
             Ui.Label(text.transform, title, sub ? 17 : 19, null, TextAnchor.MiddleLeft);
             Ui.Label(text.transform, help, 14, Ui.TextDim, TextAnchor.MiddleLeft, false);
-            Ui.Button(r, "−", () => { down(); Mod.Prefs.SaveToFile(false); Rebuild(); },
+            Ui.Button(r, "−", () => { down(); if (save) Mod.Prefs.SaveToFile(false); Rebuild(); },
                 48f, 40f, null, 16);
             // The fixed 90 width keeps the −/+ buttons in the same place on every row, however
             // long the value text is.
             Ui.Label(r, value, 19, Ui.Accent, TextAnchor.MiddleCenter, true, 0f, 90f);
-            Ui.Button(r, "+", () => { up(); Mod.Prefs.SaveToFile(false); Rebuild(); },
+            Ui.Button(r, "+", () => { up(); if (save) Mod.Prefs.SaveToFile(false); Rebuild(); },
                 48f, 40f, null, 16);
         }
         // A muted line of help under a group of rows.

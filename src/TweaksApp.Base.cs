@@ -27,7 +27,7 @@ public abstract partial class TweaksApp : PhoneApp
     nint _moving = IntPtr.Zero;
 
     // (deal, payment) -> line of the plan, and the per-product plan
-    (Dictionary<(DealInfo, int), LinePlan>, List<ProductPlan>) _plan = (new(), new());
+    (Dictionary<(DealInfo, int), LinePlan> alloc, List<ProductPlan> totals) _plan = (new(), new());
 
     static Sprite _icon;
     /// <summary>
@@ -40,7 +40,7 @@ public abstract partial class TweaksApp : PhoneApp
     bool _planOpen;                // "See the plan" is expanded on the Deals page
     bool _stationHelp;             // the station-support help panel is open
     int _tFrom;                    // transfers page: source property as an index
-    int _tDock = -1;               // transfers page: source storage rack, -1 = scan every rack
+    int _tDock;                    // transfers page: the destination's loading dock
     TransferRule _confirmTransferDelete;
     bool _custAllAreas;              // dealers page: customers tab, show every area instead of just assigned ones
     string _confirmCust;             // dealers page: customer name pending "send home?" confirmation
@@ -113,7 +113,7 @@ public abstract partial class TweaksApp : PhoneApp
         topLayout.childForceExpandWidth = false;
         topLayout.childForceExpandHeight = true;
         Ui.Label(top.transform, AppTitle, 28, Ui.TextMain, TextAnchor.MiddleLeft, true);
-        _bankLabel = Ui.Label(top.transform, "", 20, Ui.Accent, TextAnchor.MiddleRight, true, flexW: 0, minW: 420);
+        _bankLabel = Ui.Label(top.transform, "", 20, Ui.Accent, TextAnchor.MiddleRight, true, flexibleWidth: 0, minWidth: 420);
 
         // left navigation column
         GameObject sidebar = UIFactory.Panel("Side", container.transform, Ui.Bar, new Vector2(0f, 0f), new Vector2(0.21f, 0.89f), false);
@@ -134,7 +134,7 @@ public abstract partial class TweaksApp : PhoneApp
                 Tab next = i + 1 < Tabs.Length ? Tabs[i + 1].Item1 : Tab.Settings;
                 Text h = Ui.Label(sidebar.transform, label.ToUpperInvariant(), 13,
                     Color.Lerp(Ui.TextDim, TabColor(next), 0.75f), TextAnchor.LowerLeft, true,
-                    minW: -1, flexW: 1);
+                    minWidth: -1, flexibleWidth: 1);
                 // Keyed by position in Tabs, which is how ApplyNav finds each section's header.
                 _headers[i] = h.gameObject;
                 h.GetComponent<LayoutElement>().preferredHeight = 20;
@@ -143,7 +143,7 @@ public abstract partial class TweaksApp : PhoneApp
             }
             Tab t = tab;
             _tabButtons[tab] = Ui.Button(sidebar.transform, label, () => SwitchTab(t), width: 200, height: 32,
-                bg: Dim(TabColor(tab)), fontSize: 16);
+                color: Dim(TabColor(tab)), fontSize: 16);
         }
 
         // content area: right of the nav column, below the title bar

@@ -4,16 +4,13 @@ using System.Linq;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
-using Il2CppScheduleOne.AvatarFramework.Equipping;
 using Il2CppScheduleOne.Delivery;
-using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
-using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Quests;
@@ -108,7 +105,7 @@ namespace ScheduleTweaks
                 // deals for 3 and 4 of one product need 7, so a dealer holding 5 is listed as
                 // short.
                 foreach (var dl in mineFor) foreach (var it in dl.Items) need[it.ProductId] = (need.TryGetValue(it.ProductId, out var a) ? a : 0) + it.Count;
-                if (need.Any(kv => kv.Value > d.Product.Where(p => p.Id == kv.Key).Sum(p => p.Amount))) shorta.Add(d.Name);
+                if (need.Any(kv => kv.Value > d.Product.Where(p => p.Id == kv.Key).Sum(p => p.Units))) shorta.Add(d.Name);
             }
             if (shorta.Count > 0)
                 Note(Ui.Danger, $"{shorta.Count} dealer{(shorta.Count == 1 ? " is" : "s are")} short of product",

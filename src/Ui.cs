@@ -154,6 +154,19 @@ namespace ScheduleTweaks
             return go.transform;
         }
 
+        // Buttons of one size that wrap onto a new line when the row is full.
+        internal static Transform AutoGrid(Transform parent, float cellWidth, float cellHeight = 40f)
+        {
+            var go = new GameObject("Grid");
+            go.transform.SetParent(parent, false);
+            go.AddComponent<RectTransform>();
+            var g = go.AddComponent<GridLayoutGroup>();
+            g.cellSize = new Vector2(cellWidth, cellHeight);
+            g.spacing = new Vector2(8f, 8f);
+            go.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            return go.transform;
+        }
+
         // Card with its own vertical layout and padding.
         internal static Transform Card(Transform parent, Color? color = null)
         {

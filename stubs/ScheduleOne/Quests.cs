@@ -18,6 +18,7 @@ namespace Il2CppScheduleOne.Quests
         Inactive,
         Active,
         Completed,
+        Cancelled,
     }
 
     public class QuestEntry : Il2CppSystem.Object

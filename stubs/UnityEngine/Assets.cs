@@ -12,6 +12,8 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
 
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+
     public enum FontStyle { Normal = 0, Bold = 1 }
 
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6 }
@@ -37,7 +39,12 @@ namespace UnityEngine
     {
         public Rect rect { get; private set; }
 
+        public Vector4 border { get; private set; }
+
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { rect = rect };
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
+            SpriteMeshType meshType, Vector4 border) => new Sprite { rect = rect, border = border };
     }
 
     public class Font : Object
