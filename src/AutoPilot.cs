@@ -11,6 +11,10 @@ using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Product.Packaging;
 using UnityEngine;
 
+// What the loader reads to start the mod: Mod is its entry class; it runs in any game.
+[assembly: MelonLoader.MelonInfo(typeof(ScheduleTweaks.Mod), "ScheduleTweaks", "1.0.0", "ScheduleTweaks")]
+[assembly: MelonLoader.MelonGame]
+
 namespace ScheduleTweaks
 {
     /// <summary>
