@@ -59,6 +59,8 @@ namespace Il2CppScheduleOne.Product
         public float BaseAddictiveness;
 
         public EDrugType DrugType => DrugTypes.Count > 0 ? DrugTypes[0].DrugType : default;
+
+        public override ItemInstance GetDefaultInstance(int quantity = 1) => new ProductItemInstance { Definition = this, Quantity = quantity };
         public float MarketValue => ProductManager.CalculateProductValue(BasePrice, Properties);
 
         public float GetAddictiveness()
