@@ -84,9 +84,9 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Label(dr, "Loading dock", 15, null, TextAnchor.MiddleLeft, false, 0f, -1f);
                 // Adding docks - 1 before the modulo keeps the result non-negative: with 3 docks,
                 // dock index 0 steps back to (0 + 2) % 3 = 2.
-                Ui.Button(dr, "−", () => _tDock = (_tDock + docks - 1) % docks, 44, 34, null, 16);
+                Ui.Button(dr, "−", () => { _tDock = (_tDock + docks - 1) % docks; Rebuild(); }, 44, 34, null, 16);
                 Ui.Label(dr, $"dock {_tDock + 1} of {docks}", 15, new Color?(Ui.TextMain), TextAnchor.MiddleCenter, true, 0, 110f);
-                Ui.Button(dr, "+", () => _tDock = (_tDock + 1) % docks, 44, 34, null, 16);
+                Ui.Button(dr, "+", () => { _tDock = (_tDock + 1) % docks; Rebuild(); }, 44, 34, null, 16);
                 Ui.Spacer(dr, 1f);
             }
             var tr = Ui.Row(vb, 8f, 0);
