@@ -114,6 +114,8 @@ internal static class Dealers
             // Counts rise in a dry run too, so the preview assigns the same way a real run would.
             counts[best.Pointer]++; assigned++;
         }
+        if (!dryRun) Ui.Toast($"Assigned {assigned} customer{(assigned == 1 ? "" : "s")} by area"
+            + (skipped.Count == 0 ? "" : "  ·  no room or no dealer for " + string.Join(", ", skipped.Keys)));
         return (assigned, skipped);
     }
 

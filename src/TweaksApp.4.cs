@@ -81,7 +81,7 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Label(leadRow,
                      "Collect cash and hand out product from here: \"Manage dealers from the phone\" is off.",
                      14, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
-            Ui.Button(leadRow, "Turn on", () => { Mod.RemoteDealers.Value = true; Rebuild(); }, 120f, 34f, Ui.Accent, 14);
+            Ui.Button(leadRow, "Turn on", () => { Mod.RemoteDealers.Value = true; Mod.Prefs.SaveToFile(false); Rebuild(); }, 120f, 34f, Ui.Accent, 14);
         }
 
         if (Mod.RemoteDealerCustomers.Value)
