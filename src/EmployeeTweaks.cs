@@ -39,6 +39,9 @@ internal static class EmployeeTweaks
 
     internal static void CreatePrefs(MelonPreferences_Category c)
     {
+        // A new category gets new entries: the old ones and the map read from them go.
+        Types.Clear();
+        _propertyStaff = null;
         void Add(string key, string name, string capName, bool routes)
         {
             Types.Add(new TypeSettings

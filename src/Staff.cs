@@ -84,11 +84,10 @@ internal static class Staff
     /// <summary>Pay everyone still owed: the manual button and auto-pay both call this.</summary>
     internal static void PayAllUnpaid(bool auto = false) => PayUnpaid(All(), auto);
     /// <summary>
-    /// Unassigned staff get an empty code, which Skip never contains, so they always count as
-    /// auto-paid.
+    /// Unassigned staff share the code "unassigned", so their group can be left out too.
     /// </summary>
     private static string Code(Il2CppScheduleOne.Employees.Employee e)
-        => e.AssignedProperty != null ? e.AssignedProperty.PropertyCode : "";
+        => e.AssignedProperty != null ? e.AssignedProperty.PropertyCode : "unassigned";
     private static HashSet<string> Skip()
         => new HashSet<string>(Mod.AutoPaySkip.Value.Split(',',
             StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));

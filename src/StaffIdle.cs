@@ -161,6 +161,17 @@ internal static class SetIdlePatch
     }
 }
 
+// Every walk starts in NPCMovement.Move: an idle employee's walk to a game idle spot goes to their anchor.
+[HarmonyPatch(typeof(NPCMovement), nameof(NPCMovement.Move))]
+internal static class MovePatch
+{
+    private static void Prefix(NPCMovement __instance, ref Vector3 pos)
+    {
+        try { StaffIdle.Redirect(__instance, ref pos); }
+        catch (Exception e) { Mod.Warn("Wait-in-place (Move) failed: " + e.Message); }
+    }
+}
+
 // Cheap belt-and-braces: point WaitOutside at a transform placed on the anchor
 // for as long as they are idle, which covers every call path generically.
 [HarmonyPatch(typeof(Il2CppScheduleOne.Employees.Employee), nameof(Il2CppScheduleOne.Employees.Employee.SetWaitOutside))]

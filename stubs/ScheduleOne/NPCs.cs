@@ -1,6 +1,6 @@
-// Stand-in for the game's Il2CppScheduleOne.NPCs and .NPCs.Behaviour: characters, their movement and
-// the behaviours workers run at stations. A station behaviour does its packaging step at once when it
-// begins (no animation time here).
+// Stand-in for the game's Il2CppScheduleOne.NPCs and .NPCs.Behaviour: characters, their movement (Move
+// sets where the NPC walks to) and the behaviours workers run at stations. A station behaviour does its
+// packaging step at once when it begins (no animation time here).
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.Messaging;
@@ -35,8 +35,13 @@ namespace Il2CppScheduleOne.NPCs
     {
         public NPC _npc;
         public NPCSpeedController SpeedController;
+        public Vector3 Destination;
 
         public Vector3 FootPosition => transform.position;
+
+        /// <summary>Starts a walk to pos: every walk the NPC takes starts here.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Move(Vector3 pos) => Destination = pos;
     }
 }
 
