@@ -294,8 +294,8 @@ public abstract partial class TweaksApp : PhoneApp
                 if (active == null) Ui.Badge(row, "Nothing on the way", Ui.Neutral);
                 else if (active.Status == EDeliveryStatus.InTransit)
                     Ui.Badge(row, active.TimeUntilArrival > 0 ? "On the way · " + Minutes(active.TimeUntilArrival) : "Arriving", Ui.Info);
-                else if (active.Status == EDeliveryStatus.AwaitingStart) Ui.Badge(row, "Waiting for a free dock", Ui.Warn);
-                else if (active.Status == EDeliveryStatus.Preparing) Ui.Badge(row, "At the dock", Ui.Accent);
+                else if (active.Status == EDeliveryStatus.Waiting) Ui.Badge(row, "Waiting for a free dock", Ui.Warn);
+                else if (active.Status == EDeliveryStatus.Arrived) Ui.Badge(row, "At the dock", Ui.Accent);
 
                 row = Ui.Row(card, 6);
                 if (r.Mode == "LowStock")
