@@ -350,7 +350,7 @@ namespace ScheduleTweaks
             if (item == null || item.Quantity <= 0) return null;
             var slots = Slots(e);
             var fill = SlotFill.Plan(slots.Select(s => (
-                s == null ? 0 : ((forInsert && (s.IsAddLocked || LockedForOthers(s, owner))) ? 0 : s.GetCapacityForItem(item, forInsert)),
+                s == null ? 0 : ((s.IsAddLocked || LockedForOthers(s, owner)) ? 0 : s.GetCapacityForItem(item, forInsert)),
                 s?.ItemInstance != null)).ToList(), item.Quantity);
             // An insert must fit whole, otherwise the game's own handling runs. A reservation may
             // cover only part of the quantity.
