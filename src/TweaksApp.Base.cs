@@ -339,7 +339,7 @@ public abstract partial class TweaksApp : PhoneApp
             }
         }
 
-        bool watching = _tab == Tab.Today || _tab == Tab.Stock || _tab == Tab.Staff || _tab == Tab.Deliveries
+        bool watching = _tab == Tab.Today || _tab == Tab.Deals || _tab == Tab.Stock || _tab == Tab.Staff || _tab == Tab.Deliveries
             || _tab == Tab.Laundering || _tab == Tab.Dealers || _tab == Tab.Orders || _tab == Tab.Stations;
         // Never rebuilds while the player is typing, so the field being edited is not destroyed.
         if (watching && t > _nextRefresh && !Ui.IsTyping())
