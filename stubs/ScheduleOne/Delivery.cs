@@ -13,8 +13,6 @@ namespace Il2CppScheduleOne.Delivery
 {
     public enum EDeliveryStatus
     {
-        AwaitingStart,
-        Preparing,
         InTransit,
         Waiting,
         Arrived,
