@@ -32,7 +32,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => (int)Pointer;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -321,7 +320,6 @@ namespace UnityEngine
             ParentField.Children.Insert(Math.Clamp(index, 0, ParentField.Children.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) => this == p || (ParentField != null && ParentField.IsChildOf(p));
 
@@ -375,8 +373,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
     }

@@ -47,16 +47,5 @@ namespace UnityEngine
                 return new Rect(-Vector2.Scale(pivot, size), size);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-            var s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else s.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = s;
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 }

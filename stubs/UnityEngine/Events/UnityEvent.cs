@@ -30,7 +30,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.RemoveAll(c => Equals(c.Target, call?.Target));
         public override void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToList()) c.Invoke(); }
     }
@@ -39,7 +38,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.RemoveAll(c => Equals(c.Target, call?.Target));
         public override void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg) { foreach (var c in _calls.ToList()) c.Invoke(arg); }
     }
