@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Example;
 using Il2CppFishNet.Object;
@@ -10,7 +9,6 @@ using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using Il2CppTMPro;
-using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -53,11 +51,6 @@ public class DealersTests
         k.ProductList.entries.Add(new ProductList.Entry { ProductID = product, Quantity = units });
         Contract.Contracts.Add(k);
     }
-
-    // Settings saved by an earlier session, read when the mod loads.
-    private static void Prefs(params string[] on) =>
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"),
-            "[ScheduleTweaks]\n" + string.Concat(on.Select(k => k + " = true\n")));
 
     private static Host Open(System.Action<Host> world)
     {
@@ -119,8 +112,7 @@ public class DealersTests
         Assert.False(host.HasButton("Collect", Of(host, "Benji D")));
         host.Click("Turn on");
         Assert.True(host.HasButton("Collect", Of(host, "Benji D")));
-        string cfg = File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"));
-        Assert.Contains("RemoteDealers = true", cfg);
+        Assert.Contains("RemoteDealers = true", Game.Cfg());
     }
 
     [Fact]
@@ -129,7 +121,7 @@ public class DealersTests
         Dealer benji = null, molly = null;
         var host = Open(h =>
         {
-            Prefs("RemoteDealers");
+            Game.Prefs("RemoteDealers = true");
             benji = Dealer("Benji", EMapRegion.North, 120f);
             molly = Dealer("Molly", EMapRegion.South, 30f);
         });
@@ -155,7 +147,7 @@ public class DealersTests
         Il2CppScheduleOne.Storage.StorageEntity shelf = null;
         var host = Open(h =>
         {
-            Prefs("RemoteDealers");
+            Game.Prefs("RemoteDealers = true");
             shelf = World.Shelf(World.Property("Barn"));
             World.Put(shelf.ItemSlots, World.Item("og", 10));           // loose: not for dealers
             World.Put(shelf.ItemSlots, World.Item("og", 3, "jar"));
@@ -185,7 +177,7 @@ public class DealersTests
         Il2CppScheduleOne.Storage.StorageEntity shed = null;
         var host = Open(h =>
         {
-            Prefs("RemoteDealers");
+            Game.Prefs("RemoteDealers = true");
             World.Put(World.Shelf(World.Property("Barn")).ItemSlots, World.Item("og", 3, "jar"));
             shed = World.Shelf(World.Property("Shed"));
             World.Put(shed.ItemSlots, World.Item("og", 4, "jar"));
@@ -214,7 +206,7 @@ public class DealersTests
         Customer jen = null;
         var host = Open(h =>
         {
-            Prefs("RemoteDealerCustomers");
+            Game.Prefs("RemoteDealerCustomers = true");
             benji = Dealer("Benji", EMapRegion.North);
             Dealer("Molly", EMapRegion.South);                         // no home building
             jen = Customer("Jen", EMapRegion.North);
@@ -245,7 +237,7 @@ public class DealersTests
         Customer abe = null, cat = null, kim = null;
         var host = Open(h =>
         {
-            Prefs("RemoteDealerCustomers");
+            Game.Prefs("RemoteDealerCustomers = true");
             benji = Dealer("Benji", EMapRegion.North);
             Customer("Kyle", EMapRegion.North, benji);
             nina = Dealer("Nina", EMapRegion.North);
@@ -270,7 +262,7 @@ public class DealersTests
         Dealer benji = null;
         var host = Open(h =>
         {
-            Prefs("EnableDealerLimit");
+            Game.Prefs("EnableDealerLimit = true");
             benji = Dealer("Benji", EMapRegion.North);
             for (int i = 0; i < 12; i++) Customer("N" + i, EMapRegion.North, benji);
         });

@@ -21,13 +21,6 @@ namespace Tests;
 
 public class DealsTests
 {
-    // Preferences as saved by an earlier session.
-    static void Prefs(params string[] lines) =>
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"),
-            "[ScheduleTweaks]\n" + string.Join("\n", lines) + "\n");
-
-    static string Cfg() => File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"));
-
     // The mod's files for the host's save.
     static string SaveFile(string name) =>
         Path.Combine(Directory.CreateDirectory(Path.Combine(MelonEnvironment.UserDataDirectory, "ScheduleTweaks", "Player_SaveGame_1")).FullName, name);
@@ -95,7 +88,7 @@ public class DealsTests
         Employee wes = null;
         var host = Game.Start(h =>
         {
-            Prefs("RemoteDeals = true", "RemoteDealers = true", "RemoteLaunder = true", "AutoLaunderKeep = 100");
+            Game.Prefs("RemoteDeals = true", "RemoteDealers = true", "RemoteLaunder = true", "AutoLaunderKeep = 100");
             TwoDeals(h);
             Bob.CurrentContract.ExpiryTime = 900;
             Pocket(h, "og", 1, "brick");
@@ -142,7 +135,7 @@ public class DealsTests
     [Fact]
     public void Deals_page_lists_deals_tracks_them_and_plans_the_packs_to_bring()
     {
-        var host = Game.Start(h => { Prefs("PlanMode = \"Unlimited\""); TwoDeals(h); });
+        var host = Game.Start(h => { Game.Prefs("PlanMode = \"Unlimited\""); TwoDeals(h); });
         host.OpenApp("Empire");
         host.Click("Deals");
         var ann = host.Card("23× OG Kush");
@@ -159,12 +152,12 @@ public class DealsTests
         host.Click("Options");
         host.Click("−");
         host.Click("−");
-        Assert.Contains("OverpackMax = 0", Cfg());
+        Assert.Contains("OverpackMax = 0", Game.Cfg());
         Assert.Contains("Green Gas  (4 units)   4 baggies", host.Render());
         for (int i = 0; i < 11; i++) host.Click("+");
-        Assert.Contains("OverpackMax = 10", Cfg());
+        Assert.Contains("OverpackMax = 10", Game.Cfg());
         host.Click("Brick (20)");
-        Assert.Contains("DisabledPackaging = \"brick\"", Cfg());
+        Assert.Contains("DisabledPackaging = \"brick\"", Game.Cfg());
         Assert.Contains("OG Kush  (23 units)   5 jars", host.Render());
     }
 
@@ -199,7 +192,7 @@ public class DealsTests
     // Remote deals on, and what else is given.
     static Host RemoteGame(params string[] prefs) => Game.Start(h =>
     {
-        Prefs(prefs.Append("RemoteDeals = true").ToArray());
+        Game.Prefs(prefs.Append("RemoteDeals = true").ToArray());
         TwoDeals(h);
     });
 
@@ -283,7 +276,7 @@ public class DealsTests
         DealWindowSelector selector = null;
         var host = Game.Start(h =>
         {
-            Prefs("AutoAcceptDeals = true", "AutoAcceptWindow = \"Evening\"");
+            Game.Prefs("AutoAcceptDeals = true", "AutoAcceptWindow = \"Evening\"");
             World.Product("og", "OG Kush");
             selector = new GameObject("DealWindowSelector").AddComponent<DealWindowSelector>();
         });

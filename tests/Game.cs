@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using Example;
+using MelonLoader.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,4 +17,12 @@ public static class Game
         string dir = Path.Combine(Path.GetTempPath(), "st-tests", Guid.NewGuid().ToString("N"));
         return Host.Start(dir, world);
     }
+
+    /// <summary>Preferences saved by an earlier session, read back when the mod loads: lines of its category.</summary>
+    public static void Prefs(params string[] lines) => File.WriteAllText(CfgPath, "[ScheduleTweaks]\n" + string.Join("\n", lines) + "\n");
+
+    /// <summary>The saved preferences as they are now.</summary>
+    public static string Cfg() => File.Exists(CfgPath) ? File.ReadAllText(CfgPath) : "";
+
+    private static string CfgPath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 }

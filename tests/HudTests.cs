@@ -229,7 +229,7 @@ public class HudTests
         Assert.Equal(2700f, map.sizeDelta.x, 1);
         Assert.Equal(240f, frame.sizeDelta.x, 1);
         Assert.Equal(new[] { "Home", "", "" }, Minimap("Frame/Markers").GetComponentsInChildren<Text>().Select(x => x.text));
-        string cfg = File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"));
+        string cfg = Game.Cfg();
         Assert.Contains("MinimapZoom = 1.5", cfg);
         Assert.Contains("MinimapSize = 240", cfg);
         Assert.Contains("MinimapLabelsV2 = true", cfg);

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Il2CppFishNet;
 using Il2CppScheduleOne.Casino;
@@ -7,7 +6,6 @@ using Il2CppScheduleOne.Casino.UI;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Property;
-using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -19,7 +17,7 @@ public class MoneyTests
     // A new game with that much cash on the player and these lines in the mod's saved preferences.
     private static Example.Host Start(float cash, string prefs, Action<Example.Host> world = null) => Game.Start(h =>
     {
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[ScheduleTweaks]\n" + prefs);
+        Game.Prefs(prefs);
         h.Money.cashBalance = cash;
         world?.Invoke(h);
     });
@@ -34,8 +32,6 @@ public class MoneyTests
         return t;
     }
 
-    private static string Cfg() => File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"));
-
     [Fact]
     public void Laundering_page_shows_each_business_turns_on_and_starts_from_the_amount_field()
     {
@@ -49,7 +45,7 @@ public class MoneyTests
         Assert.Empty(host.Fields());
 
         host.Click("Turn on");
-        Assert.Contains("RemoteLaunder = true", Cfg());
+        Assert.Contains("RemoteLaunder = true", Game.Cfg());
         var field = host.Fields(host.Card("Laundromat")).Single();
         Assert.Equal("1500", field.text);
 
@@ -123,7 +119,7 @@ public class MoneyTests
         host.Click("ON", Row(host, "Laundering boost"));
         Assert.Equal(1000f, a.LaunderCapacity);
         Assert.Equal(500f, b.LaunderCapacity);
-        Assert.Contains("EnableLaunder = false", Cfg());
+        Assert.Contains("EnableLaunder = false", Game.Cfg());
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 // The phone apps as a player uses them: opening and closing, Empire's pages and hidden pages, watched
 // pages refreshing, every Control row, guest mode, and a per-frame task switched off after an error.
-using System.IO;
 using System.Linq;
 using Example;
 using Il2CppFishNet;
@@ -12,7 +11,6 @@ using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Messages;
-using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -23,10 +21,6 @@ public class PhoneTests
 {
     static readonly string[] EmpireTabs = new[] { "Today", "Deals", "Dealers", "Stock", "Deliveries", "Auto orders", "Transfers", "Stations", "Recipes", "Staff", "Laundering" };
     static readonly string[] ControlPages = new[] { "General", "Automation", "Production", "Staff", "Economy", "Phone shortcuts" };
-
-    static string CfgPath => Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
-
-    static string Cfg() => File.Exists(CfgPath) ? File.ReadAllText(CfgPath) : "";
 
     static Transform Side(Host h) => h.Screen.Find("Container/Side");
 
@@ -94,7 +88,7 @@ public class PhoneTests
         }
         foreach (var page in new[] { "Stock", "Deliveries", "Auto orders", "Transfers", "Laundering", "Today" })
             h.Click("Shown", Pill(page));
-        Assert.Contains("HiddenPages = \"Stock,Deliveries,Auto orders,Transfers,Laundering,Today\"", Cfg());
+        Assert.Contains("HiddenPages = \"Stock,Deliveries,Auto orders,Transfers,Laundering,Today\"", Game.Cfg());
         h.Click("Hidden", Pill("Today"));
 
         // Empire was on Laundering: hiding it moved Empire to Today, hiding Today moved it to Deals.
@@ -154,19 +148,19 @@ public class PhoneTests
             // one on can add its sub-settings below it, which come next).
             for (int i = 0; i < h.Buttons().Count(b => Host.LabelOf(b) == "+"); i++)
             {
-                string cfg = Cfg();
+                string cfg = Game.Cfg();
                 h.Click("+", h.Buttons().Where(b => Host.LabelOf(b) == "+").ElementAt(i).transform.parent.parent);
-                Assert.NotEqual(cfg, Cfg());
+                Assert.NotEqual(cfg, Game.Cfg());
             }
             for (int i = 0; ; i++)
             {
                 var toggles = h.Buttons().Where(b => Host.LabelOf(b) is "ON" or "OFF").ToList();
                 if (i >= toggles.Count) break;
                 var row = toggles[i].transform.parent.parent;
-                string title = row.GetComponentInChildren<Text>().text, was = Host.LabelOf(toggles[i]), cfg = Cfg();
+                string title = row.GetComponentInChildren<Text>().text, was = Host.LabelOf(toggles[i]), cfg = Game.Cfg();
                 h.Click(was, row);
                 Assert.NotEqual(was, Host.LabelOf(RowOf(h, title).GetComponentInChildren<Button>()));
-                Assert.NotEqual(cfg, Cfg());
+                Assert.NotEqual(cfg, Game.Cfg());
             }
         }
         // Bigger stacks went off: its hook put the game's stack limits back.
@@ -187,7 +181,7 @@ public class PhoneTests
         Assert.DoesNotContain("Deal time", h.Render());
         h.Click("OFF", RowOf(h, "Auto-accept deals"));
         h.Click("Night");
-        Assert.Contains("AutoAcceptWindow = \"Evening\"", Cfg());
+        Assert.Contains("AutoAcceptWindow = \"Evening\"", Game.Cfg());
 
         ann.NotifyPlayerOfContract(new ContractInfo { Payment = 300 }, null, true);
         h.Wait(2);
@@ -212,7 +206,7 @@ public class PhoneTests
         h.Click("+", RowOf(h, "Capacity"));
         h.Click("+", RowOf(h, "Capacity"));
         Assert.Equal(2000, shop.LaunderCapacity);
-        Assert.Contains("LaunderMultiplier = 2", Cfg());
+        Assert.Contains("LaunderMultiplier = 2", Game.Cfg());
         var check = h.Render(h.Card("Economy check"));
         Assert.Contains("1 unlocked  ·  0 with a dealer", check);
         Assert.Contains("$200   (vanilla $100)", check);
@@ -248,7 +242,7 @@ public class PhoneTests
         var h = Game.Start(w =>
         {
             // The player's settings saved in an earlier session.
-            File.WriteAllText(CfgPath, "[ScheduleTweaks]\nLaunderMultiplier = 2\nMixMax = 40\n");
+            Game.Prefs("LaunderMultiplier = 2", "MixMax = 40");
             shop = (Business)World.Property("Laundromat", launderCapacity: 1000);
             mixer = new GameObject("Mixer").AddComponent<MixingStation>();
             shop.BuildableItems.Add(mixer);

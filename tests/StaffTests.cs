@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Example;
 using Il2CppFishNet;
@@ -8,7 +7,6 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
-using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,11 +18,9 @@ public class StaffTests
     // A new game with these lines in the mod's saved preferences.
     private static Host Start(string prefs = "", Action<Host> world = null) => Game.Start(h =>
     {
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[ScheduleTweaks]\n" + prefs);
+        Game.Prefs(prefs);
         world?.Invoke(h);
     });
-
-    private static string Cfg() => File.ReadAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"));
 
     // The game hires a worker, who has a body, walks, and waits outside at the game's spot when idle.
     private static Employee Hire(Host h, Property p, string name, float wage = 100, EEmployeeType type = EEmployeeType.Botanist)
@@ -81,7 +77,7 @@ public class StaffTests
         Assert.Contains("Ann Lee   Botanist   $100/day   Paid today", host.Render(host.Card("Barn")));
 
         host.Click("Cash on me");
-        Assert.Contains("PayFrom = \"Cash\"", Cfg());
+        Assert.Contains("PayFrom = \"Cash\"", Game.Cfg());
         host.Click("Pay $150");
         Assert.Equal((400f, 150f), (host.Money.onlineBalance, host.Money.cashBalance));
 
@@ -145,10 +141,10 @@ public class StaffTests
         Assert.False(host.HasButton("Auto-pay ON"));
 
         host.Click("Auto-pay: OFF");
-        Assert.Contains("AutoPayEmployees = true", Cfg());
+        Assert.Contains("AutoPayEmployees = true", Game.Cfg());
         host.Click("Auto-pay ON", host.Card("Shed"));
         host.Click("Auto-pay ON", host.Card("Unassigned"));
-        Assert.Contains("AutoPaySkip = \"shed,unassigned\"", Cfg());
+        Assert.Contains("AutoPaySkip = \"shed,unassigned\"", Game.Cfg());
         Assert.True(host.HasButton("Auto-pay OFF", host.Card("Unassigned")));
 
         host.PassMinutes(60);
@@ -215,7 +211,7 @@ public class StaffTests
         host.OpenApp("Control");
         host.Click("Staff");
         host.Click("ON", Row(host, "Staff wait in place (experimental)"));
-        Assert.Contains("StaffWaitInPlace = false", Cfg());
+        Assert.Contains("StaffWaitInPlace = false", Game.Cfg());
         Assert.Same(outside, ann.WaitOutside.IdlePoint);
         Assert.Same(bobOutside, bob.WaitOutside.IdlePoint);
         ann.Movement.Move(outside.position);
@@ -257,7 +253,7 @@ public class StaffTests
         host.OpenApp("Control");
         host.Click("Staff");
         host.Click("−", Row(host, "Max pots per worker"));
-        Assert.Contains("BotanistMaxPots = 0", Cfg());
+        Assert.Contains("BotanistMaxPots = 0", Game.Cfg());
         Assert.Equal((8, 1), (ann.MaxAssignedPots, ann.configuration.Assigns.MaxItems));
 
         host.Click("ON", Row(host, "Employee tweaks"));
@@ -303,7 +299,7 @@ public class StaffTests
         host.Click("General");
         host.Click("ON", Row(host, "Walk through employees"));
         host.Wait(2.5f);
-        Assert.Contains("GhostStaff = false", Cfg());
+        Assert.Contains("GhostStaff = false", Game.Cfg());
         Assert.False(Physics.GetIgnoreCollision(player, body));
     }
 }

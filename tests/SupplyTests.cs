@@ -18,10 +18,6 @@ namespace Tests;
 
 public class SupplyTests
 {
-    // Saved preferences the mod reads back when it loads.
-    private static void Prefs(params string[] lines) =>
-        File.WriteAllText(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg"), "[ScheduleTweaks]\n" + string.Join("\n", lines) + "\n");
-
     private static string RulesFile => Path.Combine(MelonEnvironment.UserDataDirectory, "ScheduleTweaks", "Player_SaveGame_1", "AutoOrders.json");
 
     // A delivery shop in the phone's delivery app selling these registry items.
@@ -52,7 +48,7 @@ public class SupplyTests
         ItemSlot baggies = null;
         var host = Game.Start(h =>
         {
-            Prefs("QuickActions = true");
+            Game.Prefs("QuickActions = true");
             var shelf = World.Shelf(World.Property("Barn")).ItemSlots;
             World.Product("og", "OG Kush");
             World.Put(shelf, World.Item("og", 10));
@@ -111,7 +107,7 @@ public class SupplyTests
     {
         var host = Game.Start(h =>
         {
-            Prefs("QuickActions = true");
+            Game.Prefs("QuickActions = true");
             World.Property("Barn");
             World.Property("Shed");
         });
@@ -217,7 +213,7 @@ public class SupplyTests
     {
         var host = Game.Start(h =>
         {
-            Prefs("EnableDeliverySpeed = true", $"DeliverySpeed = {speed}");
+            Game.Prefs("EnableDeliverySpeed = true", $"DeliverySpeed = {speed}");
             Shop(h, "Gas-Mart", "baggie");
         });
         Assert.Equal(minutes, host.DeliveryApp.deliveryShops[0].GetDeliveryTime(10));
