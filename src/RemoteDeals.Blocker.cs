@@ -19,7 +19,6 @@ namespace ScheduleTweaks
         {
             customer = CustomerOf(c);
             if (!On) return "Remote deals are off (Control > Automation).";
-            if (c == null) return "No deal.";
             // A contract completed here stays listed a moment before the game drops it.
             if (Done.TryGetValue(c.Pointer, out float until) && Time.realtimeSinceStartup < until) return "Completed moments ago.";
             if (customer == null || customer.NPC == null) return "No customer for this deal.";
