@@ -1,1 +1,9 @@
-namespace UnityEngine { public static class Screen { public static int width { get; set; } = 1920; public static int height { get; set; } = 1080; } }
+// Stand-in for UnityEngine.Screen: the screen size in pixels, set by the host (1920 x 1080 by default).
+namespace UnityEngine
+{
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+}
