@@ -161,16 +161,7 @@ namespace Il2CppScheduleOne.Economy
         }
 
         /// <summary>Fills the slots in order with as much of the item as each can take.</summary>
-        public void AddItemToInventory(ItemInstance item)
-        {
-            int left = item.Quantity;
-            foreach (var slot in Slots)
-            {
-                if (left <= 0) return;
-                int take = Math.Min(left, slot.GetCapacityForItem(item, false));
-                if (take > 0) { slot.InsertItem(item.GetCopy(take)); left -= take; }
-            }
-        }
+        public void AddItemToInventory(ItemInstance item) => ItemFramework.Slots.Fill(Slots, item);
 
         public void AddCustomer_Server(string npcID)
         {

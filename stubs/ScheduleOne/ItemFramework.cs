@@ -175,6 +175,21 @@ namespace Il2CppScheduleOne.ItemFramework
         public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots { get; set; } = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
     }
 
+    /// <summary>Slots in order each take as much of an item as they have room for.</summary>
+    internal static class Slots
+    {
+        internal static void Fill(IEnumerable<ItemSlot> slots, ItemInstance item)
+        {
+            int left = item.Quantity;
+            foreach (var slot in slots)
+            {
+                if (left <= 0) return;
+                int take = Math.Min(left, slot.GetCapacityForItem(item, false));
+                if (take > 0) { slot.InsertItem(item.GetCopy(take)); left -= take; }
+            }
+        }
+    }
+
     public static class ItemDeserializer
     {
         /// <summary>The item saved by ItemData.GetJson, made again (its kind from DataType, its definition from

@@ -27,16 +27,7 @@ namespace Il2CppScheduleOne.PlayerScripts
             return room >= quantity;
         }
 
-        public void AddItemToInventory(ItemInstance item)
-        {
-            int left = item.Quantity;
-            foreach (var slot in hotbarSlots)
-            {
-                if (left <= 0) return;
-                int take = Math.Min(left, slot.GetCapacityForItem(item, false));
-                if (take > 0) { slot.InsertItem(item.GetCopy(take)); left -= take; }
-            }
-        }
+        public void AddItemToInventory(ItemInstance item) => Slots.Fill(hotbarSlots, item);
     }
 
     public class PlayerMovement : PlayerSingleton<PlayerMovement>

@@ -25,18 +25,7 @@ namespace Il2CppScheduleOne.Storage
         }
 
         /// <summary>Puts the item in, first-fit: each slot takes what it has room for.</summary>
-        public void InsertItem(ItemInstance item, bool network = true)
-        {
-            int left = item.Quantity;
-            foreach (var slot in ItemSlots)
-            {
-                if (left <= 0) return;
-                int take = System.Math.Min(left, slot.GetCapacityForItem(item));
-                if (take <= 0) continue;
-                slot.InsertItem(item.GetCopy(take));
-                left -= take;
-            }
-        }
+        public void InsertItem(ItemInstance item, bool network = true) => ItemFramework.Slots.Fill(ItemSlots, item);
     }
 
     public class StorageVisualizer : MonoBehaviour
