@@ -359,6 +359,25 @@ public abstract partial class TweaksApp : PhoneApp
             var sb = new System.Text.StringBuilder();
             switch (_tab)
             {
+                case Tab.Today:
+                    // what its cards count: deals, ready deals, dealer cash and product, unpaid staff,
+                    // laundering room, watched items and auto-order results, deliveries
+                    foreach (DealInfo d in Deals.Active())
+                        sb.Append(d.Customer).Append(d.Dealer).Append(d.Payment).Append(d.MinsUntilExpiry / 30).Append(d.Items.Count).Append('|');
+                    if (RemoteDeals.On) sb.Append('r').Append(RemoteDeals.ReadyCount());
+                    foreach (DealerInfo d in Dealers.Recruited())
+                    {
+                        sb.Append((int)d.Cash);
+                        foreach ((string id, string _, int units) in d.Product) sb.Append(id).Append(units);
+                    }
+                    sb.Append(Staff.All().Count(e => !e.PaidForToday));
+                    sb.Append((int)Launder.Owned().Sum(l => l.Free)).Append('|').Append((int)Launder.Cash());
+                    foreach (OrderRule r in AutoOrders.Rules) sb.Append(r.Enabled).Append(r.LastResult).Append(SafeLow(r));
+                    if (NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.InstanceExists)
+                        foreach (Il2CppScheduleOne.Delivery.DeliveryInstance d in
+                            NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries)
+                            if (d != null) sb.Append(d.Status);   // the list can hold empty entries
+                    break;
                 case Tab.Deals:
                     // status or an open dialogue change, or a deal is added or topped up
                     foreach (DealInfo d in Deals.Active())

@@ -93,18 +93,21 @@ public class DealsTests
             Bob.CurrentContract.ExpiryTime = 900;
             Pocket(h, "og", 1, "brick");
             Pocket(h, "og", 3, "baggie");
-            var barn = World.Property("Barn");
+            World.Property("Barn");
             World.Property("Laundromat", launderCapacity: 1000f);
             File.WriteAllText(SaveFile("AutoOrders.json"), "[{\"StoreName\":\"Gas-Mart\",\"DestinationCode\":\"barn\",\"Mode\":\"LowStock\","
                 + "\"WatchItemId\":\"og\",\"Threshold\":5,\"Items\":[{\"Id\":\"og\",\"Qty\":10}]}]");
             h.Deliveries.SendDelivery(new DeliveryInstance("d1", "Gas-Mart", "laundromat", 0, null, EDeliveryStatus.Waiting, 0));
-            wes = new GameObject("Wes").AddComponent<Botanist>();
-            wes.AssignProperty(barn);
-            h.Employees.AllEmployees.Add(wes);
             h.Money.cashBalance = 1000f;
             h.Money.onlineBalance = 500f;
         });
         host.OpenApp("Empire");
+        Assert.DoesNotContain("unpaid worker", host.Render());
+        // Hired while Today is open: its card shows without switching pages.
+        wes = new GameObject("Wes").AddComponent<Botanist>();
+        wes.AssignProperty(Il2CppScheduleOne.Property.Property.OwnedProperties[0]);
+        host.Employees.AllEmployees.Add(wes);
+        host.Wait(2.5f);
         var screen = host.Render();
         foreach (var card in new[] { "1 deal ready to complete", "1 deal expire within 2 hours", "$300 to collect from dealers",
                      "1 dealer is short of product", "1 unpaid worker", "$1,000 laundering capacity free", "1 watched item is low",
@@ -120,6 +123,9 @@ public class DealsTests
         host.Click("Launder all cash", host.Card("laundering capacity free"));
         Assert.Equal(530f, host.Money.cashBalance);
         Assert.Contains("Laundering $1,000", host.Toasts);
+        host.Wait(2.5f);
+        foreach (var done in new[] { "ready to complete", "to collect from dealers", "unpaid worker", "laundering capacity free" })
+            Assert.DoesNotContain(done, host.Render());
     }
 
     [Fact]
