@@ -150,8 +150,9 @@ internal static class Dealers
     internal static int PendingAdds(Dealer d)
     {
         int n = 0; float now = Time.realtimeSinceStartup;
-        // Expired entries stay in the dictionary but stop counting.
-        foreach (var p in PendingCust.Values) if (p.Dealer == d.Pointer && p.Add && now < p.Until) n++;
+        // Expired entries stay in the dictionary but stop counting, and so do customers already assigned.
+        foreach (var (id, p) in PendingCust)
+            if (p.Dealer == d.Pointer && p.Add && now < p.Until && !Assigned(d).Any(c => c.NPC.ID == id)) n++;
         return n;
     }
 

@@ -208,8 +208,10 @@ public class DealersTests
         {
             Game.Prefs("RemoteDealerCustomers = true");
             benji = Dealer("Benji", EMapRegion.North);
+            for (int i = 0; i < 8; i++) Customer("N" + i, EMapRegion.North, benji);
             Dealer("Molly", EMapRegion.South);                         // no home building
             jen = Customer("Jen", EMapRegion.North);
+            Customer("Lee", EMapRegion.North);
             Customer("Kim", EMapRegion.South);
         });
         host.Click("Expand all");
@@ -217,6 +219,9 @@ public class DealersTests
         host.Click("+ Jen C", Of(host, "Benji D"));
         Assert.Same(benji, jen.AssignedDealer);
         Assert.Equal("Assigned Jen C to Benji D", host.Toasts.Last());
+        // Jen has landed, so she is counted once: 9 of 10 leaves room for Lee.
+        Assert.Contains("Customers (9/10)", host.Render(Of(host, "Benji D")));
+        Assert.True(host.HasButton("+ Lee C", Of(host, "Benji D")));
 
         host.Click("Same area", Of(host, "Benji D"));
         Assert.True(host.HasButton("+ Kim C (South)", Of(host, "Benji D")));
@@ -227,7 +232,7 @@ public class DealersTests
         Assert.Same(benji, jen.AssignedDealer);
         host.Click("Remove Jen?", Of(host, "Benji D"));
         Assert.Null(jen.AssignedDealer);
-        Assert.Empty(benji.AssignedCustomers);
+        Assert.Equal(8, benji.AssignedCustomers.Count);
     }
 
     [Fact]
