@@ -33,7 +33,7 @@ public abstract partial class TweaksApp : PhoneApp
 
         // Watched items are shown even when the property is out of them: a missing row is exactly
         // the case this exists for.
-        Dictionary<string, int> thresholds = AutoOrders.Rules.Where((OrderRule r) => r.Mode == "LowStock" && r.DestinationCode == prop.PropertyCode)
+        Dictionary<string, int> thresholds = AutoOrders.Rules.Where((OrderRule r) => r.Mode == "LowStock" && r.DestinationCode == prop.PropertyCode && r.WatchItemId != null)
             .GroupBy((OrderRule r) => r.WatchItemId).ToDictionary(g => g.Key, g => g.Max((OrderRule r) => r.Threshold));
 
         UnityEngine.Transform top = Ui.Card(_content);

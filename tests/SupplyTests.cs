@@ -55,6 +55,9 @@ public class SupplyTests
             World.Put(shelf, World.Item("og", 3, "baggie"));
             baggies = World.Put(shelf, World.Item("baggie", 5));
             Shop(h, "Gas-Mart", "baggie");
+            // switched to When low before an item was added: it watches nothing
+            Directory.CreateDirectory(Path.GetDirectoryName(RulesFile));
+            File.WriteAllText(RulesFile, """[{"StoreName":"Gas-Mart","DestinationCode":"barn","Mode":"LowStock","Threshold":2,"Items":[]}]""");
         });
         host.OpenApp("Empire");
         host.Click("Stock");
