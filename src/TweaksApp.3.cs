@@ -97,7 +97,7 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Badge(tr, "Arrives in " + Minutes(mins), Ui.Info, 14);
                 Ui.Badge(tr, MoneyManager.FormatAmount(price, false, false) + " from the bank", Ui.Neutral, 14);
                 Ui.Spacer(tr, 1f);
-                Ui.Button(tr, "Send van", () => { Transfers.Send(from, to, _tDock, pick, out var msg); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
+                Ui.Button(tr, "Send van", () => { if (Transfers.Send(from, to, _tDock, pick, out var msg)) _tPick.Clear(); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
                 Ui.Button(tr, "Repeat daily",
                     () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _tDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, new Color?(Ui.Info), 16);
             }

@@ -104,6 +104,7 @@ public class TransfersTests
         Assert.Equal(("og", 20), (d.Items[0].String, d.Items[0].Int));
         Assert.Equal("van on its way to Warehouse, 1 h 02 min, $88", host.Toasts.Last());
         Assert.DoesNotContain("OG Kush (loose)", host.Render());
+        Assert.Contains("0/16 slots  ·  0 items", host.Render());
     }
 
     [Fact]
@@ -115,6 +116,7 @@ public class TransfersTests
         Assert.Contains("2/1 slots", host.Render());
         host.Click("Send van");
         Assert.Equal("too much for one van (2/1 slots)", host.Toasts.Last());
+        Assert.Contains("2/1 slots  ·  35 items", host.Render());
 
         host.Click("Clear");
         host.Click("All", Row(host, "OG Kush (jar)"));
