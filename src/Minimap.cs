@@ -304,8 +304,8 @@ namespace ScheduleTweaks
             }
             if (!copied)
             {
-                var c = icon.color; // keep the placeholder blank
-                icon.color = new Color(c.r,c.g,c.b, 0);
+                var c = icon.color; // the found sprite or the circle shows in the copy's place
+                icon.color = new Color(c.r,c.g,c.b, 1);
                 icon.preserveAspect = true;
             }
             {

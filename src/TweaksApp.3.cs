@@ -57,9 +57,11 @@ public abstract partial class TweaksApp : PhoneApp
         // A new destination may have fewer docks than the last one.
         if (_tDock >= docks) _tDock = 0;
 
-        // Take a separate copy with only positive counts, so the Send and Repeat actions keep the
-        // picks as they are at this redraw.
-        var pick = _tPick.Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
+        // Take a separate copy with only positive counts, capped at the stock still at From as the
+        // list below shows them, so the Send and Repeat actions keep the picks as they are at this redraw.
+        var onShelf = Stock.Count(from).ToDictionary(l => l.Key, l => l.Quantity);
+        var pick = _tPick.Select(kv => (kv.Key, Value: Math.Min(kv.Value, onShelf.GetValueOrDefault(kv.Key))))
+            .Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
         int items = pick.Values.Sum();
         int slots = Transfers.SlotsNeeded(from, pick);
         int vanSlots = Transfers.VanSlots();

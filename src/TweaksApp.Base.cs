@@ -276,7 +276,7 @@ public abstract partial class TweaksApp : PhoneApp
     void ApplyNav()
     {
         // Only EmpireApp reflects hidden pages in its nav column.
-        if (this is not EmpireApp) return;   // the base has no nav column to reflect hidden pages in
+        if (this is not EmpireApp) return;   // hidden pages are Empire's; Control's own "Staff" page shares a label with one
         bool anyInSection = false;
         int headerIdx = -1;
 

@@ -187,11 +187,14 @@ public class HudTests
         Assert.Equal("(-45,-27)", At(Minimap("Frame/Mask/Map")));
         Assert.StartsWith("(0,0)", Markers());
 
-        // The game enables a new POI and later disables it: its marker comes and goes.
+        // The game enables a new POI and later disables it: its marker comes and goes. With no icon
+        // container to copy, the marker draws the POI's own sprite.
         var van = Poi("Van", 0f, 0f);
+        van.IconContainer = null;
         van.OnEnable();
         host.Wait(1.1f);
         Assert.Equal("(0,0) (100,-9) (-8,-100) (-45,-27)", Markers());
+        Assert.Equal(1f, Minimap("Frame/Markers").GetComponentsInChildren<CanvasGroup>()[3].GetComponent<Image>().color.a);
         van.gameObject.SetActive(false);
         van.OnDisable();
         host.Wait(1.1f);

@@ -84,6 +84,10 @@ public class TransfersTests
         Assert.Contains("Arrives in 1 h 01 min", host.Render());
         host.Click("All", Row(host, "OG Kush (loose)"));
         Assert.Contains("35 items", host.Render());
+        // Stock sold off the shelf after the pick: the van is sized by what is still there.
+        _loose.ChangeQuantity(-15);
+        host.Click("+", Row(host, "Loading dock"));
+        Assert.Contains("2/16 slots  ·  20 items", host.Render());
 
         host.Click("Clear");
         Assert.Contains("0/16 slots  ·  0 items", host.Render());
