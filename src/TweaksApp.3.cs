@@ -59,7 +59,8 @@ public abstract partial class TweaksApp : PhoneApp
 
         // Take a separate copy with only positive counts, capped at the stock still at From as the
         // list below shows them, so the Send and Repeat actions keep the picks as they are at this redraw.
-        var onShelf = Stock.Count(from).ToDictionary(l => l.Key, l => l.Quantity);
+        var stock = Stock.Count(from);
+        var onShelf = stock.ToDictionary(l => l.Key, l => l.Quantity);
         var pick = _tPick.Select(kv => (kv.Key, Value: Math.Min(kv.Value, onShelf.GetValueOrDefault(kv.Key))))
             .Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
         int items = pick.Values.Sum();
@@ -109,7 +110,6 @@ public abstract partial class TweaksApp : PhoneApp
             }
         }
 
-        var stock = Stock.Count(from);
         var at = Ui.Card(_content);
         var ar = Ui.Row(at, 10f, 0);
         Ui.Label(ar, "At " + from.PropertyName, 18, null, TextAnchor.MiddleLeft, true, 1f, -1f);
