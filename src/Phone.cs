@@ -14,7 +14,6 @@ using Il2CppScheduleOne;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using IMath = System.Math;
 
 namespace ScheduleTweaks;
 

@@ -5,7 +5,6 @@ using Il2CppInterop.Runtime;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Levelling;
-using IMath = System.Math;
 
 namespace ScheduleTweaks;
 
@@ -48,8 +47,8 @@ internal static class Prices
         {
             return 1f;
         }
-        float value = IMath.Max(0.1f, Mod.SpendMultiplier.Value);
-        float bonus = IMath.Max(0f, Mod.RankBonus.Value);
+        float value = Math.Max(0.1f, Mod.SpendMultiplier.Value);
+        float bonus = Math.Max(0f, Mod.RankBonus.Value);
         return value * (1f + bonus * RankIndex());
     }
 

@@ -3,7 +3,6 @@ using HarmonyLib;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 using UnityEngine;
 using UnityEngine.UI;
-using IMath = System.Math;
 
 namespace ScheduleTweaks;
 
@@ -40,7 +39,7 @@ internal static class ListingInitPatch
         {
             text.resizeTextForBestFit = true;
             text.resizeTextMaxSize = text.fontSize;
-            text.resizeTextMinSize = IMath.Max(8, text.fontSize / 2);
+            text.resizeTextMinSize = Math.Max(8, text.fontSize / 2);
             text.horizontalOverflow = HorizontalWrapMode.Wrap;
             text.verticalOverflow = VerticalWrapMode.Truncate;
         }

@@ -7,7 +7,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Property;
-using S = ScheduleTweaks.AutoOrders;
 
 namespace ScheduleTweaks;
 
@@ -53,7 +52,7 @@ public abstract partial class TweaksApp : PhoneApp
         }
         PropertyRow("From", _tFrom, -1, i => _tFrom = i);
         PropertyRow("To (needs a loading dock; greyed out = none)", _tTo, _tFrom, i => _tTo = i, p => !SafeDocks(p));
-        int docks = S.Docks(to.PropertyCode);
+        int docks = AutoOrders.Docks(to.PropertyCode);
         // A new destination may have fewer docks than the last one.
         if (_tDock >= docks) _tDock = 0;
 
@@ -152,7 +151,7 @@ public abstract partial class TweaksApp : PhoneApp
             // Transfer store names are expected to start with this prefix; the rest is the source
             // property.
             string shop = internalMove ? d.StoreName.Substring("Transfer from ".Length) : d.StoreName;
-            Ui.Label(row, shop + "  →  " + S.PropertyName(d.DestinationCode), 19, null, TextAnchor.MiddleLeft, true, 0f, -1f);
+            Ui.Label(row, shop + "  →  " + AutoOrders.PropertyName(d.DestinationCode), 19, null, TextAnchor.MiddleLeft, true, 0f, -1f);
             // Dock indices are zero-based; players see them counted from 1.
             Ui.Label(row, "dock " + (d.LoadingDockIndex + 1), 14, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
             if (internalMove) Ui.Badge(row, "Transfer", Ui.Neutral, 14);
@@ -166,7 +165,7 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Badge(row, status, clr, 14);
             var manifest = new List<string>();
             if (d.Items != null)
-                foreach (var x in d.Items) manifest.Add(x.Int + "× " + S.ItemName(x.String));
+                foreach (var x in d.Items) manifest.Add(x.Int + "× " + AutoOrders.ItemName(x.String));
             Ui.Label(card, string.Join(",  ", manifest), 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
             // Only shop orders can be repeated, and only on the host with both settings on.
             if (!internalMove && Mod.QuickActions.Value && Mod.EnableAutoOrders.Value && Net.IsHost)
