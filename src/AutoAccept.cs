@@ -92,11 +92,11 @@ namespace ScheduleTweaks
             foreach (EDealWindow w in Order)
             {
                 DealWindowInfo info = DealWindowInfo.GetWindowInfo(w);
-                bool re = _selector.IsWindowValid(w);
+                bool valid = _selector.IsWindowValid(w);
                 // The :0000 format pads times, so 600 prints as 0600.
-                reasons.Append($" {w}[{info.StartTime:0000}-{info.EndTime:0000}{(re ? "" : " closed")}]");
+                reasons.Append($" {w}[{info.StartTime:0000}-{info.EndTime:0000}{(valid ? "" : " closed")}]");
                 spans.Add((TimeManager.GetMinSumFrom24HourTime(info.StartTime),
-                    TimeManager.GetMinSumFrom24HourTime(info.EndTime), re));
+                    TimeManager.GetMinSumFrom24HourTime(info.EndTime), valid));
             }
             bool hasSetting = Enum.TryParse(Mod.AutoAcceptWindow.Value, out EDealWindow setting);
             // An unreadable setting gives -1, which PickWindow gets as no preference.

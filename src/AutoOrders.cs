@@ -211,9 +211,9 @@ namespace ScheduleTweaks
             var list = new List<(string, string, float)>();
             DeliveryApp app = PlayerSingleton<DeliveryApp>.Instance;
             if (app == null || app.deliveryShops == null) return list;
-            foreach (DeliveryShop ap in app.deliveryShops)
+            foreach (DeliveryShop deliveryShop in app.deliveryShops)
             {
-                ShopInterface shop = ap?.MatchingShop;
+                ShopInterface shop = deliveryShop?.MatchingShop;
                 // Shop names are matched exactly. Several delivery shops with that name would all
                 // add their listings.
                 if (shop == null || shop.ShopName != storeName || shop.Listings == null) continue;
@@ -231,9 +231,9 @@ namespace ScheduleTweaks
             var list = new List<string>();
             DeliveryApp app = PlayerSingleton<DeliveryApp>.Instance;
             if (app == null || app.deliveryShops == null) return list;
-            foreach (DeliveryShop ap in app.deliveryShops)
+            foreach (DeliveryShop deliveryShop in app.deliveryShops)
             {
-                string n = ap?.MatchingShop?.ShopName;
+                string n = deliveryShop?.MatchingShop?.ShopName;
                 if (!string.IsNullOrEmpty(n) && !list.Contains(n)) list.Add(n);
             }
             return list;

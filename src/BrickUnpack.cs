@@ -250,8 +250,8 @@ internal static class BrickUnpack
         var list = new List<ItemSlot>();
         var main = Output(b);
         if (main != null) list.Add(main);
-        var dropped = ExtraOutputs.Get(b);
-        if (dropped != null) list.AddRange(dropped);
+        var extras = ExtraOutputs.Get(b);
+        if (extras != null) list.AddRange(extras);
         return list;
     }
 

@@ -124,9 +124,9 @@ internal static class EmployeeTweaks
 
     /// <summary>The game's own employee capacity for a property, as first seen.</summary>
     internal static int GamePropertyStaff(Property p)
-        => OrigI.TryGetValue((p.Pointer, "capacity"), out int orig) ? orig : p.EmployeeCapacity;
+        => OriginalLimits.TryGetValue((p.Pointer, "capacity"), out int orig) ? orig : p.EmployeeCapacity;
 
-    private static readonly Dictionary<(nint, string), int> OrigI = new();
+    private static readonly Dictionary<(nint, string), int> OriginalLimits = new();
     /// <summary>
     /// Last multiplier applied per employee, so speeds are touched only when a setting changes.
     /// </summary>
@@ -140,9 +140,9 @@ internal static class EmployeeTweaks
     /// </summary>
     private static int Limit(nint key, string name, int current, int wanted, bool on, Action<int> learn = null)
     {
-        if (!OrigI.TryGetValue((key, name), out int orig))
+        if (!OriginalLimits.TryGetValue((key, name), out int orig))
         {
-            orig = OrigI[(key, name)] = current;
+            orig = OriginalLimits[(key, name)] = current;
             learn?.Invoke(orig);
         }
         return on && wanted > 0 ? wanted : orig;
@@ -291,7 +291,7 @@ internal static class EmployeeTweaks
     internal static void Reset()
     {
         // Clears originals so the new save's values are captured afresh.
-        OrigI.Clear();
+        OriginalLimits.Clear();
         WorkApplied.Clear();
         WalkApplied.Clear();
         foreach (var t in Types)

@@ -154,12 +154,12 @@ namespace ScheduleTweaks
             // so they can be restored and drained.
             if (!unpack && !saved) return;
             var list = new List<ItemSlot>();
-            var real2 = StationOutputs(b);
+            var outputs = StationOutputs(b);
             for (var i = 0; i < Count; i++)
             {
                 var s = new ItemSlot();
                 list.Add(s);
-                if (real2 != null) real2.Add(s);
+                if (outputs != null) outputs.Add(s);
             }
             if (_saved.TryGetValue(id, out var stored))
             {
@@ -201,16 +201,16 @@ namespace ScheduleTweaks
                 if (!Owners.TryGetValue(kv.Key, out var owner) || owner == null) continue;
                 var dest = owner.TryCast<BrickPress>()?.OutputSlot ?? owner.TryCast<PackagingStation>()?.OutputSlot;
                 if (dest == null || dest.IsLocked) continue;
-                foreach (var arrow in kv.Value)
+                foreach (var extra in kv.Value)
                 {
-                    var stack = arrow.ItemInstance;
-                    if (stack == null || arrow.Quantity <= 0 || arrow.IsLocked) continue;
+                    var stack = extra.ItemInstance;
+                    if (stack == null || extra.Quantity <= 0 || extra.IsLocked) continue;
                     // Only as much as fits is moved. An extra slot with 12 and room for 5 moves 5
                     // and keeps 7.
-                    var move = Math.Min(arrow.Quantity, dest.GetCapacityForItem(stack));
+                    var move = Math.Min(extra.Quantity, dest.GetCapacityForItem(stack));
                     if (move <= 0) continue;
                     dest.InsertItem(stack.GetCopy(move));
-                    arrow.ChangeQuantity(-move);
+                    extra.ChangeQuantity(-move);
                 }
             }
         }

@@ -123,17 +123,17 @@ namespace ScheduleTweaks
             float rx = radiusNow / mapSize.x, ry = radiusNow / mapSize.y;
             HandlePan(mapSize);
             // Clamp the pan so a frame-corner never shows past the map's edge.
-            Vector2 camUv2 = new Vector2(rx >= 0.5f ? 0.5f : Mathf.Clamp(centerUv.x + _pan.x, rx, 1f - rx),
+            Vector2 viewUv = new Vector2(rx >= 0.5f ? 0.5f : Mathf.Clamp(centerUv.x + _pan.x, rx, 1f - rx),
                 ry >= 0.5f ? 0.5f : Mathf.Clamp(centerUv.y + _pan.y, ry, 1f - ry));
             // The clamped pan is written back, so dragging past an edge doesn't pile up pan that
             // has to be dragged back first.
-            _pan = camUv2 - centerUv;
-            // The map moves opposite to the view centre. With camUv2.x at 0.6 and a 1800 wide map,
+            _pan = viewUv - centerUv;
+            // The map moves opposite to the view centre. With viewUv.x at 0.6 and a 1800 wide map,
             // anchoredPosition.x is -180.
-            _map!.anchoredPosition = -Vector2.Scale(camUv2 - new Vector2(0.5f, 0.5f), mapSize);
+            _map!.anchoredPosition = -Vector2.Scale(viewUv - new Vector2(0.5f, 0.5f), mapSize);
             // The offset is non-zero only while panned or held at a map edge; otherwise the player
             // sits in the centre.
-            Vector2 playerOffset = Vector2.Scale(centerUv - camUv2, mapSize);
+            Vector2 playerOffset = Vector2.Scale(centerUv - viewUv, mapSize);
 
             // Player arrow: turned by the camera's heading.
             float yaw = camTr.eulerAngles.y;
@@ -167,7 +167,7 @@ namespace ScheduleTweaks
                 ScanMarkers();
             }
 
-            PlaceMarkers(util, camUv2, mapSize, dpx, reso, playerOffset, yaw);
+            PlaceMarkers(util, viewUv, mapSize, dpx, reso, playerOffset, yaw);
             UpdateTooltip(reso);
         }
 
@@ -200,23 +200,23 @@ namespace ScheduleTweaks
                     _markers.Remove(result);
                 }
 
-                Marker? m2 = NewMarker(poi);
-                if (m2 != null)
+                Marker? marker = NewMarker(poi);
+                if (marker != null)
                 {
                     var owner = poi.GetComponentInParent<Player>();
                     if (owner != null)
                     {
-                        if (owner == Player.Local) m2.IsPlayer = true;
-                        else m2.OtherPlayer = string.IsNullOrEmpty(owner.PlayerName) ? "Player" : owner.PlayerName;
+                        if (owner == Player.Local) marker.IsPlayer = true;
+                        else marker.OtherPlayer = string.IsNullOrEmpty(owner.PlayerName) ? "Player" : owner.PlayerName;
                     }
                     // Other players without a copied icon get a tinted circle, so they stand apart
                     // from plain POIs.
-                    if (m2.OtherPlayer != null && m2.Clone == null)
+                    if (marker.OtherPlayer != null && marker.Clone == null)
                     {
-                        m2.Icon.sprite = Circle();
-                        m2.Icon.color = new Color(0.35f, 0.75f, 1f, 1f);
+                        marker.Icon.sprite = Circle();
+                        marker.Icon.color = new Color(0.35f, 0.75f, 1f, 1f);
                     }
-                    _markers.Add(m2);
+                    _markers.Add(marker);
                 }
             }
             // Logged once per session, and only after the first non-empty scan.
@@ -578,18 +578,18 @@ namespace ScheduleTweaks
             // order.
             canvas.sortingOrder = 40;
 
-            var fgo = new GameObject("Frame");
-            fgo.transform.SetParent(_root.transform, false);
-            _frame = fgo.AddComponent<RectTransform>();
+            var frameGo = new GameObject("Frame");
+            frameGo.transform.SetParent(_root.transform, false);
+            _frame = frameGo.AddComponent<RectTransform>();
             _frame.anchorMin = _frame.anchorMax = _frame.pivot = new Vector2(1, 1);
             _frame.anchoredPosition = new Vector2(-24, -24); // from top-right
-            var fimg = fgo.AddComponent<Image>();//fgo= frame go, fimg = frame image
-            fimg.sprite = Circle();
-            fimg.color = new Color(0.07f, 0.075f, 0.085f, 0.9f);
-            fimg.raycastTarget = false;
+            var frameImg = frameGo.AddComponent<Image>();
+            frameImg.sprite = Circle();
+            frameImg.color = new Color(0.07f, 0.075f, 0.085f, 0.9f);
+            frameImg.raycastTarget = false;
 
             var mask = new GameObject("Mask");
-            mask.transform.SetParent(fgo.transform, false);
+            mask.transform.SetParent(frameGo.transform, false);
             var maskRt = mask.AddComponent<RectTransform>();
             maskRt.anchorMin = Vector2.zero; maskRt.anchorMax = Vector2.one;
             // The 5 px inset leaves a ring of the frame visible as the border, and sets the circle
@@ -622,13 +622,13 @@ namespace ScheduleTweaks
 
             var markersGo = new GameObject("Markers");
             // Markers are under the frame, not the mask, so rim pins are never clipped.
-            markersGo.transform.SetParent(fgo.transform, false);
+            markersGo.transform.SetParent(frameGo.transform, false);
             _markerLayer = markersGo.AddComponent<RectTransform>();
             _markerLayer.anchorMin = _markerLayer.anchorMax = _markerLayer.pivot = new Vector2(0.5f, 0.5f);
 
             // Clock under the frame: day and 24h time
             var clockGo = new GameObject("Clock");
-            clockGo.transform.SetParent(fgo.transform, false);
+            clockGo.transform.SetParent(frameGo.transform, false);
             var clockRt = clockGo.AddComponent<RectTransform>();
             clockRt.anchorMin = new Vector2(0, 0); clockRt.anchorMax = new Vector2(1, 0);
             clockRt.pivot = new Vector2(0.5f, 1);

@@ -195,7 +195,7 @@ internal static class QuestHud
         // Takes the median of the compacted row heights. With none yet, it uses the label height
         // plus 8, or 28 if there is no label.
         float row = rows.Count > 0 ? rows[rows.Count / 2]
-            : (h0(deals)?.MainLabel?.preferredHeight ?? 20f) + 8f;
+            : (FirstDeal(deals)?.MainLabel?.preferredHeight ?? 20f) + 8f;
         row += spacing;
 
         float budget = avail - other;
@@ -208,7 +208,7 @@ internal static class QuestHud
         return Math.Max(1, (int)((budget - more) / row));
     }
 
-    private static QuestHUDUI h0(List<QuestHUDUI> l) => l.Count > 0 ? l[0] : null;
+    private static QuestHUDUI FirstDeal(List<QuestHUDUI> l) => l.Count > 0 ? l[0] : null;
 
     // The detail labels of each panel, looked up again once one of them is gone.
     private static readonly Dictionary<QuestHUDUI, List<TMP_Text>> DetailTexts = new();

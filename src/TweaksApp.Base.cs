@@ -39,8 +39,8 @@ public abstract partial class TweaksApp : PhoneApp
     bool _rebuildAfterClick;       // a rebuild wanted while the mouse button was down (see Tick)
     bool _planOpen;                // "See the plan" is expanded on the Deals page
     bool _stationHelp;             // the station-support help panel is open
-    int _tFrom;                    // transfers page: source property as an index
-    int _tDock;                    // transfers page: the destination's loading dock
+    int _transferFrom;             // transfers page: source property as an index
+    int _transferDock;             // transfers page: the destination's loading dock
     TransferRule _confirmTransferDelete;
     bool _custAllAreas;              // dealers page: customers tab, show every area instead of just assigned ones
     string _confirmCust;             // dealers page: customer name pending "send home?" confirmation

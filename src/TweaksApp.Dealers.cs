@@ -88,13 +88,13 @@ public abstract partial class TweaksApp : PhoneApp
         {
             // Called with true, the result only feeds the label and the button colour. The button
             // calls it without the argument.
-            var (potential, assigned) = Dealers.AssignByArea(true);
+            var (potential, unplaced) = Dealers.AssignByArea(true);
             var row = Ui.Row(bar, 8f, 0);
-            Ui.Button(row, "Assign customers by area", () => { var (n, _) = Dealers.AssignByArea(); Rebuild(); }, 260f, 38f,
+            Ui.Button(row, "Assign customers by area", () => { Dealers.AssignByArea(); Rebuild(); }, 260f, 38f,
                       potential > 0 ? Ui.Accent : Ui.Neutral, 16);
-            // The keys of the second result are listed as customers that could not be placed.
-            string skipped = assigned.Count == 0 ? ""
-                : "  ·  no room or no dealer for " + string.Join(", ", assigned.Select(kv => kv.Key));
+            // The second result counts unplaced customers by region; those regions are listed.
+            string skipped = unplaced.Count == 0 ? ""
+                : "  ·  no room or no dealer for " + string.Join(", ", unplaced.Select(kv => kv.Key));
             Ui.Label(row, (potential > 0 ? $"{potential} unassigned customer{(potential == 1 ? "" : "s")} can go to a dealer in their area" : "Nothing to assign") + skipped,
                      14, potential > 0 ? Ui.TextMain : Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
         }
@@ -112,19 +112,19 @@ public abstract partial class TweaksApp : PhoneApp
             var running = deals.Where(x => x.Dealer == d.Name).ToList();
             int onHand  = rows.Sum(r => r.have);
             int unmet   = rows.Sum(r => r.need);
-            int short_  = rows.Sum(r => System.Math.Max(0, r.need - r.have));
+            int shortBy = rows.Sum(r => System.Math.Max(0, r.need - r.have));
 
             Color status; string statusText;
             // A shortage is checked before an empty inventory, so a dealer with running deals and
             // no stock shows MISSING rather than NO PRODUCT.
-            if (short_ > 0)        { status = Ui.Danger;  statusText = $"{short_} MISSING"; }
+            if (shortBy > 0)       { status = Ui.Danger;  statusText = $"{shortBy} MISSING"; }
             else if (onHand == 0)  { status = Ui.Warn;    statusText = "NO PRODUCT"; }
             else if (running.Count == 0) { status = Ui.Neutral; statusText = "WAITING FOR DEALS"; }
             else                   { status = Ui.Accent;  statusText = "STOCKED"; }
 
             // Without an explicit toggle, a card opens only when the dealer is short. Once
             // toggled, the choice is kept per dealer name.
-            bool open = _dealerOpen.TryGetValue(d.Name, out var o) ? o : short_ > 0;
+            bool open = _dealerOpen.TryGetValue(d.Name, out var o) ? o : shortBy > 0;
             string name = d.Name;
             var card = Ui.Card(_content);
             var head = Ui.Row(card, 8f, 0);
@@ -151,8 +151,8 @@ public abstract partial class TweaksApp : PhoneApp
             if (d.MaxCustomers > 0)
                 Ui.ProgressBar(stats, (float)d.Customers.Count / d.MaxCustomers, Ui.Info, 200f, 12f);
             Ui.Label(stats, $"{onHand} units on hand" + (unmet > 0 ? $"  ·  {unmet} needed" : ""),
-                     15, short_ > 0 ? Ui.Danger : Ui.TextDim, TextAnchor.MiddleRight, false, 1f, -1f);
-            if (short_ > 0 && Mod.RemoteDealers.Value) RestockButton(card, d, rows);
+                     15, shortBy > 0 ? Ui.Danger : Ui.TextDim, TextAnchor.MiddleRight, false, 1f, -1f);
+            if (shortBy > 0 && Mod.RemoteDealers.Value) RestockButton(card, d, rows);
 
             if (!open)
             {

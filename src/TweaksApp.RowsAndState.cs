@@ -150,9 +150,9 @@ namespace ScheduleTweaks
         // The search text next to each list, per page.
         private readonly Dictionary<string, string> _search = new Dictionary<string, string>();
         // Transfer destination, by index in the property list.
-        private int _tTo = 1;
+        private int _transferTo = 1;
         // What to send on the next transfer, item key -> amount.
-        private readonly Dictionary<string, int> _tPick = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> _transferPick = new Dictionary<string, int>();
         // Which dealers are open on the dealers page, by id.
         private readonly Dictionary<string, bool> _dealerOpen = new Dictionary<string, bool>();
         // Per-recipient pick for giving a customer a sample, keyed by their id.

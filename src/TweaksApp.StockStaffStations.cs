@@ -375,8 +375,8 @@ public abstract partial class TweaksApp : PhoneApp
             discovered.Add((properties[i], BrickUnpack.Stations(properties[i])));
         }
         // Only properties with at least one station get a section.
-        var using_ = discovered.FindAll(x => x.stations.Count > 0);
-        if (using_.Count == 0)
+        var withStations = discovered.FindAll(x => x.stations.Count > 0);
+        if (withStations.Count == 0)
         {
             Empty("You have no packaging stations or brick presses.");
             return;
@@ -404,7 +404,7 @@ public abstract partial class TweaksApp : PhoneApp
                 13, Ui.TextDim);
         }
 
-        foreach ((Il2CppScheduleOne.Property.Property p, List<Il2CppScheduleOne.EntityFramework.BuildableItem> stations) in using_)
+        foreach ((Il2CppScheduleOne.Property.Property p, List<Il2CppScheduleOne.EntityFramework.BuildableItem> stations) in withStations)
         {
             UnityEngine.Transform head = Ui.Row(_content, 8f);
             Ui.Label(head, p.PropertyName, 22, Ui.Accent, TextAnchor.MiddleLeft, true, 0f);

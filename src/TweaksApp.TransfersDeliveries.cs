@@ -20,14 +20,14 @@ public abstract partial class TweaksApp : PhoneApp
         if (props.Count < 2) { Empty("You need at least two properties to move things between them."); return; }
         // The property list can shrink between redraws, so a stored index past the end falls back
         // to the first property.
-        if (_tFrom >= props.Count) _tFrom = 0;
+        if (_transferFrom >= props.Count) _transferFrom = 0;
         // Never leave From and To on the same property.
-        if (_tTo >= props.Count || _tTo == _tFrom) _tTo = _tFrom == 0 ? 1 : 0;
+        if (_transferTo >= props.Count || _transferTo == _transferFrom) _transferTo = _transferFrom == 0 ? 1 : 0;
         // If To has no usable dock, jump to the first other property that has one. If none has, To
         // stays put and the card below explains why.
-        if (!SafeDocks(props[_tTo])) { int first = props.FindIndex(p => p != props[_tFrom] && SafeDocks(p)); if (first >= 0) _tTo = first; }
+        if (!SafeDocks(props[_transferTo])) { int first = props.FindIndex(p => p != props[_transferFrom] && SafeDocks(p)); if (first >= 0) _transferTo = first; }
 
-        var from = props[_tFrom]; var to = props[_tTo];
+        var from = props[_transferFrom]; var to = props[_transferTo];
         DailyTransfers();
 
         void PropertyRow(string label, int current, int skip, Action<int> set, Func<Property, bool> greyOut = null)
@@ -50,17 +50,17 @@ public abstract partial class TweaksApp : PhoneApp
                 if (off) btn.interactable = false;
             }
         }
-        PropertyRow("From", _tFrom, -1, i => _tFrom = i);
-        PropertyRow("To (needs a loading dock; greyed out = none)", _tTo, _tFrom, i => _tTo = i, p => !SafeDocks(p));
+        PropertyRow("From", _transferFrom, -1, i => _transferFrom = i);
+        PropertyRow("To (needs a loading dock; greyed out = none)", _transferTo, _transferFrom, i => _transferTo = i, p => !SafeDocks(p));
         int docks = AutoOrders.Docks(to.PropertyCode);
         // A new destination may have fewer docks than the last one.
-        if (_tDock >= docks) _tDock = 0;
+        if (_transferDock >= docks) _transferDock = 0;
 
         // Take a separate copy with only positive counts, capped at the stock still at From as the
         // list below shows them, so the Send and Repeat actions keep the picks as they are at this redraw.
         var stock = Stock.Count(from);
         var onShelf = stock.ToDictionary(l => l.Key, l => l.Quantity);
-        var pick = _tPick.Select(kv => (kv.Key, Value: Math.Min(kv.Value, onShelf.GetValueOrDefault(kv.Key))))
+        var pick = _transferPick.Select(kv => (kv.Key, Value: Math.Min(kv.Value, onShelf.GetValueOrDefault(kv.Key))))
             .Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
         int items = pick.Values.Sum();
         int slots = Transfers.SlotsNeeded(from, pick);
@@ -86,9 +86,9 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Label(dr, "Loading dock", 15, null, TextAnchor.MiddleLeft, false, 0f, -1f);
                 // Adding docks - 1 before the modulo keeps the result non-negative: with 3 docks,
                 // dock index 0 steps back to (0 + 2) % 3 = 2.
-                Ui.Button(dr, "−", () => { _tDock = (_tDock + docks - 1) % docks; Rebuild(); }, 44, 34, null, 16);
-                Ui.Label(dr, $"dock {_tDock + 1} of {docks}", 15, new Color?(Ui.TextMain), TextAnchor.MiddleCenter, true, 0, 110f);
-                Ui.Button(dr, "+", () => { _tDock = (_tDock + 1) % docks; Rebuild(); }, 44, 34, null, 16);
+                Ui.Button(dr, "−", () => { _transferDock = (_transferDock + docks - 1) % docks; Rebuild(); }, 44, 34, null, 16);
+                Ui.Label(dr, $"dock {_transferDock + 1} of {docks}", 15, new Color?(Ui.TextMain), TextAnchor.MiddleCenter, true, 0, 110f);
+                Ui.Button(dr, "+", () => { _transferDock = (_transferDock + 1) % docks; Rebuild(); }, 44, 34, null, 16);
                 Ui.Spacer(dr, 1f);
             }
             var tr = Ui.Row(vb, 8f, 0);
@@ -99,9 +99,9 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Badge(tr, "Arrives in " + Minutes(mins), Ui.Info, 14);
                 Ui.Badge(tr, MoneyManager.FormatAmount(price, false, false) + " from the bank", Ui.Neutral, 14);
                 Ui.Spacer(tr, 1f);
-                Ui.Button(tr, "Send van", () => { if (Transfers.Send(from, to, _tDock, pick, out var msg)) _tPick.Clear(); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
+                Ui.Button(tr, "Send van", () => { if (Transfers.Send(from, to, _transferDock, pick, out var msg)) _transferPick.Clear(); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
                 Ui.Button(tr, "Repeat daily",
-                    () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _tDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, new Color?(Ui.Info), 16);
+                    () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _transferDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, new Color?(Ui.Info), 16);
             }
             else
             {
@@ -112,7 +112,7 @@ public abstract partial class TweaksApp : PhoneApp
         var at = Ui.Card(_content);
         var ar = Ui.Row(at, 10f, 0);
         Ui.Label(ar, "At " + from.PropertyName, 18, null, TextAnchor.MiddleLeft, true, 1f, -1f);
-        if (_tPick.Count > 0) Ui.Button(ar, "Clear", () => { _tPick.Clear(); Rebuild(); }, 90, 32, null, 16);
+        if (_transferPick.Count > 0) Ui.Button(ar, "Clear", () => { _transferPick.Clear(); Rebuild(); }, 90, 32, null, 16);
         // With nothing in stock there is nothing to pick, so the search box and rows are skipped.
         if (stock.Count == 0) { Ui.Label(at, "Nothing on the shelves here.", 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f); return; }
         var tq = SearchBox(at, "transfer", stock.Count, 12);
@@ -122,16 +122,16 @@ public abstract partial class TweaksApp : PhoneApp
             int have = line.Quantity;
             // A stored pick is shown capped at the current stock, which may have dropped since it
             // was chosen.
-            int sel = _tPick.TryGetValue(line.Key, out var old) ? Math.Min(old, have) : 0;
+            int sel = _transferPick.TryGetValue(line.Key, out var old) ? Math.Min(old, have) : 0;
             var r = Ui.Row(at, 6f, 8);
             Ui.Label(r, line.Name, 16, new Color?(sel > 0 ? Ui.Accent : Ui.TextMain), TextAnchor.MiddleLeft, sel > 0, 1f, -1f);
             Ui.Label(r, $"{have} here", 14, new Color?(Ui.TextDim), TextAnchor.MiddleRight, false, 0f, 90f);
             // Going below one removes the entry instead of storing zero.
-            Ui.Button(r, "−", () => { if (sel > 1) _tPick[line.Key] = sel - 1; else _tPick.Remove(line.Key); Rebuild(); }, 40, 32, null, 16);
+            Ui.Button(r, "−", () => { if (sel > 1) _transferPick[line.Key] = sel - 1; else _transferPick.Remove(line.Key); Rebuild(); }, 40, 32, null, 16);
             // Zero or less clears the pick; larger numbers are capped at what is here.
-            Ui.NumberField(r, sel, n => { if (n > 0) _tPick[line.Key] = Math.Min(n, have); else _tPick.Remove(line.Key); Rebuild(); }, 70, 32, 6);
-            Ui.Button(r, "+", () => { _tPick[line.Key] = Math.Min(sel + 1, have); Rebuild(); }, 40, 32, null, 16);
-            Ui.Button(r, "All", () => { _tPick[line.Key] = have; Rebuild(); }, 60, 32, null, 16);
+            Ui.NumberField(r, sel, n => { if (n > 0) _transferPick[line.Key] = Math.Min(n, have); else _transferPick.Remove(line.Key); Rebuild(); }, 70, 32, 6);
+            Ui.Button(r, "+", () => { _transferPick[line.Key] = Math.Min(sel + 1, have); Rebuild(); }, 40, 32, null, 16);
+            Ui.Button(r, "All", () => { _transferPick[line.Key] = have; Rebuild(); }, 60, 32, null, 16);
         }
     }
 

@@ -94,7 +94,7 @@ namespace ScheduleTweaks
                 Tab.Dealers, Mod.RemoteDealers.Value ? "Collect all" : null, Mod.RemoteDealers.Value ? (Action)(() => Dealers.CollectAll(silent: true)) : null);
 
             // Dealers short of product for their own deals.
-            var shorta = new List<string>();
+            var shortDealers = new List<string>();
             foreach (var d in dealers)
             {
                 // Deals are tied to a dealer by name string, not by reference.
@@ -105,11 +105,11 @@ namespace ScheduleTweaks
                 // deals for 3 and 4 of one product need 7, so a dealer holding 5 is listed as
                 // short.
                 foreach (var dl in mineFor) foreach (var it in dl.Items) need[it.ProductId] = (need.TryGetValue(it.ProductId, out var a) ? a : 0) + it.Count;
-                if (need.Any(kv => kv.Value > d.Product.Where(p => p.Id == kv.Key).Sum(p => p.Units))) shorta.Add(d.Name);
+                if (need.Any(kv => kv.Value > d.Product.Where(p => p.Id == kv.Key).Sum(p => p.Units))) shortDealers.Add(d.Name);
             }
-            if (shorta.Count > 0)
-                Note(Ui.Danger, $"{shorta.Count} dealer{(shorta.Count == 1 ? " is" : "s are")} short of product",
-                    string.Join(", ", shorta), Tab.Dealers);
+            if (shortDealers.Count > 0)
+                Note(Ui.Danger, $"{shortDealers.Count} dealer{(shortDealers.Count == 1 ? " is" : "s are")} short of product",
+                    string.Join(", ", shortDealers), Tab.Dealers);
 
             // Unpaid workers: only the host can pay.
             if (Net.IsHost)
@@ -208,11 +208,11 @@ namespace ScheduleTweaks
                 string mode = Mod.PlanMode.Value;
                 // Any value other than Manual or Stock is described as unlimited.
                 string how = mode == "Manual" ? "counts typed in" : mode == "Stock" ? "counting my stock" : "unlimited stock";
-                var head2 = Ui.Row(head, 10);
-                Ui.Label(head2, "Packing with " + string.Join(", ", Packing.Types().Where(Packing.IsEnabled).Select(t => t.Name))
+                var packing = Ui.Row(head, 10);
+                Ui.Label(packing, "Packing with " + string.Join(", ", Packing.Types().Where(Packing.IsEnabled).Select(t => t.Name))
                     + "  ·  " + (Mod.OverpackMax.Value == 0 ? "no rounding up" : "round up ≤" + Mod.OverpackMax.Value)
                     + "  ·  " + how, 14, Ui.TextDim);
-                Ui.Button(head2, _planOpen ? "Hide options" : "Options", () => { _planOpen = !_planOpen; Rebuild(); }, 140, 34,
+                Ui.Button(packing, _planOpen ? "Hide options" : "Options", () => { _planOpen = !_planOpen; Rebuild(); }, 140, 34,
                     _planOpen ? Ui.Accent : Ui.Neutral, 14);
 
                 if (_planOpen)
@@ -235,17 +235,17 @@ namespace ScheduleTweaks
                     Ui.Button(over, "+", () => { Mod.OverpackMax.Value = Math.Min(10, Mod.OverpackMax.Value + 1); Mod.Prefs.SaveToFile(false); Rebuild(); }, 40, 34, null, 16);
                     Ui.Label(over, "use a bigger package if it gives away at most this many units (4 → 1 jar, 19 → 1 brick). Out of the smaller ones, it rounds up anyway.", 13, Ui.TextDim, TextAnchor.MiddleLeft, false);
 
-                    var how2 = Ui.Row(head, 10);
-                    Ui.Label(how2, "I have:", 16, Ui.TextDim, TextAnchor.MiddleLeft, false, 0, 100);
+                    var source = Ui.Row(head, 10);
+                    Ui.Label(source, "I have:", 16, Ui.TextDim, TextAnchor.MiddleLeft, false, 0, 100);
                     foreach (var (m, label) in new (string, string)[] { ("Manual", "Typed in"), ("Stock", "From my stock"), ("Unlimited", "Unlimited") })
                     {
                         string mm = m;
-                        Ui.Button(how2, label, () => { Mod.PlanMode.Value = mm; Mod.Prefs.SaveToFile(false); Rebuild(); }, 150, 34,
+                        Ui.Button(source, label, () => { Mod.PlanMode.Value = mm; Mod.Prefs.SaveToFile(false); Rebuild(); }, 150, 34,
                             mode == mm ? Ui.Accent : Ui.Neutral, 14);
                     }
                     if (mode == "Manual")
-                        Ui.Button(how2, "Copy from stock", () => { ManualStock.SetAll(DealPlanner.CountPacked()); Rebuild(); }, 160, 34, Ui.Neutral, 14);
-                    Ui.Spacer(how2);
+                        Ui.Button(source, "Copy from stock", () => { ManualStock.SetAll(DealPlanner.CountPacked()); Rebuild(); }, 160, 34, Ui.Neutral, 14);
+                    Ui.Spacer(source);
                 }
 
                 // Unlimited gives a null stock. The plan then has no limit, and Describe is told
@@ -326,11 +326,11 @@ namespace ScheduleTweaks
                         + (a.Lost > 0 ? $"  ({a.Lost} extra)" : ""), 16, a.Short > 0 ? Ui.Warn : Ui.TextDim, TextAnchor.MiddleLeft, false);
             }
 
-            var r2 = Ui.Row(card);
-            Ui.Label(r2, (d.Location ?? "?") + (d.WindowEnd > 0 ? "   ·   " + Deals.Time(d.WindowStart) + " – " + Deals.Time(d.WindowEnd) : ""),
+            var where = Ui.Row(card);
+            Ui.Label(where, (d.Location ?? "?") + (d.WindowEnd > 0 ? "   ·   " + Deals.Time(d.WindowStart) + " – " + Deals.Time(d.WindowEnd) : ""),
                 15, Ui.TextDim, TextAnchor.MiddleLeft, false);
             if (!string.IsNullOrEmpty(d.ExpiryText))
-                Ui.Label(r2, d.ExpiryText, 15, urgent ? Ui.Warn : Ui.TextDim, TextAnchor.MiddleRight, urgent, 0, 180);
+                Ui.Label(where, d.ExpiryText, 15, urgent ? Ui.Warn : Ui.TextDim, TextAnchor.MiddleRight, urgent, 0, 180);
 
             // Dealer deals stop here, so they never get the remote completion row.
             if (d.Dealer != null)
@@ -344,13 +344,13 @@ namespace ScheduleTweaks
             {
                 // A null reason means the deal can be completed now. Otherwise the reason is shown
                 // in place of the button.
-                var why = RemoteDeals.Blocker(d.Contract, out var first);
-                var r3 = Ui.Row(card);
-                Ui.Label(r3, why == null ? "Waiting at the spot. Hands over the best quality from your pockets"
+                var why = RemoteDeals.Blocker(d.Contract, out _);
+                var complete = Ui.Row(card);
+                Ui.Label(complete, why == null ? "Waiting at the spot. Hands over the best quality from your pockets"
                     + (Mod.RemoteDealsFromStorage.Value ? " or property shelves." : ".") : why,
                     14, why == null ? Ui.Accent : Ui.TextDim, TextAnchor.MiddleLeft, false);
                 if (why == null)
-                    Ui.Button(r3, "Complete", () => { RemoteDeals.Complete(d.Contract); Rebuild(); }, 130, 36, Ui.Accent, 15);
+                    Ui.Button(complete, "Complete", () => { RemoteDeals.Complete(d.Contract); Rebuild(); }, 130, 36, Ui.Accent, 15);
             }
         }
     }
