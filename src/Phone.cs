@@ -34,7 +34,7 @@ public abstract class PhoneApp
 
     public bool IsOpen()
     {
-        return _panel != null && _panel.activeInHierarchy && (Object)Phone.ActiveApp == (Object)_panel;
+        return _panel != null && _panel.activeInHierarchy && Phone.ActiveApp == _panel;
     }
 
     internal void Spawn(HomeScreen home)
@@ -63,7 +63,7 @@ public abstract class PhoneApp
         {
             phone.closeApps += (Il2CppSystem.Action)new Action(CloseApp);
             _exit = Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<GameInput.ExitDelegate>(
-                (Delegate)new Action<ExitAction>(OnExit));
+                new Action<ExitAction>(OnExit));
             GameInput.RegisterExitListener(_exit, 1);
         }
         Live.Add(this);
@@ -121,7 +121,7 @@ public abstract class PhoneApp
     {
         try
         {
-            if (Phone.ActiveApp != null && (Object)Phone.ActiveApp != (Object)_panel)
+            if (Phone.ActiveApp != null && Phone.ActiveApp != _panel)
             {
                 PlayerSingleton<Phone>.Instance.RequestCloseApp();
             }
@@ -137,7 +137,7 @@ public abstract class PhoneApp
     {
         try
         {
-            if (IsOpen() || (_panel != null && (Object)Phone.ActiveApp == (Object)_panel) ||
+            if (IsOpen() || (_panel != null && Phone.ActiveApp == _panel) ||
                 (_container != null && _container.activeSelf))
             {
                 SetOpen(false);
@@ -151,7 +151,7 @@ public abstract class PhoneApp
 
     private void SetOpen(bool open)
     {
-        if (open && Phone.ActiveApp != null && (Object)Phone.ActiveApp != (Object)_panel)
+        if (open && Phone.ActiveApp != null && Phone.ActiveApp != _panel)
         {
             return;
         }
@@ -173,7 +173,7 @@ public abstract class PhoneApp
         {
             Phone.ActiveApp = _panel;
         }
-        else if (_panel != null && (Object)Phone.ActiveApp == (Object)_panel)
+        else if (_panel != null && Phone.ActiveApp == _panel)
         {
             Phone.ActiveApp = null;
         }

@@ -77,7 +77,7 @@ internal static class Stock
         var lines = new Dictionary<string, StockLine>();
         foreach (var item in Items(property))
         {
-            var id = ((BaseItemInstance)item).ID;
+            var id = item.ID;
             var product = item.TryCast<ProductItemInstance>();
             var pack = product?.PackagingID;
             // An item "a" in packaging "b" gets the key "a/b", so each packaging size is its own
@@ -87,9 +87,9 @@ internal static class Stock
                 lines[key] = line = new StockLine
                 {
                     Id = id, Key = key, Name = LineName(item, pack),
-                    Category = ((BaseItemInstance)item).Category
+                    Category = item.Category
                 };
-            line.Quantity += ((BaseItemInstance)item).Quantity;
+            line.Quantity += item.Quantity;
         }
         var list = new List<StockLine>(lines.Values);
         list.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
@@ -102,11 +102,11 @@ internal static class Stock
     /// </summary>
     private static string LineName(ItemInstance item, string pack)
     {
-        if (((BaseItemInstance)item).Category != EItemCategory.Product)
-            return ((BaseItemInstance)item).Name;
-        if (string.IsNullOrEmpty(pack)) return ((BaseItemInstance)item).Name + " (loose)";
+        if (item.Category != EItemCategory.Product)
+            return item.Name;
+        if (string.IsNullOrEmpty(pack)) return item.Name + " (loose)";
         var type = Packing.Types().Find(p => p.Id == pack);
-        return ((BaseItemInstance)item).Name + " (" + (type?.Name ?? pack).ToLowerInvariant() + ")";
+        return item.Name + " (" + (type?.Name ?? pack).ToLowerInvariant() + ")";
     }
 
     /// <summary>

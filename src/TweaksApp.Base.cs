@@ -473,7 +473,7 @@ public abstract partial class TweaksApp : PhoneApp
         _builtTab = _tab;
         // nav buttons follow the current tab: the selected one is full colour, the rest are dimmed versions
         foreach (KeyValuePair<Tab, Button> pair in _tabButtons)
-            ((Selectable)pair.Value).targetGraphic.color =
+            pair.Value.targetGraphic.color =
                 pair.Key == _tab || (pair.Key == Tab.Orders && _tab == Tab.NewOrder) ? TabColor(pair.Key) : Dim(TabColor(pair.Key));
         // controls on this page pick up the current section's colour instead of always-teal buttons
         Ui.Tint = TabColor(_tab == Tab.Settings ? Tab.SetGeneral : _tab);

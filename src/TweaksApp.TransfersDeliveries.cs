@@ -45,7 +45,7 @@ public abstract partial class TweaksApp : PhoneApp
                 bool off = greyOut != null && greyOut(props[i]);
                 var btn = Ui.Button(grid,
                     props[i].PropertyName + (off ? "  (no dock)" : ""), () => { set(i); Rebuild(); },
-                    220f, 40f, new Color?(current == i ? Ui.Accent : Ui.Neutral), 16);
+                    220f, 40f, current == i ? Ui.Accent : Ui.Neutral, 16);
                 // Dockless properties still appear, so the player sees why they can't be chosen.
                 if (off) btn.interactable = false;
             }
@@ -74,10 +74,10 @@ public abstract partial class TweaksApp : PhoneApp
         // van has.
         Ui.ProgressBar(vr, (float)slots / vanSlots, slots > vanSlots ? Ui.Danger : Ui.Info, 260f, 16f);
         Ui.Label(vr, $"{slots}/{vanSlots} slots  ·  {items} items", 15,
-            new Color?(slots > vanSlots ? Ui.Danger : Ui.TextMain), TextAnchor.MiddleLeft, false, 0f, -1f);
+            slots > vanSlots ? Ui.Danger : Ui.TextMain, TextAnchor.MiddleLeft, false, 0f, -1f);
         Ui.Spacer(vr, 1f);
 
-        if (to.LoadingDockCount <= 0) Ui.Label(vb, to.PropertyName + " has no loading dock, so a van can't deliver there.", 15, new Color?(Ui.Danger), TextAnchor.MiddleLeft, true, 1f, -1f);
+        if (to.LoadingDockCount <= 0) Ui.Label(vb, to.PropertyName + " has no loading dock, so a van can't deliver there.", 15, Ui.Danger, TextAnchor.MiddleLeft, true, 1f, -1f);
         else
         {
             if (docks > 1)
@@ -87,7 +87,7 @@ public abstract partial class TweaksApp : PhoneApp
                 // Adding docks - 1 before the modulo keeps the result non-negative: with 3 docks,
                 // dock index 0 steps back to (0 + 2) % 3 = 2.
                 Ui.Button(dr, "−", () => { _transferDock = (_transferDock + docks - 1) % docks; Rebuild(); }, 44, 34, null, 16);
-                Ui.Label(dr, $"dock {_transferDock + 1} of {docks}", 15, new Color?(Ui.TextMain), TextAnchor.MiddleCenter, true, 0, 110f);
+                Ui.Label(dr, $"dock {_transferDock + 1} of {docks}", 15, Ui.TextMain, TextAnchor.MiddleCenter, true, 0, 110f);
                 Ui.Button(dr, "+", () => { _transferDock = (_transferDock + 1) % docks; Rebuild(); }, 44, 34, null, 16);
                 Ui.Spacer(dr, 1f);
             }
@@ -99,13 +99,13 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Badge(tr, "Arrives in " + Minutes(mins), Ui.Info, 14);
                 Ui.Badge(tr, MoneyManager.FormatAmount(price, false, false) + " from the bank", Ui.Neutral, 14);
                 Ui.Spacer(tr, 1f);
-                Ui.Button(tr, "Send van", () => { if (Transfers.Send(from, to, _transferDock, pick, out var msg)) _transferPick.Clear(); Ui.Toast(msg); Rebuild(); }, 160, 40f, new Color?(slots > vanSlots ? Ui.Neutral : Ui.Accent), 16);
+                Ui.Button(tr, "Send van", () => { if (Transfers.Send(from, to, _transferDock, pick, out var msg)) _transferPick.Clear(); Ui.Toast(msg); Rebuild(); }, 160, 40f, slots > vanSlots ? Ui.Neutral : Ui.Accent, 16);
                 Ui.Button(tr, "Repeat daily",
-                    () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _transferDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, new Color?(Ui.Info), 16);
+                    () => { TransferRules.Rules.Add(new TransferRule { From = from.PropertyCode, To = to.PropertyCode, Items = pick, Dock = _transferDock }); TransferRules.Save(); Ui.Toast("Will move those from " + from.PropertyName + " to " + to.PropertyName + " every morning."); Rebuild(); }, 150, 40f, Ui.Info, 16);
             }
             else
             {
-                Ui.Label(tr, "Pick what to load below. Price and time grow with how full the van is.", 14, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+                Ui.Label(tr, "Pick what to load below. Price and time grow with how full the van is.", 14, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
             }
         }
 
@@ -114,7 +114,7 @@ public abstract partial class TweaksApp : PhoneApp
         Ui.Label(ar, "At " + from.PropertyName, 18, null, TextAnchor.MiddleLeft, true, 1f, -1f);
         if (_transferPick.Count > 0) Ui.Button(ar, "Clear", () => { _transferPick.Clear(); Rebuild(); }, 90, 32, null, 16);
         // With nothing in stock there is nothing to pick, so the search box and rows are skipped.
-        if (stock.Count == 0) { Ui.Label(at, "Nothing on the shelves here.", 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f); return; }
+        if (stock.Count == 0) { Ui.Label(at, "Nothing on the shelves here.", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f); return; }
         var tq = SearchBox(at, "transfer", stock.Count, 12);
 
         foreach (var line in stock.Where(l => tq == null || Match(tq, l.Name, l.Key)))
@@ -124,8 +124,8 @@ public abstract partial class TweaksApp : PhoneApp
             // was chosen.
             int sel = _transferPick.TryGetValue(line.Key, out var old) ? Math.Min(old, have) : 0;
             var r = Ui.Row(at, 6f, 8);
-            Ui.Label(r, line.Name, 16, new Color?(sel > 0 ? Ui.Accent : Ui.TextMain), TextAnchor.MiddleLeft, sel > 0, 1f, -1f);
-            Ui.Label(r, $"{have} here", 14, new Color?(Ui.TextDim), TextAnchor.MiddleRight, false, 0f, 90f);
+            Ui.Label(r, line.Name, 16, sel > 0 ? Ui.Accent : Ui.TextMain, TextAnchor.MiddleLeft, sel > 0, 1f, -1f);
+            Ui.Label(r, $"{have} here", 14, Ui.TextDim, TextAnchor.MiddleRight, false, 0f, 90f);
             // Going below one removes the entry instead of storing zero.
             Ui.Button(r, "−", () => { if (sel > 1) _transferPick[line.Key] = sel - 1; else _transferPick.Remove(line.Key); Rebuild(); }, 40, 32, null, 16);
             // Zero or less clears the pick; larger numbers are capped at what is here.
@@ -153,7 +153,7 @@ public abstract partial class TweaksApp : PhoneApp
             string shop = internalMove ? d.StoreName.Substring("Transfer from ".Length) : d.StoreName;
             Ui.Label(row, shop + "  →  " + AutoOrders.PropertyName(d.DestinationCode), 19, null, TextAnchor.MiddleLeft, true, 0f, -1f);
             // Dock indices are zero-based; players see them counted from 1.
-            Ui.Label(row, "dock " + (d.LoadingDockIndex + 1), 14, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+            Ui.Label(row, "dock " + (d.LoadingDockIndex + 1), 14, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
             if (internalMove) Ui.Badge(row, "Transfer", Ui.Neutral, 14);
             var (status, clr) = d.Status switch
             {
@@ -166,7 +166,7 @@ public abstract partial class TweaksApp : PhoneApp
             var manifest = new List<string>();
             if (d.Items != null)
                 foreach (var x in d.Items) manifest.Add(x.Int + "× " + AutoOrders.ItemName(x.String));
-            Ui.Label(card, string.Join(",  ", manifest), 15, new Color?(Ui.TextDim), TextAnchor.MiddleLeft, false, 1f, -1f);
+            Ui.Label(card, string.Join(",  ", manifest), 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
             // Only shop orders can be repeated, and only on the host with both settings on.
             if (!internalMove && Mod.QuickActions.Value && Mod.EnableAutoOrders.Value && Net.IsHost)
             {
@@ -176,11 +176,11 @@ public abstract partial class TweaksApp : PhoneApp
                 {
                     // A failing copy shows a toast instead of escaping the button handler.
                     try { Add(di.GetReceipt(), "Daily"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
-                }, 190, 32f, new Color?(Ui.Info), 14);
+                }, 190, 32f, Ui.Info, 14);
                 Ui.Button(repeat, "Repeat when low", () =>
                 {
                     try { Add(di.GetReceipt(), "LowStock"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
-                }, 190, 32f, new Color?(Ui.Info), 14);
+                }, 190, 32f, Ui.Info, 14);
                 Ui.Spacer(repeat, 1f);
             }
         }

@@ -72,7 +72,7 @@ namespace ScheduleTweaks
             Color fill = color ?? Neutral;
             var (_, btn, txt) = UIFactory.RoundedButtonWithLabel("Btn", label, parent, fill, width, height, fontSize, TextOn(fill));
             if (GameFont != null) txt.font = GameFont;
-            ButtonUtils.AddListener(btn, (Action)(() => { try { onClick(); } catch (Exception e) { Mod.Warn($"Button '{label}' failed: {e}"); } }));
+            ButtonUtils.AddListener(btn, () => { try { onClick(); } catch (Exception e) { Mod.Warn($"Button '{label}' failed: {e}"); } });
             return btn;
         }
 
