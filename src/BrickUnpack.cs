@@ -421,8 +421,7 @@ internal static class BrickPressBeginPatch
         // Stops a second begin from starting another run while one is waiting.
         if (__instance.PackagingInProgress) return false;
         try { b.PlayPressAnim(); } catch { }
-        var beh = __instance;
-        MelonCoroutines.Start(BrickUnpack.Work(beh, b, BrickUnpack.BrickTime, busy => { if (beh != null) beh.PackagingInProgress = busy; }));
+        MelonCoroutines.Start(BrickUnpack.Work(__instance, b, BrickUnpack.BrickTime, busy => { if (__instance != null) __instance.PackagingInProgress = busy; }));
         return false;
     }
 }
@@ -442,8 +441,7 @@ internal static class PackagingStationBeginPatch
         BrickUnpack.SetNpcUser(b, __instance.Npc?.NetworkObject);
         if (!BrickUnpack.IsUnpack(b)) return true;
         if (__instance.PackagingInProgress) return false;
-        var beh = __instance;
-        MelonCoroutines.Start(BrickUnpack.Work(beh, b, BrickUnpack.PackTime(), busy => { if (beh != null) beh.PackagingInProgress = busy; }));
+        MelonCoroutines.Start(BrickUnpack.Work(__instance, b, BrickUnpack.PackTime(), busy => { if (__instance != null) __instance.PackagingInProgress = busy; }));
         return false;
     }
 }

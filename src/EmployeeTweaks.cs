@@ -208,8 +208,7 @@ internal static class EmployeeTweaks
                     var ch = e.TryCast<Chemist>();
                     if (ch == null)
                         continue;
-                    var cs = ch.configuration?.Stations;
-                    if (cs != null)
+                    if (ch.configuration?.Stations != null)
                         ch.configuration.Stations.MaxItems = Limit(key, "stations", ch.configuration.Stations.MaxItems, max, on, learnItems);
                     break;
                 case "Handler":

@@ -141,8 +141,7 @@ public abstract partial class TweaksApp : PhoneApp
                 h.rectTransform.sizeDelta = new Vector2(h.rectTransform.sizeDelta.x, 20f);
                 continue;
             }
-            Tab t = tab;
-            _tabButtons[tab] = Ui.Button(sidebar.transform, label, () => SwitchTab(t), width: 200, height: 32,
+            _tabButtons[tab] = Ui.Button(sidebar.transform, label, () => SwitchTab(tab), width: 200, height: 32,
                 color: Dim(TabColor(tab)), fontSize: 16);
         }
 

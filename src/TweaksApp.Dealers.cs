@@ -125,12 +125,11 @@ public abstract partial class TweaksApp : PhoneApp
             // Without an explicit toggle, a card opens only when the dealer is short. Once
             // toggled, the choice is kept per dealer name.
             bool open = _dealerOpen.TryGetValue(d.Name, out var o) ? o : shortBy > 0;
-            string name = d.Name;
             var card = Ui.Card(_content);
             var head = Ui.Row(card, 8f, 0);
             // This flips the state as it was when the card was built; Rebuild then redraws every
             // card from _dealerOpen.
-            Ui.Button(head, open ? "Hide" : "Show", () => { _dealerOpen[name] = !open; Rebuild(); }, 70f, 32f, null, 14);
+            Ui.Button(head, open ? "Hide" : "Show", () => { _dealerOpen[d.Name] = !open; Rebuild(); }, 70f, 32f, null, 14);
             Ui.Label(head, d.Name, 20, null, TextAnchor.MiddleLeft, true, 0f, -1f);
             // Empty parts are dropped so no stray separator appears.
             string where = string.Join("  ·  ", new[] { d.Region, d.Home }.Where(s => !string.IsNullOrEmpty(s)));
@@ -139,8 +138,7 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Badge(head, MoneyManager.FormatAmount(d.Cash, false, false), d.Cash > 0 ? Ui.Accent : Ui.Neutral, 14);
             if (Mod.RemoteDealers.Value && d.Cash > 0)
             {
-                var dd = d.Dealer;
-                Ui.Button(head, "Collect", () => { Dealers.Collect(dd); Rebuild(); }, 100f, 32f, Ui.Accent, 14);
+                Ui.Button(head, "Collect", () => { Dealers.Collect(d.Dealer); Rebuild(); }, 100f, 32f, Ui.Accent, 14);
             }
 
             var stats = Ui.Row(card, 10f, 0);

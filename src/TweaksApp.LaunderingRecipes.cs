@@ -34,9 +34,8 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Label(card, "No product on the shelves at " + from.PropertyName + ".", 14, Ui.TextDim);
             return;
         }
-        foreach (var l in lines)
+        foreach (var line in lines)
         {
-            var line = l;
             // Picks are keyed per dealer and per item, so the same product typed for two dealers
             // keeps separate amounts.
             var key = d.Name + "|" + line.Key;
@@ -50,14 +49,13 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.NumberField(row, pick, n => { _givePick[key] = Math.Max(0, Math.Min(line.Quantity, n)); Rebuild(); },
                 width: 70f, height: 30f);
             Ui.Button(row, "All", () => { _givePick[key] = line.Quantity; Rebuild(); }, 54f, 30f, fontSize: 14);
-            var dealer = d.Dealer;
             Ui.Button(row, "Give", () =>
             {
                 // The amount is read at click time from the stored picks, not from the value drawn
                 // in the field. A missing entry counts as 0 and only shows a hint.
                 var amount = _givePick.TryGetValue(key, out var n) ? n : 0;
                 if (amount <= 0) { Ui.Toast("Type how many to give, or press All"); return; }
-                var done = Dealers.Give(dealer, from, line.Key, amount, out var why);
+                var done = Dealers.Give(d.Dealer, from, line.Key, amount, out var why);
                 // Give may move fewer than asked. The reason is added only for a partial give that
                 // came back with one.
                 Ui.Toast(done > 0
@@ -149,14 +147,13 @@ public abstract partial class TweaksApp : PhoneApp
             var row = Ui.Row(card, spacing: 12f);
             Ui.Label(row, "Launder", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 80f);
             Ui.NumberField(row, amount, v => { _launderAmount[key] = Math.Max(0, v); Rebuild(); }, 110f, 34f);
-            var biz = l;
-            Ui.Button(row, "Max", () => { _launderAmount[key] = Launder.MaxFor(biz); Rebuild(); }, 80f, 34f, Ui.Neutral, 14);
+            Ui.Button(row, "Max", () => { _launderAmount[key] = Launder.MaxFor(l); Rebuild(); }, 80f, 34f, Ui.Neutral, 14);
             Ui.Button(row, "Start", () =>
             {
                 // Capped again at click time, because cash or capacity can change between drawing
                 // and clicking.
-                var start = _launderAmount.TryGetValue(key, out var v) ? Math.Min(v, Launder.MaxFor(biz)) : Launder.MaxFor(biz);
-                Ui.Toast(Launder.Start(biz, start, out var why) ? "Laundering " + MoneyManager.FormatAmount(start, false, false) + " at " + biz.Name : biz.Name + ": " + why);
+                var start = _launderAmount.TryGetValue(key, out var v) ? Math.Min(v, Launder.MaxFor(l)) : Launder.MaxFor(l);
+                Ui.Toast(Launder.Start(l, start, out var why) ? "Laundering " + MoneyManager.FormatAmount(start, false, false) + " at " + l.Name : l.Name + ": " + why);
                 _launderAmount.Remove(key);
                 Rebuild();
             }, 100f, 34f, max >= Launder.MinAmount() ? Ui.Accent : Ui.Neutral, 14);
@@ -173,8 +170,7 @@ public abstract partial class TweaksApp : PhoneApp
             var row = Ui.Row(parent);
             foreach (var b in items.Skip(i).Take(perRow))
             {
-                var click = b.Click;
-                Ui.Button(row, b.Text, () => { click(); Rebuild(); }, width, 34f, b.Purple ? Ui.Purple : Ui.Neutral, 14);
+                Ui.Button(row, b.Text, () => { b.Click(); Rebuild(); }, width, 34f, b.Purple ? Ui.Purple : Ui.Neutral, 14);
             }
             Ui.Spacer(row);
         }
@@ -198,8 +194,7 @@ public abstract partial class TweaksApp : PhoneApp
         var tabs = Ui.Row(_content);
         foreach (var (mode, label) in new[] { (0, "My mixes"), (1, "Mix finder"), (2, "Mix builder") })
         {
-            var m = mode;
-            Ui.Button(tabs, label, () => { _recipeMode = m; Rebuild(); }, 160f, 40f, _recipeMode == mode ? Ui.Purple : Ui.Neutral, 16);
+            Ui.Button(tabs, label, () => { _recipeMode = mode; Rebuild(); }, 160f, 40f, _recipeMode == mode ? Ui.Purple : Ui.Neutral, 16);
         }
         Ui.Spacer(tabs);
         if (_recipeMode == 1) { BuildFinder(); return; }
@@ -226,8 +221,7 @@ public abstract partial class TweaksApp : PhoneApp
         Ui.Label(typeRow, "Type", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 100f);
         foreach (var t in new[] { "All" }.Concat(types))
         {
-            var tt = t;
-            Ui.Button(typeRow, t, () => { _recipeType = tt; Rebuild(); }, 150f, 34f, _recipeType == t ? Ui.Purple : Ui.Neutral, 14);
+            Ui.Button(typeRow, t, () => { _recipeType = t; Rebuild(); }, 150f, 34f, _recipeType == t ? Ui.Purple : Ui.Neutral, 14);
         }
         Ui.Spacer(typeRow);
 
@@ -239,8 +233,7 @@ public abstract partial class TweaksApp : PhoneApp
             ("Steps", "Fewest steps"), ("Cost", "Cheapest"), ("Name", "Name")
         })
         {
-            var k = key;
-            Ui.Button(sortRow, label, () => { _recipeSort = k; Rebuild(); }, 130f, 34f, _recipeSort == key ? Ui.Purple : Ui.Neutral, 14);
+            Ui.Button(sortRow, label, () => { _recipeSort = key; Rebuild(); }, 130f, 34f, _recipeSort == key ? Ui.Purple : Ui.Neutral, 14);
         }
         Ui.Spacer(sortRow);
 

@@ -36,10 +36,9 @@ public abstract partial class TweaksApp : PhoneApp
             };
             foreach (string e in RecipeFinder.AllEffects())
             {
-                string ee = e;
                 // Remove returns false when the effect is absent, so one tap toggles it on or off.
                 effButtons.Add((e, _finderEffects.Contains(e),
-                    () => { if (!_finderEffects.Remove(ee)) _finderEffects.Add(ee); }));
+                    () => { if (!_finderEffects.Remove(e)) _finderEffects.Add(e); }));
             }
             ButtonGrid(picker, effButtons, 6, 140);
 
@@ -47,9 +46,8 @@ public abstract partial class TweaksApp : PhoneApp
             Ui.Label(sortRow, "Rank by", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 100f);
             foreach (var (key, label) in new[] { ("Value", "Best value"), ("Profit", "Best profit"), ("Addiction", "Most addictive") })
             {
-                string k = key;
-                Ui.Button(sortRow, label, () => { _finderSort = k; Rebuild(); },
-                    150, 34, _finderSort == k ? Ui.Purple : Ui.Neutral, 14);
+                Ui.Button(sortRow, label, () => { _finderSort = key; Rebuild(); },
+                    150, 34, _finderSort == key ? Ui.Purple : Ui.Neutral, 14);
             }
             Ui.Spacer(sortRow);
 
@@ -87,7 +85,6 @@ public abstract partial class TweaksApp : PhoneApp
                 var card = Ui.Card(_content);
                 var head = Ui.Row(card);
                 Ui.Label(head, $"#{++rank}" + (mix.Known ? "  (you have this one)" : ""), 18, flexibleWidth: 1f);
-                var m = mix;
                 // The mix and base index are captured when the card is built, so the button opens
                 // this result with the base it was found for.
                 int bi = _finderBase;
@@ -96,7 +93,7 @@ public abstract partial class TweaksApp : PhoneApp
                     var mixers = RecipeFinder.Mixers();
                     _builderBase = bi;
                     _builderChain.Clear();
-                    foreach (var step in m.Steps)
+                    foreach (var step in mix.Steps)
                     {
                         var mixer = mixers.FirstOrDefault(x => x.Name == step);
                         // Steps are matched to mixers by name. A name with no matching mixer is
@@ -203,13 +200,12 @@ public abstract partial class TweaksApp : PhoneApp
             // heading is drawn once.
             foreach (var r in rules.OrderBy(x => AutoOrders.PropertyName(x.DestinationCode)).ThenBy(x => x.StoreName).ToList())
             {
-                var rr = r;
-                string prop = AutoOrders.PropertyName(rr.DestinationCode);
+                string prop = AutoOrders.PropertyName(r.DestinationCode);
                 if (prop != group)
                 {
                     group = prop;
                     // Orders are counted by destination code, not by the shown name.
-                    int count = rules.Count(x => x.DestinationCode == rr.DestinationCode);
+                    int count = rules.Count(x => x.DestinationCode == r.DestinationCode);
                     var heading = Ui.Row(_content, 8);
                     Ui.Label(heading, prop, 22, Ui.Accent, TextAnchor.MiddleLeft, true, 0f);
                     Ui.Badge(heading, $"{count} order{(count == 1 ? "" : "s")}", Ui.Neutral, 14);
@@ -219,62 +215,62 @@ public abstract partial class TweaksApp : PhoneApp
 
                 // Heading row: on/off, store, actions.
                 var head = Ui.Row(card);
-                Ui.Button(head, rr.Enabled ? "ON" : "OFF", () => { rr.Enabled = !rr.Enabled; AutoOrders.Save(); Rebuild(); },
-                    70, 36, rr.Enabled ? Ui.Accent : Ui.Neutral, 16);
-                Ui.Label(head, $"{rr.StoreName}  (dock {rr.DockIndex + 1})", 19, flexibleWidth: 1f);
+                Ui.Button(head, r.Enabled ? "ON" : "OFF", () => { r.Enabled = !r.Enabled; AutoOrders.Save(); Rebuild(); },
+                    70, 36, r.Enabled ? Ui.Accent : Ui.Neutral, 16);
+                Ui.Label(head, $"{r.StoreName}  (dock {r.DockIndex + 1})", 19, flexibleWidth: 1f);
                 Ui.Button(head, "Order now", () =>
                 {
                     // The result text is stored and saved whether or not the order went through.
-                    AutoOrders.TryFire(rr, out var result);
-                    rr.LastResult = result; AutoOrders.Save();
+                    AutoOrders.TryFire(r, out var result);
+                    r.LastResult = result; AutoOrders.Save();
                     Ui.Toast(result);
                     Rebuild();
                 }, 130, 36, null, 16);
-                bool editing = _editingOrders.Contains(rr);
+                bool editing = _editingOrders.Contains(r);
                 Ui.Button(head, editing ? "Done" : "Edit", () =>
                 {
                     // Same toggle pattern: the rule leaves edit mode if it was in it, otherwise it
                     // enters.
-                    if (!_editingOrders.Remove(rr)) _editingOrders.Add(rr);
+                    if (!_editingOrders.Remove(r)) _editingOrders.Add(r);
                     Rebuild();
                 }, 90, 36, editing ? Ui.Accent : Ui.Neutral, 16);
-                bool confirm = _confirmDelete == rr;
+                bool confirm = _confirmDelete == r;
                 // Deleting takes two taps. The first tap only marks this rule, and the second
                 // removes it. Only one rule can be marked at a time.
                 Ui.Button(head, confirm ? "Really delete?" : "Delete", () =>
                 {
-                    if (!confirm) { _confirmDelete = rr; Rebuild(); return; }
-                    _confirmDelete = null; _editingOrders.Remove(rr);
-                    AutoOrders.Rules.Remove(rr); AutoOrders.Save(); Rebuild();
+                    if (!confirm) { _confirmDelete = r; Rebuild(); return; }
+                    _confirmDelete = null; _editingOrders.Remove(r);
+                    AutoOrders.Rules.Remove(r); AutoOrders.Save(); Rebuild();
                 }, confirm ? 150 : 100, 36, confirm ? Ui.Danger : Ui.Neutral, 16);
 
-                OrderChecks(card, rr);
+                OrderChecks(card, r);
 
-                if (editing) OrderEditor(card, rr);
-                else Ui.Label(card, string.Join(",  ", rr.Items.Select(i => $"{i.Qty}× {AutoOrders.ItemName(i.Id)}")), 15, Ui.TextDim, TextAnchor.MiddleLeft, false);
+                if (editing) OrderEditor(card, r);
+                else Ui.Label(card, string.Join(",  ", r.Items.Select(i => $"{i.Qty}× {AutoOrders.ItemName(i.Id)}")), 15, Ui.TextDim, TextAnchor.MiddleLeft, false);
 
                 var when = Ui.Row(card);
                 Ui.Label(when, "Repeat", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 64f);
-                Ui.Button(when, "Every day", () => { rr.Mode = "Daily"; AutoOrders.Save(); Rebuild(); },
-                    130, 36, rr.Mode == "Daily" ? Ui.Accent : Ui.Neutral, 16);
-                Ui.Button(when, "When low", () => { rr.Mode = "LowStock"; AutoOrders.Save(); Rebuild(); },
-                    130, 36, rr.Mode == "LowStock" ? Ui.Accent : Ui.Neutral, 16);
+                Ui.Button(when, "Every day", () => { r.Mode = "Daily"; AutoOrders.Save(); Rebuild(); },
+                    130, 36, r.Mode == "Daily" ? Ui.Accent : Ui.Neutral, 16);
+                Ui.Button(when, "When low", () => { r.Mode = "LowStock"; AutoOrders.Save(); Rebuild(); },
+                    130, 36, r.Mode == "LowStock" ? Ui.Accent : Ui.Neutral, 16);
 
                 Ui.Spacer(when, 0.05f);
-                if (rr.Mode == "Daily")
-                    Stepper(when, $"at {rr.Hour:00}:00", () => rr.Hour = (rr.Hour + 23) % 24, () => rr.Hour = (rr.Hour + 1) % 24);
+                if (r.Mode == "Daily")
+                    Stepper(when, $"at {r.Hour:00}:00", () => r.Hour = (r.Hour + 23) % 24, () => r.Hour = (r.Hour + 1) % 24);
                 else
                 {
                     Ui.Label(when, "when", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, -1f);
-                    Ui.Button(when, AutoOrders.ItemName(rr.WatchItemId ?? "") + (rr.Items.Count > 1 ? "  ⇄" : ""),
-                        () => { int i = rr.Items.FindIndex(x => x.Id == rr.WatchItemId); rr.WatchItemId = rr.Items[(i + 1) % rr.Items.Count].Id;
+                    Ui.Button(when, AutoOrders.ItemName(r.WatchItemId ?? "") + (r.Items.Count > 1 ? "  ⇄" : ""),
+                        () => { int i = r.Items.FindIndex(x => x.Id == r.WatchItemId); r.WatchItemId = r.Items[(i + 1) % r.Items.Count].Id;
                             AutoOrders.Save(); Rebuild(); }, 200, 36, null, 16);
-                    Stepper(when, $"below {rr.Threshold}", () => rr.Threshold = AutoOrders.StepDown(rr.Threshold), () => rr.Threshold = AutoOrders.StepUp(rr.Threshold));
+                    Stepper(when, $"below {r.Threshold}", () => r.Threshold = AutoOrders.StepDown(r.Threshold), () => r.Threshold = AutoOrders.StepUp(r.Threshold));
                 }
                 Ui.Spacer(when);
 
-                if (!string.IsNullOrEmpty(rr.LastResult))
-                    Ui.Label(card, "Last: " + rr.LastResult, 14, Ui.TextDim, TextAnchor.MiddleLeft, false);
+                if (!string.IsNullOrEmpty(r.LastResult))
+                    Ui.Label(card, "Last: " + r.LastResult, 14, Ui.TextDim, TextAnchor.MiddleLeft, false);
             }
         }
 

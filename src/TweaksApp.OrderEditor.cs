@@ -15,9 +15,8 @@ public abstract partial class TweaksApp : PhoneApp
         float itemsValue = 0f;
 
         // A copy is iterated, so the buttons below can change r.Items without breaking this loop.
-        foreach (var item in r.Items.ToList())
+        foreach (var it in r.Items.ToList())
         {
-            var it = item;
             float price = catalog.FirstOrDefault(c => c.Id == it.Id).Price;
             itemsValue += price * it.Qty;
 
@@ -64,13 +63,12 @@ public abstract partial class TweaksApp : PhoneApp
             var pick = Ui.Row(card, 6f, 8);
             foreach (var c in avail.Skip(i).Take(3))
             {
-                var cc = c;
-                Ui.Button(pick, "+ " + cc.Name, () =>
+                Ui.Button(pick, "+ " + c.Name, () =>
                 {
                     // New items start at a quantity of 10.
-                    r.Items.Add(new OrderItem { Id = cc.Id, Qty = 10 });
+                    r.Items.Add(new OrderItem { Id = c.Id, Qty = 10 });
                     // The first item added becomes the watched item when none is set.
-                    if (string.IsNullOrEmpty(r.WatchItemId)) r.WatchItemId = cc.Id;
+                    if (string.IsNullOrEmpty(r.WatchItemId)) r.WatchItemId = c.Id;
                     AutoOrders.Save(); Rebuild();
                 }, 230, 34, fontSize: 14);
             }
@@ -143,17 +141,16 @@ public abstract partial class TweaksApp : PhoneApp
         Ui.Label(_content, "Or repeat a past delivery", 18, Ui.TextDim, TextAnchor.MiddleLeft, true);
         foreach (var receipt in past)
         {
-            var rc = receipt;
             var card = Ui.Card(_content);
-            Ui.Label(card, $"{rc.StoreName}  →  {AutoOrders.PropertyName(rc.DestinationCode)}  (dock {rc.LoadingDockIndex + 1})", 19, null, TextAnchor.MiddleLeft, true);
+            Ui.Label(card, $"{receipt.StoreName}  →  {AutoOrders.PropertyName(receipt.DestinationCode)}  (dock {receipt.LoadingDockIndex + 1})", 19, null, TextAnchor.MiddleLeft, true);
             var parts = new List<string>();
             // Int is used as the quantity and String as the item id.
-            foreach (var p in rc.Items) parts.Add($"{p.Int}× {AutoOrders.ItemName(p.String)}");
+            foreach (var p in receipt.Items) parts.Add($"{p.Int}× {AutoOrders.ItemName(p.String)}");
             Ui.Label(card, string.Join(",  ", parts), 15, Ui.TextDim, TextAnchor.MiddleLeft, false);
 
             var r = Ui.Row(card, 10f);
-            Ui.Button(r, "Repeat every day", () => Add(rc, "Daily"), 200, 38, Ui.Accent, 16);
-            Ui.Button(r, "Repeat when low", () => Add(rc, "LowStock"), 200, 38, Ui.Accent, 16);
+            Ui.Button(r, "Repeat every day", () => Add(receipt, "Daily"), 200, 38, Ui.Accent, 16);
+            Ui.Button(r, "Repeat when low", () => Add(receipt, "LowStock"), 200, 38, Ui.Accent, 16);
             Ui.Spacer(r, 1f);
         }
     }

@@ -93,9 +93,8 @@ public abstract partial class TweaksApp : PhoneApp
                 {
                     // Each button writes, saves and rebuilds, so the highlighted window always
                     // matches the stored one.
-                    var w = window;
-                    Ui.Button(row, name, () => { Mod.AutoAcceptWindow.Value = w; Mod.Prefs.SaveToFile(false); Rebuild(); },
-                        104, 36, Mod.AutoAcceptWindow.Value == w ? Ui.Accent : Ui.Neutral, 14);
+                    Ui.Button(row, name, () => { Mod.AutoAcceptWindow.Value = window; Mod.Prefs.SaveToFile(false); Rebuild(); },
+                        104, 36, Mod.AutoAcceptWindow.Value == window ? Ui.Accent : Ui.Neutral, 14);
                 }
                 Ui.Spacer(row);
                 Note(auto, "If that window has already passed today, the earliest open one is used.", 13, Ui.TextDim);
@@ -154,9 +153,8 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Label(row, "Pay wages from", 16, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 150f);
                 foreach (var (key, name) in new[] { ("Bank", "Bank"), ("Cash", "Cash on me"), ("CashThenBank", "Cash, then bank") })
                 {
-                    var k = key;
-                    Ui.Button(row, name, () => { Mod.PayFrom.Value = k; Mod.Prefs.SaveToFile(false); Rebuild(); },
-                        150, 36, Mod.PayFrom.Value == k ? Ui.Accent : Ui.Neutral, 14);
+                    Ui.Button(row, name, () => { Mod.PayFrom.Value = key; Mod.Prefs.SaveToFile(false); Rebuild(); },
+                        150, 36, Mod.PayFrom.Value == key ? Ui.Accent : Ui.Neutral, 14);
                 }
                 Ui.Spacer(row);
                 Note(auto, "Used by auto-pay and by the Pay buttons in Empire → Staff.", 13, Ui.TextDim);
@@ -176,12 +174,11 @@ public abstract partial class TweaksApp : PhoneApp
                 var row = Ui.Row(tabs, 8f, 8);
                 foreach (var (_, label) in EmpirePages.Skip(i).Take(3))
                 {
-                    var l = label;
-                    var shown = !PageHidden(l);
-                    Ui.Label(row, l, 16, null, TextAnchor.MiddleLeft, false, 0f, 130f);
+                    var shown = !PageHidden(label);
+                    Ui.Label(row, label, 16, null, TextAnchor.MiddleLeft, false, 0f, 130f);
                     // Passing the current shown state as the hidden flag flips it, so a shown page
                     // becomes hidden and a hidden one shown.
-                    Ui.Button(row, shown ? "Shown" : "Hidden", () => { SetPageHidden(l, shown); Rebuild(); }, 110, 34,
+                    Ui.Button(row, shown ? "Shown" : "Hidden", () => { SetPageHidden(label, shown); Rebuild(); }, 110, 34,
                         shown ? Ui.Accent : Ui.Neutral, 14);
                     Ui.Spacer(row, 0.2f);
                 }
@@ -244,14 +241,13 @@ public abstract partial class TweaksApp : PhoneApp
                 // speed from 0.5 to 3. Each change forces a tick.
                 foreach (var t in EmployeeTweaks.Types)
                 {
-                    var tt = t;
                     SubHeading(staff, t.Name);
                     SettingRow(staff, "Work speed", "How fast they do each job.", $"×{t.Work.Value:0.0#}",
-                        () => { tt.Work.Value = Math.Max(0.5f, (float)Math.Round(tt.Work.Value - 0.25f, 2)); EmployeeTweaks.Tick(force: true); },
-                        () => { tt.Work.Value = Math.Min(5f, (float)Math.Round(tt.Work.Value + 0.25f, 2)); EmployeeTweaks.Tick(force: true); }, save: true);
+                        () => { t.Work.Value = Math.Max(0.5f, (float)Math.Round(t.Work.Value - 0.25f, 2)); EmployeeTweaks.Tick(force: true); },
+                        () => { t.Work.Value = Math.Min(5f, (float)Math.Round(t.Work.Value + 0.25f, 2)); EmployeeTweaks.Tick(force: true); }, save: true);
                     SettingRow(staff, "Walk speed", "How fast they walk between jobs.", $"×{t.Walk.Value:0.0#}",
-                        () => { tt.Walk.Value = Math.Max(0.5f, (float)Math.Round(tt.Walk.Value - 0.25f, 2)); EmployeeTweaks.Tick(force: true); },
-                        () => { tt.Walk.Value = Math.Min(3f, (float)Math.Round(tt.Walk.Value + 0.25f, 2)); EmployeeTweaks.Tick(force: true); }, save: true);
+                        () => { t.Walk.Value = Math.Max(0.5f, (float)Math.Round(t.Walk.Value - 0.25f, 2)); EmployeeTweaks.Tick(force: true); },
+                        () => { t.Walk.Value = Math.Min(3f, (float)Math.Round(t.Walk.Value + 0.25f, 2)); EmployeeTweaks.Tick(force: true); }, save: true);
                     LimitRow(staff, "Max " + t.CapacityName.ToLowerInvariant() + " per worker", t.MaxItems, t.GameItems);
                     if (t.MaxRoutes != null)
                         LimitRow(staff, "Max routes per worker", t.MaxRoutes, t.GameRoutes);
@@ -259,7 +255,6 @@ public abstract partial class TweaksApp : PhoneApp
                 SubHeading(staff, "Workers per property");
                 foreach (var p in Stock.OwnedProperties())
                 {
-                    var pr = p;
                     var game = EmployeeTweaks.GamePropertyStaff(p);
                     var set = EmployeeTweaks.GetPropertyStaff(p.PropertyCode);
                     // Properties with neither a game default nor an override get no row.
@@ -272,9 +267,9 @@ public abstract partial class TweaksApp : PhoneApp
                     SettingRow(staff, p.PropertyName,
                         $"Game default {game}, now {p.Employees.Count} working here.",
                         $"{(set > 0 ? set : game)}",
-                        () => EmployeeTweaks.SetPropertyStaff(pr.PropertyCode, set <= 0 ? 0 : set - 1 <= game ? 0 : set - 1),
-                        () => EmployeeTweaks.SetPropertyStaff(pr.PropertyCode,
-                            Math.Min(Math.Max(game, EmployeeTweaks.MaxPropertyStaff(pr.PropertyCode)), (set > 0 ? set : game) + 1)), save: true);
+                        () => EmployeeTweaks.SetPropertyStaff(p.PropertyCode, set <= 0 ? 0 : set - 1 <= game ? 0 : set - 1),
+                        () => EmployeeTweaks.SetPropertyStaff(p.PropertyCode,
+                            Math.Min(Math.Max(game, EmployeeTweaks.MaxPropertyStaff(p.PropertyCode)), (set > 0 ? set : game) + 1)), save: true);
                 }
                 Note(staff, "Lowering a limit doesn't fire anyone or unassign anything you already set up; it only blocks adding more.", 13, Ui.TextDim);
             }

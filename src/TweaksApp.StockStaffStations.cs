@@ -239,13 +239,12 @@ public abstract partial class TweaksApp : PhoneApp
             ("CashThenBank", "Cash, then bank")
         })
         {
-            string id2 = id;
             Ui.Button(fromRow, label, delegate
             {
-                Mod.PayFrom.Value = id2;
+                Mod.PayFrom.Value = id;
                 Mod.Prefs.SaveToFile(false);
                 Rebuild();
-            }, 160f, 34f, (Mod.PayFrom.Value == id2) ? Ui.Accent : Ui.Neutral, 14);
+            }, 160f, 34f, (Mod.PayFrom.Value == id) ? Ui.Accent : Ui.Neutral, 14);
         }
 
         Ui.Spacer(fromRow);
@@ -301,23 +300,20 @@ public abstract partial class TweaksApp : PhoneApp
                 }
                 else
                 {
-                    Il2CppScheduleOne.Employees.Employee paid = emp;
                     Ui.Button(line, "Pay " + Il2CppScheduleOne.Money.MoneyManager.FormatAmount(emp.DailyWage, false), delegate
                     {
-                        string reason;
                         // On failure the toast shows the reason Staff.Pay reported.
-                        Ui.Toast(Staff.Pay(paid, out reason) ? $"Paid {paid.FullName}" : $"{paid.FullName}: {reason}");
+                        Ui.Toast(Staff.Pay(emp, out string reason) ? $"Paid {emp.FullName}" : $"{emp.FullName}: {reason}");
                         Rebuild();
                     }, 120f, 34f, Ui.Warn, 15);
                 }
 
-                Il2CppScheduleOne.Employees.Employee mover = emp;
                 // Only one employee's move row is open at a time. Employees are matched by native
                 // pointer, not by wrapper reference.
                 bool open = _moving == emp.Pointer;
                 Ui.Button(line, open ? "Cancel" : "Move", delegate
                 {
-                    _moving = open ? System.IntPtr.Zero : mover.Pointer;
+                    _moving = open ? System.IntPtr.Zero : emp.Pointer;
                     Rebuild();
                 }, 100f, 38f, open ? Ui.Warn : Ui.Neutral);
                 if (!open)
@@ -331,9 +327,8 @@ public abstract partial class TweaksApp : PhoneApp
                 {
                     // The current property and properties with no staff capacity are left out.
                     // Full ones are still listed, greyed, with 0 free.
-                    if (other != mover.AssignedProperty && other.EmployeeCapacity > 0)
+                    if (other != emp.AssignedProperty && other.EmployeeCapacity > 0)
                     {
-                        var dest2 = other;
                         int free = other.EmployeeCapacity - other.Employees.Count;
 
                         // Goes through the game's own transfer.
@@ -346,13 +341,13 @@ public abstract partial class TweaksApp : PhoneApp
                                 Ui.Toast("Only the host can move employees");
                                 return;
                             }
-                            if (dest2.EmployeeCapacity - dest2.Employees.Count <= 0)
+                            if (other.EmployeeCapacity - other.Employees.Count <= 0)
                             {
-                                Ui.Toast(dest2.PropertyName + " is full");
+                                Ui.Toast(other.PropertyName + " is full");
                                 return;
                             }
-                            mover.SendTransfer(dest2.PropertyCode);
-                            Ui.Toast($"{mover.FullName} is moving to {dest2.PropertyName}");
+                            emp.SendTransfer(other.PropertyCode);
+                            Ui.Toast($"{emp.FullName} is moving to {other.PropertyName}");
                             // Closes the move row once the transfer is sent.
                             _moving = System.IntPtr.Zero;
                             Rebuild();

@@ -170,16 +170,15 @@ public abstract partial class TweaksApp : PhoneApp
             // Only shop orders can be repeated, and only on the host with both settings on.
             if (!internalMove && Mod.QuickActions.Value && Mod.EnableAutoOrders.Value && Net.IsHost)
             {
-                var di = d;
                 var repeat = Ui.Row(card, 8f, 0);
                 Ui.Button(repeat, "Repeat every day", () =>
                 {
                     // A failing copy shows a toast instead of escaping the button handler.
-                    try { Add(di.GetReceipt(), "Daily"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
+                    try { Add(d.GetReceipt(), "Daily"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
                 }, 190, 32f, Ui.Info, 14);
                 Ui.Button(repeat, "Repeat when low", () =>
                 {
-                    try { Add(di.GetReceipt(), "LowStock"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
+                    try { Add(d.GetReceipt(), "LowStock"); } catch (Exception e) { Ui.Toast("Couldn't copy: " + e.Message); }
                 }, 190, 32f, Ui.Info, 14);
                 Ui.Spacer(repeat, 1f);
             }

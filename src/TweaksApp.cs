@@ -221,8 +221,7 @@ namespace ScheduleTweaks
                     Ui.Label(sizes, "Pack with:", 16, Ui.TextDim, TextAnchor.MiddleLeft, false, 0, 100);
                     foreach (var t in Packing.Types())
                     {
-                        var tt = t;
-                        Ui.Button(sizes, $"{t.Name} ({t.Size})", () => { Packing.Toggle(tt); Rebuild(); }, 140, 34,
+                        Ui.Button(sizes, $"{t.Name} ({t.Size})", () => { Packing.Toggle(t); Rebuild(); }, 140, 34,
                             Packing.IsEnabled(t) ? Ui.Accent : Ui.Neutral, 14);
                     }
                     Ui.Spacer(sizes);
@@ -239,9 +238,8 @@ namespace ScheduleTweaks
                     Ui.Label(source, "I have:", 16, Ui.TextDim, TextAnchor.MiddleLeft, false, 0, 100);
                     foreach (var (m, label) in new (string, string)[] { ("Manual", "Typed in"), ("Stock", "From my stock"), ("Unlimited", "Unlimited") })
                     {
-                        string mm = m;
-                        Ui.Button(source, label, () => { Mod.PlanMode.Value = mm; Mod.Prefs.SaveToFile(false); Rebuild(); }, 150, 34,
-                            mode == mm ? Ui.Accent : Ui.Neutral, 14);
+                        Ui.Button(source, label, () => { Mod.PlanMode.Value = m; Mod.Prefs.SaveToFile(false); Rebuild(); }, 150, 34,
+                            mode == m ? Ui.Accent : Ui.Neutral, 14);
                     }
                     if (mode == "Manual")
                         Ui.Button(source, "Copy from stock", () => { ManualStock.SetAll(DealPlanner.CountPacked()); Rebuild(); }, 160, 34, Ui.Neutral, 14);
@@ -273,10 +271,8 @@ namespace ScheduleTweaks
                         Ui.Label(own, "      I have", 14, Ui.TextDim, TextAnchor.MiddleLeft, false, 0, 110);
                         foreach (var size in Packing.Types())
                         {
-                            var ss = size;
-                            string pid = p.Id;
                             Ui.Label(own, size.Name, 14, Ui.TextDim, TextAnchor.MiddleRight, false, 0, 60);
-                            Ui.NumberField(own, ManualStock.Get(pid, size.Id), v => { ManualStock.Set(pid, ss.Id, v); Rebuild(); }, 70, 32);
+                            Ui.NumberField(own, ManualStock.Get(p.Id, size.Id), v => { ManualStock.Set(p.Id, size.Id, v); Rebuild(); }, 70, 32);
                         }
                         Ui.Spacer(own);
                     }
@@ -310,8 +306,7 @@ namespace ScheduleTweaks
             Ui.Label(row, MoneyManager.FormatAmount(d.Payment, false, false), 19, Ui.Accent, TextAnchor.MiddleRight, true, 0, 120);
             if (d.Dealer == null)
             {
-                var q = d.Contract;
-                Ui.Button(row, d.Tracked ? "Tracked" : "Track", () => { q.SetIsTracked(!q.IsTracked); Rebuild(); }, 110, 36, d.Tracked ? Ui.Accent : Ui.Neutral, 15);
+                Ui.Button(row, d.Tracked ? "Tracked" : "Track", () => { d.Contract.SetIsTracked(!d.Contract.IsTracked); Rebuild(); }, 110, 36, d.Tracked ? Ui.Accent : Ui.Neutral, 15);
             }
 
             for (int k = 0; k < d.Items.Count; k++)
