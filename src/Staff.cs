@@ -109,19 +109,19 @@ internal static class Staff
     {
         int paid = 0;
         float total = 0f;
-        string firstFail = null;
+        string lastFail = null;
         foreach (var e in employees)
         {
             // Already-paid staff are skipped here, so they never count as failures.
             if (e.PaidForToday) continue;
             if (Pay(e, out var why)) { paid++; total += e.DailyWage; }
-            else firstFail = e.FullName + ": " + why;
+            else lastFail = e.FullName + ": " + why;
         }
         // Three employees paid at 150 each shows "$450".
         if (paid > 0) Ui.Toast($"Paid {paid} employee(s) ${total:0}");
         // Auto-pay stays silent on failures. The text shown belongs to the last employee that
         // failed.
-        if (firstFail != null && !auto) Ui.Toast("Could not pay " + firstFail);
+        if (lastFail != null && !auto) Ui.Toast("Could not pay " + lastFail);
     }
  
 }
