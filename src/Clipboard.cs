@@ -35,7 +35,7 @@ internal static class ClipboardScroll
         go.AddComponent<RectMask2D>();
         // The transparent Image gives the viewport a raycast target, so wheel and drag input over
         // empty space still reaches the ScrollRect.
-        Image img = go.AddComponent<Image>(); img.color = new Color(0, 0, 0, 0);
+        Image img = go.AddComponent<Image>(); img.color = Color.clear;
 
         // Read before reparenting and re-anchoring, because both change what rect reports.
         float height = panel.rect.height;

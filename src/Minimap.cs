@@ -723,7 +723,7 @@ namespace ScheduleTweaks
                     float fx = Mathf.Abs(x / (float)(n - 1) - 0.5f) * 2f;
                     // A triangle with a V notch cut from its base.
                     bool inside = fx <= fy * 0.9f && fy <= 0.98f && !(fy < 0.35f && fx < (0.35f - fy) * 1.6f);
-                    t.SetPixel(x, n - 1 - y, inside ? Color.white : new Color(0, 0, 0, 0));
+                    t.SetPixel(x, n - 1 - y, inside ? Color.white : Color.clear);
                 }
             t.Apply();
             return _arrowSprite = Sprite.Create(t, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f));

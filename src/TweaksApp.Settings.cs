@@ -141,7 +141,7 @@ public abstract partial class TweaksApp : PhoneApp
                 SettingRow(auto, "Delivery speed", "2 = arrives in half the time. The last step is instant.",
                     DeliveryTimePatch.Instant ? "Instant" : $"×{Mod.DeliverySpeed.Value:0.0#}",
                     () => Mod.DeliverySpeed.Value = DeliveryTimePatch.Instant ? 10f : Math.Max(1f, (float)Math.Round(Mod.DeliverySpeed.Value - 0.5f, 2)),
-                    () => Mod.DeliverySpeed.Value = Mod.DeliverySpeed.Value >= 10f ? 100f : (float)Math.Round(Mod.DeliverySpeed.Value + 0.5f, 2),
+                    () => Mod.DeliverySpeed.Value = Mod.DeliverySpeed.Value >= 10f ? DeliveryTimePatch.InstantSpeed : (float)Math.Round(Mod.DeliverySpeed.Value + 0.5f, 2),
                     save: true);
 
             Feature(auto, "Auto-pay employees", Kind.Convenience,

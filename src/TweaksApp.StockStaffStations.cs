@@ -195,8 +195,8 @@ public abstract partial class TweaksApp : PhoneApp
         switch (role)
         {
             case "Botanist": return new UnityEngine.Color(0.30f, 0.62f, 0.33f, 1f);
-            case "Handler": return new UnityEngine.Color(0.27f, 0.50f, 0.82f, 1f);
-            case "Chemist": return new UnityEngine.Color(0.58f, 0.40f, 0.78f, 1f);
+            case "Handler": return Ui.Info;
+            case "Chemist": return Ui.Purple;
             case "Cleaner": return new UnityEngine.Color(0.80f, 0.55f, 0.22f, 1f);
             default: return new UnityEngine.Color(0.45f, 0.47f, 0.50f, 1f);
         }

@@ -150,7 +150,7 @@ public abstract partial class TweaksApp : PhoneApp
             bool internalMove = Transfers.IsTransfer(d);
             // Transfer store names are expected to start with this prefix; the rest is the source
             // property.
-            string shop = internalMove ? d.StoreName.Substring("Transfer from ".Length) : d.StoreName;
+            string shop = internalMove ? d.StoreName.Substring(Transfers.Prefix.Length) : d.StoreName;
             Ui.Label(row, shop + "  →  " + AutoOrders.PropertyName(d.DestinationCode), 19, null, TextAnchor.MiddleLeft, true, 0f, -1f);
             // Dock indices are zero-based; players see them counted from 1.
             Ui.Label(row, "dock " + (d.LoadingDockIndex + 1), 14, Ui.TextDim, TextAnchor.MiddleLeft, false, 1f, -1f);
