@@ -36,10 +36,10 @@ namespace ScheduleTweaks
         /// <summary>
         /// OnHour treats any value other than "Daily" as Low.
         /// </summary>
-        public string Mode { get; set; } = "Daily";   // Daily | Low
+        public string Mode { get; set; } = "Daily";   // Daily | LowStock
         public int Hour { get; set; } = 7;
-        public string WatchItemId { get; set; }        // Low: item to watch
-        public int Threshold { get; set; } = 20;       // Low: fire below this on hand
+        public string WatchItemId { get; set; }        // LowStock: item to watch
+        public int Threshold { get; set; } = 20;       // LowStock: fire below this on hand
         public bool Enabled { get; set; } = true;
         /// <summary>
         /// -1 matches no day, so a new rule can fire on its first eligible hour.

@@ -269,7 +269,7 @@ internal static class EmployeeTweaks
             ApplyCapacity(property, Guest.On(Mod.EnableEmployeeTweaks));
             try
             {
-                // Outside a game load, make sure the property has room
+                // While a game is still loading, make sure the property has room
                 // for the employee being created.
                 var loadMgr = Il2CppScheduleOne.DevUtilities.Singleton<LoadManager>.Instance;
                 // Only while IsGameLoaded is false and the property is full, capacity is raised to

@@ -26,7 +26,7 @@ public abstract partial class TweaksApp : PhoneApp
 
     nint _moving = IntPtr.Zero;
 
-    // (deal, payment) -> line of the plan, and the per-product plan
+    // (deal, item index) -> line of the plan, and the per-product plan
     (Dictionary<(DealInfo, int), LinePlan> alloc, List<ProductPlan> totals) _plan = (new(), new());
 
     static Sprite _icon;
@@ -35,15 +35,15 @@ public abstract partial class TweaksApp : PhoneApp
     /// </summary>
     internal static Sprite Icon => _icon != null ? _icon : (_icon = LoadIcon("EmpireIcon.png"));
 
-    Transform _finderResultsTop;   // the "Find recipes" button; TourScrollToResults scrolls to it
+    Transform _finderResultsTop;   // the "Best mixes" heading; TourScrollToResults scrolls to it
     bool _rebuildAfterClick;       // a rebuild wanted while the mouse button was down (see Tick)
-    bool _planOpen;                // "See the plan" is expanded on the Deals page
+    bool _planOpen;                // the plan's options are open on the Deals page
     bool _stationHelp;             // the station-support help panel is open
     int _transferFrom;             // transfers page: source property as an index
     int _transferDock;             // transfers page: the destination's loading dock
     TransferRule _confirmTransferDelete;
     bool _custAllAreas;              // dealers page: customers tab, show every area instead of just assigned ones
-    string _confirmCust;             // dealers page: customer name pending "send home?" confirmation
+    string _confirmCust;             // dealers page: customer id pending its "Remove?" confirmation
     int _giveFrom;                // dealers page: property index we give a dealer product from
 
     // recipe finder
@@ -196,7 +196,7 @@ public abstract partial class TweaksApp : PhoneApp
         if (_scroll != null) _scroll.verticalNormalizedPosition = v;
     }
 
-    // Scrolls the list so the "Find recipes" button and the results under it come into view.
+    // Scrolls the list so the "Best mixes" heading and the results under it come into view.
     internal void TourScrollToResults()
     {
         if (_scroll == null || _finderResultsTop == null) return;

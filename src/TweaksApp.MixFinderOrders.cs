@@ -100,7 +100,7 @@ public abstract partial class TweaksApp : PhoneApp
                         // skipped, so the builder chain can come out shorter than the shown mix.
                         if (mixer != null) _builderChain.Add(mixer);
                     }
-                    _recipeMode = 2; // Mixer builder
+                    _recipeMode = 2; // Mix builder
                     Rebuild();
                 }, 160, 32, Ui.Neutral, 14);
                 Ui.Label(head, MoneyManager.FormatAmount(mix.Value) + " / unit", 18, Ui.Accent, TextAnchor.MiddleRight, true, 0f, 160f);

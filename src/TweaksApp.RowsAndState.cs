@@ -153,9 +153,9 @@ namespace ScheduleTweaks
         private int _transferTo = 1;
         // What to send on the next transfer, item key -> amount.
         private readonly Dictionary<string, int> _transferPick = new Dictionary<string, int>();
-        // Which dealers are open on the dealers page, by id.
+        // Which dealers are open on the dealers page, by name.
         private readonly Dictionary<string, bool> _dealerOpen = new Dictionary<string, bool>();
-        // Per-recipient pick for giving a customer a sample, keyed by their id.
+        // How much of each item to give a dealer, keyed by dealer name and item key.
         private readonly Dictionary<string, int> _givePick = new Dictionary<string, int>();
         // Laundering amount per business, keyed by instance pointer.
         private readonly Dictionary<nint, int> _launderAmount = new Dictionary<nint, int>();
@@ -164,7 +164,7 @@ namespace ScheduleTweaks
         private string _recipeSort = "Value";
         private string _finderSort = "Value";
         private readonly HashSet<string> _finderEffects = new HashSet<string>();
-        // How many mixes the chain builder may use.
+        // The most steps the Mix finder searches.
         private int _finderSteps = 4;
         // The mixers picked so far, in the order they go in.
         private readonly List<RecipeFinder.Mixer> _builderChain = new List<RecipeFinder.Mixer>();
