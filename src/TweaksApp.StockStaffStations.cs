@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Il2CppScheduleOne.Core.Items.Framework;
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.Property;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -10,7 +16,7 @@ public abstract partial class TweaksApp : PhoneApp
 {
     private void BuildStock()
     {
-        List<Il2CppScheduleOne.Property.Property> owned = Stock.OwnedProperties();
+        List<Property> owned = Stock.OwnedProperties();
         if (owned.Count == 0)
         {
             Empty("You don't own any properties yet.");
@@ -28,16 +34,16 @@ public abstract partial class TweaksApp : PhoneApp
             _propIndex = i;
             Rebuild();
         }, -1, 0, null);
-        Il2CppScheduleOne.Property.Property prop = owned[_propIndex];
+        Property prop = owned[_propIndex];
         List<StockLine> lines = Stock.Count(prop);
 
         // Watched items are shown even when the property is out of them: a missing row is exactly
         // the case this exists for.
-        Dictionary<string, int> thresholds = AutoOrders.Rules.Where((OrderRule r) => r.Mode == "LowStock" && r.DestinationCode == prop.PropertyCode && r.WatchItemId != null)
-            .GroupBy((OrderRule r) => r.WatchItemId).ToDictionary(g => g.Key, g => g.Max((OrderRule r) => r.Threshold));
+        Dictionary<string, int> thresholds = AutoOrders.Rules.Where(r => r.Mode == "LowStock" && r.DestinationCode == prop.PropertyCode && r.WatchItemId != null)
+            .GroupBy(r => r.WatchItemId).ToDictionary(g => g.Key, g => g.Max(r => r.Threshold));
 
-        UnityEngine.Transform top = Ui.Card(_content);
-        UnityEngine.Transform head = Ui.Row(top);
+        Transform top = Ui.Card(_content);
+        Transform head = Ui.Row(top);
         Ui.Label(head, prop.PropertyName, 22, null, TextAnchor.MiddleLeft, true);
         Ui.Label(head, $"{prop.Employees.Count} staff  ·  shelves & racks", 15, Ui.TextDim, TextAnchor.MiddleRight);
         // With nothing stored and nothing watched, the page ends after the header card.
@@ -49,15 +55,15 @@ public abstract partial class TweaksApp : PhoneApp
 
         if (thresholds.Count > 0)
         {
-            UnityEngine.Transform watch = Section("Watched", "Items with a low-stock auto order.");
+            Transform watch = Section("Watched", "Items with a low-stock auto order.");
             foreach (KeyValuePair<string, int> kv in thresholds)
             {
                 // Several stock lines can share an item id, so the quantity is summed across them
                 // while the name comes from the first match. With none held, the name comes from
                 // AutoOrders.ItemName. Example: lines of 4 and 3 against a threshold of 10 give 7,
                 // shown as LOW.
-                StockLine line = lines.FirstOrDefault((StockLine x) => x.Id == kv.Key);
-                int here = lines.Where((StockLine x) => x.Id == kv.Key).Sum((StockLine x) => x.Quantity);
+                StockLine line = lines.FirstOrDefault(x => x.Id == kv.Key);
+                int here = lines.Where(x => x.Id == kv.Key).Sum(x => x.Quantity);
                 // Strict less-than: stock equal to the threshold counts as ok.
                 bool low = here < kv.Value;
                 StockRow(watch, here, line?.Name ?? AutoOrders.ItemName(kv.Key),
@@ -70,7 +76,7 @@ public abstract partial class TweaksApp : PhoneApp
         // The search only narrows the category lists below; the Watched section above always shows
         // every watched item.
         string search = SearchBox(top, "stock", lines.Count, 12);
-        List<StockLine> rest = lines.Where((StockLine l) =>
+        List<StockLine> rest = lines.Where(l =>
             string.IsNullOrEmpty(search) || l.Name.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         // The reorder shortcut needs the host, both settings on, a dock known to AutoOrders, and
         // the property itself reporting docks.
@@ -88,7 +94,7 @@ public abstract partial class TweaksApp : PhoneApp
             {
                 return;
             }
-            UnityEngine.Transform card = Section(title, help);
+            Transform card = Section(title, help);
             foreach (StockLine line in shown)
             {
                 Action reorder = null;
@@ -103,26 +109,26 @@ public abstract partial class TweaksApp : PhoneApp
             }
         }
 
-        Category("Products", "Your product, loose or packed.", (StockLine l)
-            => l.Category == Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Product);
+        Category("Products", "Your product, loose or packed.",
+            l => l.Category == EItemCategory.Product);
         Category("Supplies", "Things that get used up: packaging, seeds, soil, ingredients.",
-            (StockLine l) => IsSupply(l.Category));
+            l => IsSupply(l.Category));
         // This is the complement of the two filters above, so each filtered line lands in exactly
         // one category.
-        Category("Equipment & furniture", "Stations, pots, racks, lights, tools.", (StockLine l)
-            => l.Category != Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Product && !IsSupply(l.Category));
+        Category("Equipment & furniture", "Stations, pots, racks, lights, tools.",
+            l => l.Category != EItemCategory.Product && !IsSupply(l.Category));
     }
 
-    private static bool IsSupply(Il2CppScheduleOne.Core.Items.Framework.EItemCategory c)
-        => c == Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Packaging
-            || c == Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Growing
-            || c == Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Consumable
-            || c == Il2CppScheduleOne.Core.Items.Framework.EItemCategory.Ingredient;
+    private static bool IsSupply(EItemCategory c)
+        => c == EItemCategory.Packaging
+            || c == EItemCategory.Growing
+            || c == EItemCategory.Consumable
+            || c == EItemCategory.Ingredient;
 
-    private UnityEngine.Transform Section(string title, string help)
+    private Transform Section(string title, string help)
     {
-        UnityEngine.Transform card = Ui.Card(_content);
-        UnityEngine.Transform row = Ui.Row(card);
+        Transform card = Ui.Card(_content);
+        Transform row = Ui.Row(card);
         Ui.Label(row, title, 19, null, TextAnchor.MiddleLeft, true, 0f);
         Ui.Label(row, help, 14, Ui.TextDim);
         return card;
@@ -132,9 +138,9 @@ public abstract partial class TweaksApp : PhoneApp
     /// The flag colour also tints the quantity; without a flag colour the quantity uses the accent
     /// colour.
     /// </summary>
-    private static void StockRow(UnityEngine.Transform parent, int qty, string name, string flag, Color? flagColor, Action reorder = null)
+    private static void StockRow(Transform parent, int qty, string name, string flag, Color? flagColor, Action reorder = null)
     {
-        UnityEngine.Transform row = Ui.Row(parent);
+        Transform row = Ui.Row(parent);
         Ui.Label(row, qty.ToString(), 18, flagColor ?? Ui.Accent, TextAnchor.MiddleRight, true, 0f, 80f);
         Ui.Label(row, name, 18);
         if (flag != null)
@@ -152,7 +158,7 @@ public abstract partial class TweaksApp : PhoneApp
     /// Reading the dock count can throw. A failure counts as no docks, which hides the reorder
     /// buttons instead of breaking the page.
     /// </summary>
-    private static bool SafeDocks(Il2CppScheduleOne.Property.Property p)
+    private static bool SafeDocks(Property p)
     {
         try
         {
@@ -170,7 +176,7 @@ public abstract partial class TweaksApp : PhoneApp
     /// gives "below 5, order 10". The rule is saved first, then marked for editing so the Orders
     /// tab opens it.
     /// </summary>
-    private void ReorderWhenLow(Il2CppScheduleOne.Property.Property prop, StockLine line, string store)
+    private void ReorderWhenLow(Property prop, StockLine line, string store)
     {
         var rule = new OrderRule();
         rule.StoreName = store;
@@ -190,33 +196,33 @@ public abstract partial class TweaksApp : PhoneApp
     /// <summary>
     /// Any role not listed here is drawn in grey.
     /// </summary>
-    private static UnityEngine.Color RoleColor(string role)
+    private static Color RoleColor(string role)
     {
         switch (role)
         {
-            case "Botanist": return new UnityEngine.Color(0.30f, 0.62f, 0.33f, 1f);
+            case "Botanist": return new Color(0.30f, 0.62f, 0.33f, 1f);
             case "Handler": return Ui.Info;
             case "Chemist": return Ui.Purple;
-            case "Cleaner": return new UnityEngine.Color(0.80f, 0.55f, 0.22f, 1f);
-            default: return new UnityEngine.Color(0.45f, 0.47f, 0.50f, 1f);
+            case "Cleaner": return new Color(0.80f, 0.55f, 0.22f, 1f);
+            default: return new Color(0.45f, 0.47f, 0.50f, 1f);
         }
     }
 
     private void BuildStaff()
     {
-        List<Il2CppScheduleOne.Employees.Employee> all = Staff.All();
+        List<Employee> all = Staff.All();
         if (all.Count == 0)
         {
             Empty("You have no employees.");
             return;
         }
 
-        UnityEngine.Transform head = Ui.Card(_content);
-        UnityEngine.Transform row0 = Ui.Row(head);
+        Transform head = Ui.Card(_content);
+        Transform row0 = Ui.Row(head);
         // Only employees not yet paid today count toward the amount due.
-        float due = all.Where((Il2CppScheduleOne.Employees.Employee e) => !e.PaidForToday).Sum((Il2CppScheduleOne.Employees.Employee e) => e.DailyWage);
-        int unpaid = all.Count((Il2CppScheduleOne.Employees.Employee e) => !e.PaidForToday);
-        Ui.Label(row0, unpaid != 0 ? $"{unpaid} unpaid  ·  {Il2CppScheduleOne.Money.MoneyManager.FormatAmount(due, false)} due" : "Everyone is paid for today.", 19, unpaid == 0 ? Ui.Accent : Ui.Warn, TextAnchor.MiddleLeft, true);
+        float due = all.Where(e => !e.PaidForToday).Sum(e => e.DailyWage);
+        int unpaid = all.Count(e => !e.PaidForToday);
+        Ui.Label(row0, unpaid != 0 ? $"{unpaid} unpaid  ·  {MoneyManager.FormatAmount(due, false)} due" : "Everyone is paid for today.", 19, unpaid == 0 ? Ui.Accent : Ui.Warn, TextAnchor.MiddleLeft, true);
         Ui.Button(row0, (!Mod.AutoPayEmployees.Value) ? "Auto-pay: OFF" : "Auto-pay: ON", delegate
         {
             Mod.AutoPayEmployees.Value = !Mod.AutoPayEmployees.Value;
@@ -230,7 +236,7 @@ public abstract partial class TweaksApp : PhoneApp
             Rebuild();
         }, 140f, 44f, unpaid > 0 ? Ui.Warn : Ui.Neutral, 16);
 
-        UnityEngine.Transform fromRow = Ui.Row(head, 6f);
+        Transform fromRow = Ui.Row(head, 6f);
         Ui.Label(fromRow, "Pay from", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 90f);
         foreach ((string id, string label) in new (string, string)[]
         {
@@ -251,15 +257,15 @@ public abstract partial class TweaksApp : PhoneApp
         Ui.Label(head, "Not from the lockers. " + (Mod.AutoPayEmployees.Value ? "Auto-pay runs every in-game hour; switch it off per building below." : "Auto-pay runs every in-game hour."), 14, Ui.TextDim);
 
         // Employees without a property are gathered under "Unassigned".
-        foreach (IGrouping<string, Il2CppScheduleOne.Employees.Employee> group in all.GroupBy((Il2CppScheduleOne.Employees.Employee e) => e.AssignedProperty != null ? e.AssignedProperty.PropertyName : "Unassigned"))
+        foreach (IGrouping<string, Employee> group in all.GroupBy(e => e.AssignedProperty != null ? e.AssignedProperty.PropertyName : "Unassigned"))
         {
-            UnityEngine.Transform card = Ui.Card(_content);
-            UnityEngine.Transform row = Ui.Row(card, 8f);
+            Transform card = Ui.Card(_content);
+            Transform row = Ui.Row(card, 8f);
             Ui.Label(row, group.Key, 21, null, TextAnchor.MiddleLeft, true, 0f);
-            List<Il2CppScheduleOne.Employees.Employee> members = group.ToList();
+            List<Employee> members = group.ToList();
             Ui.Badge(row, $"{members.Count} staff", Ui.Info);
             Ui.Spacer(row);
-            List<Il2CppScheduleOne.Employees.Employee> unpaidHere = members.Where((Il2CppScheduleOne.Employees.Employee e) => !e.PaidForToday).ToList();
+            List<Employee> unpaidHere = members.Where(e => !e.PaidForToday).ToList();
             if (Mod.AutoPayEmployees.Value)
             {
                 // GroupBy yields no empty groups, so members[0] always exists. The per-building
@@ -275,7 +281,7 @@ public abstract partial class TweaksApp : PhoneApp
 
             if (unpaidHere.Count > 0)
             {
-                Ui.Badge(row, $"{unpaidHere.Count} unpaid  ·  {Il2CppScheduleOne.Money.MoneyManager.FormatAmount(unpaidHere.Sum((Il2CppScheduleOne.Employees.Employee e) => e.DailyWage), false)}", Ui.Warn);
+                Ui.Badge(row, $"{unpaidHere.Count} unpaid  ·  {MoneyManager.FormatAmount(unpaidHere.Sum(e => e.DailyWage), false)}", Ui.Warn);
                 Ui.Button(row, "Pay all here", delegate
                 {
                     Staff.PayUnpaid(members, false);
@@ -287,20 +293,20 @@ public abstract partial class TweaksApp : PhoneApp
                 Ui.Badge(row, "All paid", Ui.Accent);
             }
 
-            foreach (Il2CppScheduleOne.Employees.Employee emp in group)
+            foreach (Employee emp in group)
             {
-                UnityEngine.Transform line = Ui.Row(card, 8f);
+                Transform line = Ui.Row(card, 8f);
                 Ui.Label(line, emp.FullName, 18, emp.PaidForToday ? Ui.TextMain : Ui.Warn, TextAnchor.MiddleLeft, false, 0f, 220f);
                 string role = emp.EmployeeType.ToString();
                 Ui.Badge(line, role, RoleColor(role), 13).GetComponent<LayoutElement>().minWidth = 90f;
-                Ui.Label(line, Il2CppScheduleOne.Money.MoneyManager.FormatAmount(emp.DailyWage, false) + "/day", 16, Ui.TextDim);
+                Ui.Label(line, MoneyManager.FormatAmount(emp.DailyWage, false) + "/day", 16, Ui.TextDim);
                 if (emp.PaidForToday)
                 {
                     Ui.Badge(line, "Paid today", Ui.Accent);
                 }
                 else
                 {
-                    Ui.Button(line, "Pay " + Il2CppScheduleOne.Money.MoneyManager.FormatAmount(emp.DailyWage, false), delegate
+                    Ui.Button(line, "Pay " + MoneyManager.FormatAmount(emp.DailyWage, false), delegate
                     {
                         // On failure the toast shows the reason Staff.Pay reported.
                         Ui.Toast(Staff.Pay(emp, out string reason) ? $"Paid {emp.FullName}" : $"{emp.FullName}: {reason}");
@@ -313,7 +319,7 @@ public abstract partial class TweaksApp : PhoneApp
                 bool open = _moving == emp.Pointer;
                 Ui.Button(line, open ? "Cancel" : "Move", delegate
                 {
-                    _moving = open ? System.IntPtr.Zero : emp.Pointer;
+                    _moving = open ? IntPtr.Zero : emp.Pointer;
                     Rebuild();
                 }, 100f, 38f, open ? Ui.Warn : Ui.Neutral);
                 if (!open)
@@ -321,9 +327,9 @@ public abstract partial class TweaksApp : PhoneApp
                     continue;
                 }
 
-                UnityEngine.Transform dest = Ui.Row(card, 10f, 12);
+                Transform dest = Ui.Row(card, 10f, 12);
                 Ui.Label(dest, "Move to:", 15, Ui.TextDim, TextAnchor.MiddleLeft, false, 0f, 80f);
-                foreach (Il2CppScheduleOne.Property.Property other in Stock.OwnedProperties())
+                foreach (Property other in Stock.OwnedProperties())
                 {
                     // The current property and properties with no staff capacity are left out.
                     // Full ones are still listed, greyed, with 0 free.
@@ -349,7 +355,7 @@ public abstract partial class TweaksApp : PhoneApp
                             emp.SendTransfer(other.PropertyCode);
                             Ui.Toast($"{emp.FullName} is moving to {other.PropertyName}");
                             // Closes the move row once the transfer is sent.
-                            _moving = System.IntPtr.Zero;
+                            _moving = IntPtr.Zero;
                             Rebuild();
                         }, 190f, 36f, free > 0 ? Ui.Accent : Ui.Neutral, 14);
                     }
@@ -362,9 +368,9 @@ public abstract partial class TweaksApp : PhoneApp
 
     private void BuildStations()
     {
-        var discovered = new List<(Il2CppScheduleOne.Property.Property p,
-            List<Il2CppScheduleOne.EntityFramework.BuildableItem> stations)>();
-        List<Il2CppScheduleOne.Property.Property> properties = Stock.OwnedProperties();
+        var discovered = new List<(Property p,
+            List<BuildableItem> stations)>();
+        List<Property> properties = Stock.OwnedProperties();
         for (int i = 0; i < properties.Count; i++)
         {
             discovered.Add((properties[i], BrickUnpack.Stations(properties[i])));
@@ -377,8 +383,8 @@ public abstract partial class TweaksApp : PhoneApp
             return;
         }
 
-        UnityEngine.Transform help = Ui.Card(_content);
-        UnityEngine.Transform row = Ui.Row(help);
+        Transform help = Ui.Card(_content);
+        Transform row = Ui.Row(help);
         Ui.Label(row, "Unpack turns packages back into loose product, done by the handler assigned to the station.", 16, null, TextAnchor.MiddleLeft, true);
         Ui.Button(row, _stationHelp ? "Hide help" : "How it works", delegate
         {
@@ -399,17 +405,17 @@ public abstract partial class TweaksApp : PhoneApp
                 13, Ui.TextDim);
         }
 
-        foreach ((Il2CppScheduleOne.Property.Property p, List<Il2CppScheduleOne.EntityFramework.BuildableItem> stations) in withStations)
+        foreach ((Property p, List<BuildableItem> stations) in withStations)
         {
-            UnityEngine.Transform head = Ui.Row(_content, 8f);
+            Transform head = Ui.Row(_content, 8f);
             Ui.Label(head, p.PropertyName, 22, Ui.Accent, TextAnchor.MiddleLeft, true, 0f);
             Ui.Spacer(head);
-            UnityEngine.Transform card = Ui.Card(_content);
-            foreach (Il2CppScheduleOne.EntityFramework.BuildableItem station in stations)
+            Transform card = Ui.Card(_content);
+            foreach (BuildableItem station in stations)
             {
                 bool unpack = BrickUnpack.IsUnpack(station);
-                bool press = station.TryCast<Il2CppScheduleOne.ObjectScripts.BrickPress>() != null;
-                UnityEngine.Transform line = Ui.Row(card, 8f);
+                bool press = station.TryCast<BrickPress>() != null;
+                Transform line = Ui.Row(card, 8f);
                 string name;
                 // Reading the management name can throw. The fallback is a generic name chosen by
                 // station type.
@@ -431,8 +437,8 @@ public abstract partial class TweaksApp : PhoneApp
                     try
                     {
                         var s = BrickUnpack.State(station);
-                        status = s == Il2CppScheduleOne.ObjectScripts.PackagingStation.EState.CanBegin ? "ready to unpack"
-                            : s == Il2CppScheduleOne.ObjectScripts.PackagingStation.EState.OutputSlotFull ? "output full"
+                        status = s == PackagingStation.EState.CanBegin ? "ready to unpack"
+                            : s == PackagingStation.EState.OutputSlotFull ? "output full"
                             : press ? "waiting for bricks" : "waiting for packages";
                     }
                     catch
@@ -461,13 +467,13 @@ public abstract partial class TweaksApp : PhoneApp
             return;
         }
 
-        UnityEngine.Transform card = Ui.Card(_content);
+        Transform card = Ui.Card(_content);
         Ui.Label(card, "Daily transfers", 19, null, TextAnchor.MiddleLeft, true);
         Ui.Label(card, "Sent once a day at the set hour (host only). Paid from the bank like a normal van.", 14, Ui.TextDim);
         // Walks a copy of the rules, so changes to TransferRules.Rules cannot disturb this loop.
         foreach (TransferRule r in TransferRules.Rules.ToList())
         {
-            UnityEngine.Transform row = Ui.Row(card, 6f, 8);
+            Transform row = Ui.Row(card, 6f, 8);
             Ui.Button(row, r.Enabled ? "ON" : "OFF", delegate
             {
                 r.Enabled = !r.Enabled;
