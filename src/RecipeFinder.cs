@@ -64,22 +64,22 @@ internal static class RecipeFinder
 
     // Collects products that have a drug type and no recipe of their own, each ID only once.
     private struct BaseCollector { public List<ProductDefinition> list; public HashSet<string> seen; }
-    private static void Collect(Il2CppSystem.Collections.Generic.List<ProductDefinition> src, ref BaseCollector a)
+    private static void Collect(Il2CppSystem.Collections.Generic.List<ProductDefinition> src, ref BaseCollector bases)
     {
         if (src == null) return;
         foreach (var p in src)
             if (p != null && HasType(p) &&
                 (p.Recipes == null || p.Recipes.Count == 0) &&
-                a.seen.Add(p.ID)) a.list.Add(p);
+                bases.seen.Add(p.ID)) bases.list.Add(p);
     }
 
     // Bases are products that have a drug type and no recipe of their own.
     internal static List<ProductDefinition> Bases()
     {
-        var a = new BaseCollector { list = new List<ProductDefinition>(), seen = new HashSet<string>() };
+        var bases = new BaseCollector { list = new List<ProductDefinition>(), seen = new HashSet<string>() };
         var pm = NetworkSingleton<ProductManager>.Instance;
-        if (pm != null) { Collect(pm.AllProducts, ref a); Collect(pm.DefaultKnownProducts, ref a); }
-        Collect(ProductManager.DiscoveredProducts ?? null, ref a);
+        if (pm != null) { Collect(pm.AllProducts, ref bases); Collect(pm.DefaultKnownProducts, ref bases); }
+        Collect(ProductManager.DiscoveredProducts, ref bases);
         try
         {
             foreach (var raw in Singleton<Registry>.Instance.GetAllItems())
@@ -87,19 +87,19 @@ internal static class RecipeFinder
                 var p = raw?.TryCast<ProductDefinition>();
                 // Same filter as Collect; the shared seen set drops IDs already taken from the
                 // manager lists.
-                if (p != null && HasType(p) && (p.Recipes == null || p.Recipes.Count == 0) && a.seen.Add(p.ID))
-                    a.list.Add(p);
+                if (p != null && HasType(p) && (p.Recipes == null || p.Recipes.Count == 0) && bases.seen.Add(p.ID))
+                    bases.list.Add(p);
             }
         }
         catch (Exception ex) { Mod.Warn("Could not read products: " + ex.Message); }
-        a.list = a.list.OrderBy(p => p.DrugType.ToString()).ThenBy(p => p.Name).ToList();
+        bases.list = bases.list.OrderBy(p => p.DrugType.ToString()).ThenBy(p => p.Name).ToList();
         // Logs only when the base count changes, not on every call.
-        if (a.list.Count != _loggedBases)
+        if (bases.list.Count != _loggedBases)
         {
-            _loggedBases = a.list.Count;
-            Mod.Log("Mix finder bases: " + string.Join(", ", a.list.Select(p => p.Name)));
+            _loggedBases = bases.list.Count;
+            Mod.Log("Mix finder bases: " + string.Join(", ", bases.list.Select(p => p.Name)));
         }
-        return a.list;
+        return bases.list;
     }
 
     // Drug type access is wrapped because some base products have no entry.
